@@ -1,4 +1,5 @@
 using System;
+using Vintagestory.API.Config;
 using Vintagestory.API.Common;
 
 namespace ImmersiveWoodworking

@@ -1018,7 +1018,7 @@ public class BlockEntityChoppingBlock : BlockEntity
         if (stageShape == null) return null;
         string logWood = HalfLogSpecies(logStack).wood;
         if (logWood == null) return null;
-        SawInput bark = IsDebarkedLogBlock(block) ? SawInput.PlankFromDebarked : SawInput.PlankFromBark;
+        SawInput bark = IsDebarkedLogBlock(block) ? SawInput.DebarkedLog : SawInput.Log;
         capi.Tesselator.TesselateShape("immersivewoodworking:choppingblock-log", stageShape, out MeshData mesh,
             LogTexSource.ForLog(capi, block, bark, logWood));
         if (yaw != 0) mesh.Rotate(new Vec3f(0.5f, 0.5f, 0.5f), 0f, yaw, 0f);

@@ -6,11 +6,6 @@ using Vintagestory.API.MathTools;
 namespace ImmersiveWoodworking
 {
     /// <summary>
-    /// Selects which motion a ChopperDriver produces.
-    /// </summary>
-    public enum ChopperDriverType { BearingCrank, Wobble, DualPhaseCrank, HammerLever, CamPusher, Slide }
-
-    /// <summary>
     /// Per-part motion settings; the defaults apply to fields that are not set.
     /// </summary>
     public sealed class ChopperDriver

@@ -183,7 +183,7 @@ public class BlockPerforatedPot : Block, IContainedMeshSource, IContainedInterac
 		// TryPackBirch updates pts in place. It is written back to the stack only on success, so a
 		// failed pack leaves the fill level unchanged.
 		int pts = FillPoints(slot.Itemstack);
-		if (TarRig.TryPackBirch(((BlockEntity)be).Api, blockSel.Position, birchSlot, ref pts, creative: false, bulk))
+		if (TarRig.TryPackBirch(((BlockEntity)be).Api, blockSel.Position, birchSlot, ref pts, assembled: false, bulk))
 		{
 			slot.Itemstack.Attributes.SetInt("fillPoints", pts);
 			slot.MarkDirty();

@@ -1,0 +1,5 @@
+// Stand-in of the game engine's API, written from the mod's calls: only what the mod uses.
+namespace Vintagestory.API.Config;
+
+public static class GlobalConstants { }
+public static class Lang { }

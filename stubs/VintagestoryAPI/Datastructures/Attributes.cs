@@ -1,0 +1,7 @@
+// Stand-in of the game engine's API, written from the mod's calls: only what the mod uses.
+namespace Vintagestory.API.Datastructures;
+
+public interface ITreeAttribute { }
+public class TreeAttribute : ITreeAttribute { }
+public class FloatArrayAttribute { }
+public class JsonObject { }
