@@ -10,7 +10,7 @@ namespace Vintagestory.API.Client;
 public interface ICoreClientAPI : ICoreAPI
 {
     new IClientWorldAccessor World { get; }
-    IClientEventAPI Event { get; }
+    new IClientEventAPI Event { get; }
     IRenderAPI Render { get; }
     ITesselatorAPI Tesselator { get; }
     ITesselatorManager TesselatorManager { get; }
@@ -20,6 +20,7 @@ public interface ICoreClientAPI : ICoreAPI
 
 public interface IClientPlayer : IPlayer
 {
+    BlockSelection CurrentBlockSelection { get; }
     void TriggerFpAnimation(EnumHandInteract anim);
 }
 
@@ -29,13 +30,12 @@ public interface IClientWorldAccessor : IWorldAccessor
     ILoadedSound LoadSound(SoundParams param);
 }
 
-public interface IClientEventAPI
+public interface IClientEventAPI : IEventAPI
 {
     event Action LevelFinalize;
     event Action<BlockPos, Block> BlockChanged;
     void RegisterRenderer(IRenderer renderer, EnumRenderStage renderStage, string profilingName = null);
     void UnregisterRenderer(IRenderer renderer, EnumRenderStage renderStage);
-    long RegisterCallback(Action<float> onTimePassed, int millisecondDelay);
 }
 
 public interface IRenderer

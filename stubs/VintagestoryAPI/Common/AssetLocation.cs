@@ -24,6 +24,7 @@ public class AssetLocation : IEquatable<AssetLocation>
     public AssetLocation WithPathAppendixOnce(string appendix) { if (Path == null || !Path.EndsWith(appendix, StringComparison.Ordinal)) Path += appendix; return this; }
     public string ToShortString() => Domain == DefaultDomain ? Path : ToString();
     public override string ToString() => Domain + ":" + Path;
+    public static explicit operator string(AssetLocation location) => location?.ToString();
 
     public bool Equals(AssetLocation other) => other != null
         && string.Equals(Domain, other.Domain, StringComparison.OrdinalIgnoreCase)

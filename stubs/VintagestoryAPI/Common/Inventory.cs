@@ -19,7 +19,7 @@ public class ItemStack
     public CollectibleObject Collectible => Class == EnumItemClass.Block ? Block : Item;
     public ITreeAttribute Attributes { get; set; } = new TreeAttribute();
 
-    public ItemStack() { }
+    ItemStack() { }
     public ItemStack(CollectibleObject collectible, int stacksize = 1)
     {
         if (collectible is Block block) { Class = EnumItemClass.Block; Block = block; }
@@ -71,8 +71,6 @@ public class ItemStack
         }
         return true;
     }
-
-    public override string ToString() => StackSize + "x " + Collectible?.Code;
 }
 
 public class JsonItemStack
@@ -172,8 +170,6 @@ public class ItemSlot
     }
 
     public virtual void MarkDirty() => inventory?.OnSlotMarkedDirty(this);
-
-    public override string ToString() => Itemstack?.ToString() ?? "(empty)";
 }
 
 public class ItemSlotSurvival : ItemSlot
@@ -184,7 +180,6 @@ public class ItemSlotSurvival : ItemSlot
 // A slot of no inventory, e.g. to hand a lone stack to code that takes slots.
 public class DummySlot : ItemSlot
 {
-    public DummySlot() : base(null) { }
     public DummySlot(ItemStack stack) : base(null) { Itemstack = stack; }
 }
 

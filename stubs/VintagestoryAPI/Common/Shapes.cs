@@ -46,7 +46,13 @@ public class ShapeElementFace { }
 public class Animation
 {
     public string Code;
-    public Animation Clone() => (Animation)MemberwiseClone();
+    public AnimationKeyFrame[] KeyFrames;
+    public Animation Clone() { var copy = (Animation)MemberwiseClone(); copy.KeyFrames = (AnimationKeyFrame[])KeyFrames?.Clone(); return copy; }
+}
+
+public class AnimationKeyFrame
+{
+    public int Frame;
 }
 
 public enum EnumAxis { X, Y, Z }

@@ -16,7 +16,6 @@ public abstract class ScalarAttribute<T> : IAttribute
     public T value;
     public object GetValue() => value;
     public abstract IAttribute Clone();
-    public override string ToString() => value?.ToString() ?? "";
 }
 
 public class IntAttribute : ScalarAttribute<int> { public IntAttribute() { } public IntAttribute(int value) { this.value = value; } public override IAttribute Clone() => new IntAttribute(value); }

@@ -1,0 +1,47 @@
+// Stand-in of the game engine's API, written from the mod's calls: only what the mod uses.
+// Ground storage piles: an inventory of stacks laid on the ground and the storage properties taken from them.
+using Vintagestory.API.Common;
+using Vintagestory.API.MathTools;
+
+namespace Vintagestory.GameContent;
+
+public class GroundStorageProperties
+{
+    public int BulkTransferQuantity = 4;
+}
+
+public class CollectibleBehaviorGroundStorable : CollectibleBehavior
+{
+    public CollectibleBehaviorGroundStorable(CollectibleObject collObj) : base(collObj) { }
+    public GroundStorageProperties StorageProps { get; set; }
+}
+
+public interface IHeatSource
+{
+    float GetHeatStrength(IWorldAccessor world, BlockPos heatSourcePos, BlockPos heatReceiverPos);
+}
+
+public class BlockEntityGroundStorage : BlockEntityContainer
+{
+    protected InventoryGeneric inventory;
+    bool forceStorageProps;
+    public BlockEntityGroundStorage() { inventory = new InventoryGeneric(4, null, null, null); }
+    public override InventoryBase Inventory => inventory;
+    public override string InventoryClassName => "groundstorage";
+    public GroundStorageProperties StorageProps { get; protected set; }
+
+    public void ForceStorageProps(GroundStorageProperties storageProps) { StorageProps = storageProps; forceStorageProps = true; }
+
+    // Forced props stay; otherwise the props come from the ground-storable behaviour of the given or first stack.
+    public virtual void DetermineStorageProperties(ItemSlot sourceSlot)
+    {
+        if (forceStorageProps && StorageProps != null) return;
+        ItemStack stack = sourceSlot?.Itemstack ?? inventory.FirstNonEmptySlot?.Itemstack;
+        StorageProps = stack?.Collectible?.GetBehavior<CollectibleBehaviorGroundStorable>()?.StorageProps;
+    }
+
+    // The slot the selection points at: the first filled slot (slot 0 of an empty pile).
+    public virtual ItemSlot GetSlotAt(BlockSelection bs) => inventory.FirstNonEmptySlot ?? inventory[0];
+}
+
+public class BlockEntityPitKiln : BlockEntityGroundStorage { }
