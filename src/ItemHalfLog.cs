@@ -268,7 +268,7 @@ namespace ImmersiveWoodworking
         internal static MeshData BuildHalfLogMesh(ICoreClientAPI capi, string wood, string woodDomain, bool debarked)
         {
             // The shape loads once per process and is shared across all species.
-            var loaded = sharedShape ?? (sharedShape = Shape.TryGet(capi, ShapePath));
+            var loaded = sharedShape ?? (sharedShape = Vintagestory.API.Common.Shape.TryGet(capi, ShapePath));
             if (loaded == null) return null;
 
             var textureSource = new LogTexSource(capi,

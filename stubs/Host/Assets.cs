@@ -43,12 +43,7 @@ public class HostAsset : IAsset
 
     /// <summary>The JSON (comments and JSON5-ish leniency allowed) as a T; asset locations without a domain take this
     /// asset's domain, as the game reads a mod's files.</summary>
-    public T ToObject<T>(JsonSerializerSettings settings = null)
-    {
-        JToken token = TypeLoader.ParseJson(ToText());
-        var serializer = settings == null ? TypeLoader.Serializer(Location.Domain) : JsonSerializer.Create(settings);
-        return token.ToObject<T>(serializer);
-    }
+    public T ToObject<T>() => TypeLoader.ParseJson(ToText()).ToObject<T>(TypeLoader.Serializer(Location.Domain));
 
     /// <summary>The host draws nothing: a texture is a bitmap of no pixels.</summary>
     public IBitmap ToBitmap(ICoreClientAPI capi) => new HostBitmap();

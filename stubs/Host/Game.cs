@@ -154,13 +154,17 @@ public partial class Game
 
     static TreeAttribute Remap(TreeAttribute tree, HostWorld to)
     {
-        foreach (var key in tree.Keys.ToList())
+        foreach (var key in Keys(tree).ToList())
         {
             if (tree[key] is ItemstackAttribute sa) tree[key] = new ItemstackAttribute(Remap(sa.value, to));
             else if (tree[key] is TreeAttribute sub) Remap(sub, to);
         }
         return tree;
     }
+
+    // The keys of a tree: the stand-in keeps them to itself, the host reads them to copy and show trees.
+    public static IEnumerable<string> Keys(TreeAttribute tree) =>
+        ((IDictionary<string, IAttribute>)typeof(TreeAttribute).GetField("attributes", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(tree)).Keys;
 
     // ---- time
 

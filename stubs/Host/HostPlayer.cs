@@ -17,7 +17,7 @@ public class HostPlayer : IServerPlayer, IClientPlayer, IPlayerInventoryManager,
     {
         Side = side;
         PlayerUID = name;
-        Hotbar = new InventoryGeneric(10, GlobalConstants.hotBarInvClassName, name, side);
+        Hotbar = new InventoryGeneric(10, "hotbar", name, side);
         Backpack = new InventoryGeneric(16, GlobalConstants.backpackInvClassName, name, side);
         Offhand = new InventoryGeneric(1, "offhand", name, side);
         Entity = new EntityPlayer { Player = this, PlayerUID = name, Api = side, World = side.World_ };

@@ -18,6 +18,7 @@ public partial class HostSide : ICoreServerAPI, ICoreClientAPI, IModLoader, ICli
     public readonly HostWorld World_;
     public readonly List<ModSystem> Systems = new();
     public HostAssets Assets_;
+    public TypeLoader Loader;
     readonly NoRender noRender = new();
 
     public HostSide(Game game, EnumAppSide side)
@@ -53,7 +54,7 @@ public partial class HostSide : ICoreServerAPI, ICoreClientAPI, IModLoader, ICli
     public void Notification(string format, params object[] args) => Log("notification", format, args);
     public void Warning(string format, params object[] args) => Log("warning", format, args);
     public void Error(string format, params object[] args) => Log("error", format, args);
-    public void Error(Exception e) => Log("error", "{0}", e);
+    public void Error(Exception e) => Log("error", "{0}", new object[] { e });
     void Log(string level, string format, object[] args)
     {
         string msg;

@@ -96,6 +96,9 @@ public class HostWorld : IClientWorldAccessor, IBlockAccessor, ILandClaimAPI, IG
     public IWorldChunk GetChunkAtBlockPos(BlockPos pos) => null;
 
     public void SetBlock(int blockId, BlockPos pos) => Place(blockId, pos, true);
+    // The client follows the server's block: a block entity of another class is made anew.
+    public void ExchangeBlockFromServer(int blockId, BlockPos pos) =>
+        Place(blockId, pos, GetBlockEntity(pos)?.GetType() != Side_.Game.Registry.BlockEntityType(GetBlock(blockId).EntityClass));
     public void ExchangeBlock(int blockId, BlockPos pos) => Place(blockId, pos, false);
 
     // Sets a block; with a new block class the old block entity goes and the new block's is created.
@@ -119,22 +122,20 @@ public class HostWorld : IClientWorldAccessor, IBlockAccessor, ILandClaimAPI, IG
 
     public void SpawnBlockEntity(string classname, BlockPos position, ItemStack byItemStack = null)
     {
-        var be = Side_.Game.Registry.CreateBlockEntity(classname);
+        var type = Side_.Game.Registry.BlockEntityType(classname);
+        var be = type == null ? null : (BlockEntity)Activator.CreateInstance(type);
         if (be == null) { Logger.Error("No block entity class {0}", classname); return; }
         be.Pos = position.Copy();
         be.Block = GetBlock(position);
         foreach (var b in be.Block.BlockEntityBehaviors ?? Array.Empty<BlockEntityBehaviorType>())
         {
-            var beb = Side_.Game.Registry.CreateBlockEntityBehavior(b.Name, be);
+            var btype = Side_.Game.Registry.BlockEntityBehaviorType(b.Name);
+            var beb = btype == null ? null : (BlockEntityBehavior)Activator.CreateInstance(btype, be);
             if (beb != null) be.Behaviors.Add(beb);
         }
         BlockEntities[be.Pos] = be;
         be.Initialize(Side_);
-        foreach (var beb in be.Behaviors) beb.Initialize(Side_, b_props(be, beb));
     }
-
-    static JsonObject b_props(BlockEntity be, BlockEntityBehavior beb) =>
-        be.Block.BlockEntityBehaviors?.FirstOrDefault(t => t.Name == beb.GetType().Name)?.properties ?? new JsonObject(null);
 
     public void MarkBlockDirty(BlockPos pos) { }
     public void MarkBlockEntityDirty(BlockPos pos) { if (Side == EnumAppSide.Server && pos != null) DirtyBlockEntities.Add(pos.Copy()); }

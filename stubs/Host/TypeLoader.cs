@@ -62,6 +62,20 @@ public class ClassRegistry
     public Type BlockEntityType(string name) => name != null && BlockEntityClasses.TryGetValue(name, out var t) ? t : null;
     public Type BlockEntityBehaviorType(string name) => name != null && BlockEntityBehaviorClasses.TryGetValue(name, out var t) ? t : null;
     public Type EntityBehaviorType(string name) => name != null && EntityBehaviorClasses.TryGetValue(name, out var t) ? t : null;
+
+    /// <summary>A new block entity of the registered class, or null when the name is not registered.</summary>
+    public BlockEntity CreateBlockEntity(string name)
+        => BlockEntityType(name) is Type t ? (BlockEntity)Activator.CreateInstance(t) : null;
+
+    /// <summary>A new block entity behaviour of the registered class for the block entity (its (BlockEntity)
+    /// constructor), or null when the name is not registered.</summary>
+    public BlockEntityBehavior CreateBlockEntityBehavior(string name, BlockEntity blockEntity)
+        => BlockEntityBehaviorType(name) is Type t ? (BlockEntityBehavior)Activator.CreateInstance(t, blockEntity) : null;
+
+    /// <summary>A new entity behaviour of the registered class for the entity (its (Entity) constructor), or null
+    /// when the name is not registered.</summary>
+    public EntityBehavior CreateEntityBehavior(string name, Entity entity)
+        => EntityBehaviorType(name) is Type t ? (EntityBehavior)Activator.CreateInstance(t, entity) : null;
 }
 
 /// <summary>
@@ -591,20 +605,51 @@ public sealed class TypeLoader
             gs.StorageProps = properties.Token.ToObject<GroundStorageProperties>(Serializer("game"));
     }
 
-    /// <summary>"entityBehaviors": [{ "name", "properties" }] of a block, for its block entity: kept on the block as the
-    /// stand-in's Block exposes them (a BlockEntityBehaviors array of a type with Name and properties).</summary>
+    /// <summary>Each block's "entityBehaviors" ({ name, properties }, JSON order), for its block entity: see
+    /// <see cref="CreateBlockEntity"/>. Where the stand-in's Block has a BlockEntityBehaviors member, it is filled too.</summary>
+    public readonly Dictionary<Block, List<(string Name, JsonObject Properties)>> BlockEntityBehaviorTypes = new();
+
     void SetEntityBehaviors(Block block, AssetLocation code, JArray list)
     {
+        var types = new List<(string, JsonObject)>();
         foreach (var e in list.OfType<JObject>())
         {
             string name = (string)Prop(e, "name");
+            if (name == null) continue;
             if (registry.BlockEntityBehaviorType(name) == null) WarnType($"block entity behaviour '{name}' is not registered.");
+            JToken props = Prop(e, "properties");
+            types.Add((name, new JsonObject(props?.Type == JTokenType.Null ? null : props)));
         }
+        BlockEntityBehaviorTypes[block] = types;
+
         MemberInfo member = StandInMember(block.GetType(), "BlockEntityBehaviors");
-        if (member == null) { WarnType($"the stand-in's Block has no BlockEntityBehaviors to hold its entity behaviours."); return; }
+        if (member == null) return;
         Type mtype = member is FieldInfo f ? f.FieldType : ((PropertyInfo)member).PropertyType;
-        object value = list.ToObject(mtype, Serializer(code.Domain));
-        if (member is FieldInfo fi) fi.SetValue(block, value); else ((PropertyInfo)member).SetValue(block, value);
+        try
+        {
+            object value = list.ToObject(mtype, Serializer(code.Domain));
+            if (member is FieldInfo fi) fi.SetValue(block, value); else ((PropertyInfo)member).SetValue(block, value);
+        }
+        catch (Exception e) { WarnType($"entityBehaviors could not be read as {mtype.Name}: {e.Message}"); }
+    }
+
+    /// <summary>A new block entity of the block's entityClass (null when it has none or it is not registered), with
+    /// the block's entity behaviours created by their (BlockEntity) constructor and added to Behaviors in JSON order.
+    /// Pos, Block and Initialize are the caller's. Each behaviour's properties are in <see cref="BlockEntityBehaviorTypes"/>.</summary>
+    public BlockEntity CreateBlockEntity(Block block)
+    {
+        var be = registry.CreateBlockEntity(block?.EntityClass);
+        if (be == null) return null;
+        be.Block = block;
+        if (BlockEntityBehaviorTypes.TryGetValue(block, out var list))
+            foreach (var (name, _) in list)
+            {
+                Type bt = registry.BlockEntityBehaviorType(name);
+                if (bt == null) continue;
+                if (Construct(bt, be) is BlockEntityBehavior b) be.Behaviors.Add(b);
+                else Warn($"{block.Code}: block entity behaviour '{name}' has no constructor taking the block entity.");
+            }
+        return be;
     }
 
     /// <summary>Resolves the JSON item stacks the types named (drops, transitioned stacks, creative stacks) against the

@@ -11,6 +11,7 @@ public interface ICoreClientAPI : ICoreAPI
 {
     new IClientWorldAccessor World { get; }
     new IClientEventAPI Event { get; }
+    IClientNetworkAPI Network { get; }
     IRenderAPI Render { get; }
     ITesselatorAPI Tesselator { get; }
     ITesselatorManager TesselatorManager { get; }

@@ -17,6 +17,15 @@ public interface ICoreAPI
     IAssetManager Assets { get; }
     IEventAPI Event { get; }
     ITagRegistry<TagSet> CollectibleTagRegistry { get; }
+    void RegisterBlockClass(string blockClassName, Type blockType);
+    void RegisterItemClass(string itemClassName, Type itemType);
+    void RegisterBlockEntityClass(string className, Type blockentityType);
+    void RegisterBlockEntityBehaviorClass(string className, Type blockEntityBehaviorType);
+    void RegisterCollectibleBehaviorClass(string className, Type collectibleBehaviorType);
+    void RegisterBlockBehaviorClass(string className, Type blockBehaviorType);
+    void RegisterEntityBehaviorClass(string className, Type entityBehavior);
+    T LoadModConfig<T>(string filename);
+    void StoreModConfig<T>(T jsonSerializeableData, string filename);
 }
 
 public interface IModLoader
@@ -30,6 +39,7 @@ public interface IAssetManager
 {
     IAsset TryGet(AssetLocation location, bool loadAsset = true);
     bool Exists(AssetLocation location);
+    List<IAsset> GetMany(string pathBegins, string domain = null, bool loadAsset = true);
 }
 
 public interface IAsset
@@ -56,6 +66,7 @@ public interface ILogger
     void Warning(string format, params object[] args);
     void Error(string format, params object[] args);
     void Error(Exception e);
+    void VerboseDebug(string format, params object[] args);
 }
 
 public interface IWorldAccessor
@@ -104,7 +115,6 @@ public interface IWorldChunk { }
 
 public static class BlockLayersAccess
 {
-    public const int Default = 0;
     public const int Solid = 1;
     public const int Fluid = 2;
 }
@@ -116,8 +126,8 @@ public interface ILandClaimAPI
 }
 
 [Flags]
-public enum EnumBlockAccessFlags { None = 0, BuildOrBreak = 1, Use = 2, Traverse = 4 }
-public enum EnumWorldAccessResponse { Granted, InSpawnProtection, NoPrivilege, NotEnoughPrivilege, DeniedByMod, LandClaimed }
+public enum EnumBlockAccessFlags { BuildOrBreak = 1 }
+public enum EnumWorldAccessResponse { Granted, NoPrivilege }
 
 public interface IGameCalendar
 {
@@ -127,6 +137,7 @@ public interface IGameCalendar
 public interface IPlayer
 {
     string PlayerUID { get; }
+    string PlayerName { get; }
     EntityPlayer Entity { get; }
     IPlayerInventoryManager InventoryManager { get; }
     IWorldPlayerData WorldData { get; }
@@ -146,7 +157,7 @@ public interface IWorldPlayerData
     EnumGameMode CurrentGameMode { get; }
 }
 
-public enum EnumGameMode { Survival = 1, Creative = 2, Spectator = 3, Guest = 4 }
+public enum EnumGameMode { Survival = 1, Creative = 2 }
 
 public abstract class ModSystem
 {
@@ -168,7 +179,6 @@ public class BlockSelection
     public BlockPos Position;
     public BlockFacing Face;
     public Vec3d HitPosition;
-    public int SelectionBoxIndex;
     public bool DidOffset;
     public Vec3d FullPosition => Position.ToVec3d().Add(HitPosition.X, HitPosition.Y, HitPosition.Z);
     public BlockSelection Clone() => new BlockSelection
@@ -176,7 +186,6 @@ public class BlockSelection
         Position = Position?.Copy(),
         Face = Face,
         HitPosition = HitPosition == null ? null : new Vec3d(HitPosition.X, HitPosition.Y, HitPosition.Z),
-        SelectionBoxIndex = SelectionBoxIndex,
         DidOffset = DidOffset,
     };
 }

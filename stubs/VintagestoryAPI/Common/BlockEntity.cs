@@ -41,14 +41,13 @@ public abstract class BlockEntity
         TickHandlers.Add(id);
         return id;
     }
-    public virtual void UnregisterGameTickListener(long listenerId) { Api.Event.UnregisterGameTickListener(listenerId); TickHandlers.Remove(listenerId); }
     public virtual long RegisterDelayedCallback(Action<float> onDelayedCallbackTick, int millisecondInterval)
     {
         long id = Api.Event.RegisterCallback(onDelayedCallbackTick, millisecondInterval);
         CallbackHandlers.Add(id);
         return id;
     }
-    public virtual void UnregisterDelayedCallback(long listenerId) { Api.Event.UnregisterCallback(listenerId); CallbackHandlers.Remove(listenerId); }
+    // Listeners registered through this block entity end with it.
     void UnregisterAll()
     {
         foreach (long id in TickHandlers) Api?.Event.UnregisterGameTickListener(id);

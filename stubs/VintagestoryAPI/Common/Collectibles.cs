@@ -21,8 +21,6 @@ public abstract class RegistryObject
     public string LastCodePart(int posFromRight = 0) { var p = CodeParts; return posFromRight < p.Length ? p[p.Length - 1 - posFromRight] : null; }
 }
 
-public delegate bool BehaviorCall<T>(T behavior, ref EnumHandling handling);
-
 public abstract class CollectibleObject : RegistryObject
 {
     protected ICoreAPI api;
@@ -32,12 +30,15 @@ public abstract class CollectibleObject : RegistryObject
     public int MaxStackSize = 64;
     public int Durability;
     public EnumTool? Tool;
+    public int ToolTier;
     public bool HeldPriorityInteract;
     public string[] CreativeInventoryTabs = Array.Empty<string>();
     public CreativeTabAndStackList[] CreativeInventoryStacks;
     public TransitionableProperties[] TransitionableProps;
     public CombustibleProperties CombustibleProps;
     public CollectibleBehavior[] CollectibleBehaviors = Array.Empty<CollectibleBehavior>();
+
+    protected delegate bool BehaviorCall<T>(T behavior, ref EnumHandling handling);
 
     // Runs the behaviours in order: PreventSubsequent ends the loop, PreventDefault skips the default; a handling behaviour's result wins.
     protected static bool RunBehaviors<T>(IEnumerable<T> behaviors, BehaviorCall<T> call, Func<bool> byDefault)
@@ -57,7 +58,6 @@ public abstract class CollectibleObject : RegistryObject
     }
 
     public T GetBehavior<T>() where T : class => CollectibleBehaviors.OfType<T>().FirstOrDefault();
-    public bool HasBehavior<T>() where T : class => GetBehavior<T>() != null;
     public virtual void OnLoaded(ICoreAPI api) { this.api = api; foreach (var b in CollectibleBehaviors) b.OnLoaded(api); }
     public virtual void OnUnloaded(ICoreAPI api) { foreach (var b in CollectibleBehaviors) b.OnUnloaded(api); }
     public virtual void OnBeforeRender(ICoreClientAPI capi, ItemStack itemstack, EnumItemRenderTarget target, ref ItemRenderInfo renderinfo) { }
@@ -166,6 +166,7 @@ public class Block : CollectibleObject
     public override int Id => BlockId;
     public override EnumItemClass ItemClass => EnumItemClass.Block;
     public string EntityClass;
+    public BlockEntityBehaviorType[] BlockEntityBehaviors = Array.Empty<BlockEntityBehaviorType>();
     public BlockBehavior[] BlockBehaviors = Array.Empty<BlockBehavior>();
     public BlockDropItemStack[] Drops;
     public BlockSounds Sounds;
@@ -202,9 +203,16 @@ public class Block : CollectibleObject
 
     public virtual ItemStack OnPickBlock(IWorldAccessor world, BlockPos pos)
     {
-        ItemStack stack = null;
-        bool handled = RunBehaviors(BlockBehaviors, (BlockBehavior b, ref EnumHandling h) => { var s = b.OnPickBlock(world, pos, ref h); if (h != EnumHandling.PassThrough) stack = s; return h != EnumHandling.PassThrough && h != EnumHandling.Handled; }, () => false);
-        return handled ? stack : stack ?? new ItemStack(this);
+        ItemStack stack = null; bool prevent = false;
+        foreach (var b in BlockBehaviors)
+        {
+            var h = EnumHandling.PassThrough;
+            var s = b.OnPickBlock(world, pos, ref h);
+            if (h != EnumHandling.PassThrough) stack = s;
+            if (h == EnumHandling.PreventSubsequent) return s;
+            if (h == EnumHandling.PreventDefault) prevent = true;
+        }
+        return prevent ? stack : stack ?? new ItemStack(this);
     }
 
     public virtual ItemStack[] GetDrops(IWorldAccessor world, BlockPos pos, IPlayer byPlayer, float dropQuantityMultiplier = 1f)
@@ -232,6 +240,8 @@ public class Block : CollectibleObject
     public virtual bool OnBlockInteractCancel(float secondsUsed, IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel, EnumItemUseCancelReason cancelReason)
         => RunBehaviors(BlockBehaviors, (BlockBehavior b, ref EnumHandling h) => b.OnBlockInteractCancel(secondsUsed, world, byPlayer, blockSel, ref h), () => true);
 
+    public virtual void OnNeighbourBlockChange(IWorldAccessor world, BlockPos pos, BlockPos neibpos) { }
+    public virtual bool IsReplacableBy(Block block) => Replaceable >= 6000 && block.Replaceable < Replaceable;
     public virtual float OnGettingBroken(IPlayer player, BlockSelection blockSel, ItemSlot itemslot, float remainingResistance, float dt, int counter) => remainingResistance - dt;
 
     // Drops spawn at the block's centre, the block entity hears of the break, and the block becomes air.
@@ -289,6 +299,7 @@ public class Item : CollectibleObject
     public override int Id => ItemId;
     public override EnumItemClass ItemClass => EnumItemClass.Item;
     public bool IsMissing;
+    // Typed Shape (not CompositeShape) so that `Shape.TryGet(...)` inside an Item subclass still names the type (same-name rule).
     public CompositeShape Shape;
     public Dictionary<string, CompositeTexture> Textures = new();
 }
@@ -325,9 +336,15 @@ public abstract class BlockBehavior : CollectibleBehavior
     public virtual WorldInteraction[] GetPlacedBlockInteractionHelp(IWorldAccessor world, BlockSelection selection, IPlayer forPlayer, ref EnumHandling handling) => Array.Empty<WorldInteraction>();
 }
 
+public class BlockEntityBehaviorType
+{
+    public string Name;
+    public JsonObject properties;
+}
+
 public class BlockSounds
 {
-    public AssetLocation Place, Break, Hit, Walk;
+    public AssetLocation Place, Break;
 }
 
 public class BlockDropItemStack
@@ -348,6 +365,7 @@ public class NatFloat
 {
     public float avg, var;
     public static NatFloat One => new NatFloat { avg = 1 };
+    public static NatFloat createUniform(float averagevalue, float variance) => new NatFloat { avg = averagevalue, var = variance };
     public float nextFloat() => avg + var * (float)(Random.Shared.NextDouble() * 2 - 1);
 }
 
@@ -360,7 +378,7 @@ public class CreativeTabAndStackList
 public class CompositeShape
 {
     public AssetLocation Base;
-    public float rotateX, rotateY, rotateZ;
+    public float rotateY;
 }
 
 public class CompositeTexture

@@ -8,6 +8,7 @@ namespace Vintagestory.API.Common.Entities
 {
     public abstract class Entity
     {
+        public long EntityId;
         public ICoreAPI Api;
         public IWorldAccessor World;
         public EntityPos Pos = new EntityPos();
@@ -24,7 +25,7 @@ namespace Vintagestory.API.Common.Entities
     public class EntityPos
     {
         public double X, Y, Z;
-        public float Yaw, Pitch;
+        public float Yaw;
         public Vec3d XYZ => new Vec3d(X, Y, Z);
     }
 
@@ -65,8 +66,6 @@ namespace Vintagestory.API.Common
 
     public class AnimationMetaData
     {
-        public string Code;
-        public string Animation;
         public float AnimationSpeed = 1f;
         public AnimationMetaData Clone() => (AnimationMetaData)MemberwiseClone();
     }
