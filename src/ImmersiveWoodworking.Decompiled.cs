@@ -42,7 +42,7 @@ public class BlockPerforatedPot : Block, IContainedMeshSource, IContainedInterac
 
 	public override void OnLoaded(ICoreAPI api)
 	{
-		((Block)this).OnLoaded(api);
+		base.OnLoaded(api);
 		capi = (ICoreClientAPI?)(object)((api is ICoreClientAPI) ? api : null);
 		modSystem = api.ModLoader.GetModSystem<ImmersiveWoodworkingModSystem>(true);
 		if (IsFired)
@@ -87,7 +87,7 @@ public class BlockPerforatedPot : Block, IContainedMeshSource, IContainedInterac
 
 	public override void OnBeforeRender(ICoreClientAPI capi, ItemStack itemstack, EnumItemRenderTarget target, ref ItemRenderInfo renderinfo)
 	{
-		((Block)this).OnBeforeRender(capi, itemstack, target, ref renderinfo);
+		base.OnBeforeRender(capi, itemstack, target, ref renderinfo);
 		var (assetLocation, num) = Appearance(itemstack);
 		// This key must change whenever the texture or stage changes, or a held pot keeps drawing
 		// an old fill level.
@@ -113,7 +113,7 @@ public class BlockPerforatedPot : Block, IContainedMeshSource, IContainedInterac
 			value?.Dispose();
 		}
 		heldMeshes.Clear();
-		((Block)this).OnUnloaded(api);
+		base.OnUnloaded(api);
 	}
 
 	public string HandbookPageCodeForStack(IWorldAccessor world, ItemStack stack)
@@ -234,7 +234,7 @@ public class BlockPerforatedPot : Block, IContainedMeshSource, IContainedInterac
 
 	public override void GetHeldItemInfo(ItemSlot inSlot, StringBuilder dsc, IWorldAccessor world, bool withDebugInfo)
 	{
-		((Block)this).GetHeldItemInfo(inSlot, dsc, world, withDebugInfo);
+		base.GetHeldItemInfo(inSlot, dsc, world, withDebugInfo);
 		if (IsFired)
 		{
 			dsc.AppendLine(TarRig.HeldFillInfo(FillPoints(inSlot.Itemstack), Capacity));
@@ -254,12 +254,12 @@ public class BlockPerforatedPot : Block, IContainedMeshSource, IContainedInterac
 				return;
 			}
 		}
-		((Block)this).OnHeldInteractStart(slot, byEntity, blockSel, entitySel, firstEvent, ref handling);
+		base.OnHeldInteractStart(slot, byEntity, blockSel, entitySel, firstEvent, ref handling);
 	}
 
 	public override WorldInteraction[] GetHeldInteractionHelp(ItemSlot inSlot)
 	{
-		WorldInteraction[] heldInteractionHelp = ((Block)this).GetHeldInteractionHelp(inSlot);
+		WorldInteraction[] heldInteractionHelp = base.GetHeldInteractionHelp(inSlot);
 		if (!IsFired || capi == null)
 		{
 			return heldInteractionHelp;

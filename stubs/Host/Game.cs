@@ -35,6 +35,7 @@ public partial class Game
     readonly Dictionary<string, int> tagIds = new();
     readonly Dictionary<BlockPos, float> powered = new();
     HostPlayer serverPlayer, clientPlayer;
+    public readonly List<GuiHandbookPage> HandbookPages = new();
 
     public Game(string repoRoot, string dataPath, IEnumerable<string> extraMods = null)
     {
@@ -61,6 +62,7 @@ public partial class Game
         serverPlayer = Join(Server, "player");
         clientPlayer = Join(Client, "player");
         Client.FireLevelFinalize();
+        Client.GetModSystem<ModSystemSurvivalHandbook>().OnInitCustomPages?.Invoke(HandbookPages);
         Server.FirePlayerJoin(serverPlayer);
         Sync();
         Print("started: " + string.Join(", ", Server.Systems.Select(s => s.GetType().Name)) + " (server); "
@@ -74,6 +76,8 @@ public partial class Game
             .Where(t => typeof(ModSystem).IsAssignableFrom(t) && !t.IsAbstract)
             .Select(t => (ModSystem)Activator.CreateInstance(t))
             .Where(s => s.ShouldLoad(side.Side)).OrderBy(s => s.ExecuteOrder()));
+        // The game's own survival handbook system, whose custom-pages event the mod joins.
+        if (side == Client) side.Systems.Insert(0, new ModSystemSurvivalHandbook());
         if (side == Server) LoadLang();
         foreach (var s in side.Systems) s.StartPre(side);
         foreach (var s in side.Systems) s.Start(side);

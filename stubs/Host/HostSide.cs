@@ -3,7 +3,9 @@
 // passes the mod's network messages to the other side in-process.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using Newtonsoft.Json;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;
@@ -11,7 +13,7 @@ using Vintagestory.API.Server;
 
 namespace Host;
 
-public partial class HostSide : ICoreServerAPI, ICoreClientAPI, IModLoader, IClientEventAPI, ILogger, IServerNetworkAPI, ITagRegistry<TagSet>
+public partial class HostSide : ICoreServerAPI, ICoreClientAPI, IModLoader, IClientEventAPI, IServerEventAPI, ILogger, IServerNetworkAPI, IClientNetworkAPI, ITagRegistry<TagSet>
 {
     public readonly Game Game;
     public readonly EnumAppSide Side_;
@@ -34,6 +36,8 @@ public partial class HostSide : ICoreServerAPI, ICoreClientAPI, IModLoader, ICli
     public IAssetManager Assets => Assets_;
     public IEventAPI Event => this;
     IClientEventAPI ICoreClientAPI.Event => this;
+    IServerEventAPI ICoreServerAPI.Event => this;
+    IClientNetworkAPI ICoreClientAPI.Network => this;
     public ITagRegistry<TagSet> CollectibleTagRegistry => this;
     public IServerNetworkAPI Network => this;
     public IRenderAPI Render => noRender;
@@ -54,6 +58,7 @@ public partial class HostSide : ICoreServerAPI, ICoreClientAPI, IModLoader, ICli
     public void Notification(string format, params object[] args) => Log("notification", format, args);
     public void Warning(string format, params object[] args) => Log("warning", format, args);
     public void Error(string format, params object[] args) => Log("error", format, args);
+    public void VerboseDebug(string format, params object[] args) { }
     public void Error(Exception e) => Log("error", "{0}", new object[] { e });
     void Log(string level, string format, object[] args)
     {
@@ -61,6 +66,52 @@ public partial class HostSide : ICoreServerAPI, ICoreClientAPI, IModLoader, ICli
         try { msg = args == null || args.Length == 0 ? format : string.Format(format, args); } catch (FormatException) { msg = format; }
         Game.Print($"{Tag} {level}: {msg}");
         if (level != "notification") Game.LogCounts[level] = Game.LogCounts.GetValueOrDefault(level) + 1;
+    }
+
+    // ---- class registry, shared by both sides
+    public void RegisterBlockClass(string name, Type type) => Game.Registry.RegisterBlockClass(name, type);
+    public void RegisterItemClass(string name, Type type) => Game.Registry.RegisterItemClass(name, type);
+    public void RegisterBlockEntityClass(string name, Type type) => Game.Registry.RegisterBlockEntityClass(name, type);
+    public void RegisterBlockEntityBehaviorClass(string name, Type type) => Game.Registry.RegisterBlockEntityBehaviorClass(name, type);
+    public void RegisterCollectibleBehaviorClass(string name, Type type) => Game.Registry.RegisterCollectibleBehaviorClass(name, type);
+    public void RegisterBlockBehaviorClass(string name, Type type) => Game.Registry.RegisterBlockBehaviorClass(name, type);
+    public void RegisterEntityBehaviorClass(string name, Type type) => Game.Registry.RegisterEntityBehaviorClass(name, type);
+
+    // ---- mod config: <data>/ModConfig/<file>; a missing file gives null, as in the game
+    string ConfigPath(string filename) => Path.Combine(Game.DataPath, "ModConfig", filename);
+    public T LoadModConfig<T>(string filename) =>
+        File.Exists(ConfigPath(filename)) ? JsonConvert.DeserializeObject<T>(File.ReadAllText(ConfigPath(filename))) : default;
+    public void StoreModConfig<T>(T jsonSerializeableData, string filename)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath(filename)));
+        File.WriteAllText(ConfigPath(filename), JsonConvert.SerializeObject(jsonSerializeableData, Formatting.Indented));
+    }
+
+    // ---- network: a channel per name on each side; a message crosses as protobuf bytes, as in the game
+    public readonly Dictionary<string, HostChannel> Channels = new();
+    HostChannel Channel(string name) => Channels.TryGetValue(name, out var c) ? c : Channels[name] = new HostChannel(this);
+    IServerNetworkChannel IServerNetworkAPI.RegisterChannel(string channelName) => Channel(channelName);
+    IClientNetworkChannel IClientNetworkAPI.RegisterChannel(string channelName) => Channel(channelName);
+
+    public class HostChannel : IServerNetworkChannel, IClientNetworkChannel
+    {
+        readonly HostSide side;
+        public readonly Dictionary<Type, Delegate> Handlers = new();
+        public HostChannel(HostSide side) { this.side = side; }
+        IServerNetworkChannel IServerNetworkChannel.RegisterMessageType<T>() => this;
+        IClientNetworkChannel IClientNetworkChannel.RegisterMessageType<T>() => this;
+        public IClientNetworkChannel SetMessageHandler<T>(NetworkServerMessageHandler<T> handler) { Handlers[typeof(T)] = handler; return this; }
+        public void SendPacket<T>(T message, params IServerPlayer[] players)
+        {
+            using var ms = new MemoryStream();
+            ProtoBuf.Serializer.Serialize(ms, message);
+            var name = side.Channels.First(kv => kv.Value == this).Key;
+            if (side.Game.Client.Channels.TryGetValue(name, out var to) && to.Handlers.TryGetValue(typeof(T), out var h))
+            {
+                ms.Position = 0;
+                ((NetworkServerMessageHandler<T>)h)(ProtoBuf.Serializer.Deserialize<T>(ms));
+            }
+        }
     }
 
     // ---- events: listeners run on the host's clock
@@ -94,6 +145,12 @@ public partial class HostSide : ICoreServerAPI, ICoreClientAPI, IModLoader, ICli
         }
     }
 
+    public event PlayerDelegate PlayerJoin;
+    public event BlockPlacedDelegate DidPlaceBlock;
+    public event BlockUsedDelegate DidUseBlock;
+    public void FirePlayerJoin(IServerPlayer player) => PlayerJoin?.Invoke(player);
+    public void FireDidPlaceBlock(IServerPlayer player, int oldBlockId, BlockSelection sel, ItemStack stack) => DidPlaceBlock?.Invoke(player, oldBlockId, sel, stack);
+    public void FireDidUseBlock(IServerPlayer player, BlockSelection sel) => DidUseBlock?.Invoke(player, sel);
     public event Action LevelFinalize;
     public event Action<BlockPos, Block> BlockChanged;
     public void FireLevelFinalize() => LevelFinalize?.Invoke();

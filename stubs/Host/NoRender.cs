@@ -58,7 +58,7 @@ public class NoRender : IRenderAPI, ITesselatorAPI, ITesselatorManager, ITexture
 
     readonly Dictionary<string, RunningAnimation> animations = new();
     public IAnimator Animator => this;
-    public bool StartAnimation(AnimationMetaData animdata) => StartAnimation(animdata.Animation ?? animdata.Code);
+    public bool StartAnimation(AnimationMetaData animdata) => true;
     public bool StartAnimation(string configCode)
     {
         var a = GetAnimationState(configCode);
