@@ -285,7 +285,7 @@ public partial class Game
     }
 
     static string DumpTree(TreeAttribute tree) =>
-        "{" + string.Join(", ", Keys(tree).Where(k => !k.StartsWith("pos")).Select(k => k + "=" + (tree[k] is TreeAttribute t ? DumpTree(t) : tree[k]?.ToString()))) + "}";
+        "{" + string.Join(", ", Keys(tree).Where(k => !k.StartsWith("pos")).Select(k => k + "=" + (tree[k] is TreeAttribute t ? DumpTree(t) : tree[k]?.GetValue()?.ToString()))) + "}";
 
     void ShowInventory()
     {

@@ -2,6 +2,7 @@
 using System.Linq;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
 using Vintagestory.API.Config;
 using Vintagestory.API.Server;
 
@@ -20,7 +21,7 @@ public class HostPlayer : IServerPlayer, IClientPlayer, IPlayerInventoryManager,
         Hotbar = new InventoryGeneric(10, "hotbar", name, side);
         Backpack = new InventoryGeneric(16, GlobalConstants.backpackInvClassName, name, side);
         Offhand = new InventoryGeneric(1, "offhand", name, side);
-        Entity = new EntityPlayer { Player = this, PlayerUID = name, Api = side, World = side.World_ };
+        Entity = new EntityPlayer { Player = this, PlayerUID = name, Api = side, World = side.World_, Properties = new EntityProperties { Client = new EntityClientProperties() } };
         Entity.LeftHandItemSlot = Offhand[0];
         Entity.Pos.X = 0.5; Entity.Pos.Y = 1; Entity.Pos.Z = -2.5;
     }

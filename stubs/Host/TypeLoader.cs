@@ -455,7 +455,7 @@ public sealed class TypeLoader
 
         string entityClass = (string)Prop(json, "entityClass");
         if (entityClass != null && registry.BlockEntityType(entityClass) == null) WarnType($"block entity class '{entityClass}' is not registered.");
-        if (Prop(json, "entityBehaviors") is JArray ebs) SetEntityBehaviors(block, code, ebs);
+        if (Prop(json, "entityBehaviors") is JArray ebs) SetEntityBehaviors(block, ebs);
 
         if (Prop(json, "drops") is JArray drops)
         {
@@ -605,50 +605,32 @@ public sealed class TypeLoader
             gs.StorageProps = properties.Token.ToObject<GroundStorageProperties>(Serializer("game"));
     }
 
-    /// <summary>Each block's "entityBehaviors" ({ name, properties }, JSON order), for its block entity: see
-    /// <see cref="CreateBlockEntity"/>. Where the stand-in's Block has a BlockEntityBehaviors member, it is filled too.</summary>
-    public readonly Dictionary<Block, List<(string Name, JsonObject Properties)>> BlockEntityBehaviorTypes = new();
-
-    void SetEntityBehaviors(Block block, AssetLocation code, JArray list)
+    /// <summary>"entityBehaviors": [{ "name", "properties" }] of a block, for its block entity: kept in the block's
+    /// BlockEntityBehaviors, in JSON order.</summary>
+    void SetEntityBehaviors(Block block, JArray list)
     {
-        var types = new List<(string, JsonObject)>();
+        var types = new List<BlockEntityBehaviorType>();
         foreach (var e in list.OfType<JObject>())
         {
             string name = (string)Prop(e, "name");
-            if (name == null) continue;
+            if (name == null) { WarnType("an entity behaviour without a name; skipped."); continue; }
             if (registry.BlockEntityBehaviorType(name) == null) WarnType($"block entity behaviour '{name}' is not registered.");
             JToken props = Prop(e, "properties");
-            types.Add((name, new JsonObject(props?.Type == JTokenType.Null ? null : props)));
+            types.Add(new BlockEntityBehaviorType { Name = name, properties = new JsonObject(props?.Type == JTokenType.Null ? null : props) });
         }
-        BlockEntityBehaviorTypes[block] = types;
-
-        MemberInfo member = StandInMember(block.GetType(), "BlockEntityBehaviors");
-        if (member == null) return;
-        Type mtype = member is FieldInfo f ? f.FieldType : ((PropertyInfo)member).PropertyType;
-        try
-        {
-            object value = list.ToObject(mtype, Serializer(code.Domain));
-            if (member is FieldInfo fi) fi.SetValue(block, value); else ((PropertyInfo)member).SetValue(block, value);
-        }
-        catch (Exception e) { WarnType($"entityBehaviors could not be read as {mtype.Name}: {e.Message}"); }
+        block.BlockEntityBehaviors = types.ToArray();
     }
 
     /// <summary>A new block entity of the block's entityClass (null when it has none or it is not registered), with
-    /// the block's entity behaviours created by their (BlockEntity) constructor and added to Behaviors in JSON order.
-    /// Pos, Block and Initialize are the caller's. Each behaviour's properties are in <see cref="BlockEntityBehaviorTypes"/>.</summary>
+    /// the block's registered entity behaviours created by their (BlockEntity) constructor and added to Behaviors in
+    /// JSON order. Pos and Initialize are the caller's; each behaviour's properties are in Block.BlockEntityBehaviors.</summary>
     public BlockEntity CreateBlockEntity(Block block)
     {
         var be = registry.CreateBlockEntity(block?.EntityClass);
         if (be == null) return null;
         be.Block = block;
-        if (BlockEntityBehaviorTypes.TryGetValue(block, out var list))
-            foreach (var (name, _) in list)
-            {
-                Type bt = registry.BlockEntityBehaviorType(name);
-                if (bt == null) continue;
-                if (Construct(bt, be) is BlockEntityBehavior b) be.Behaviors.Add(b);
-                else Warn($"{block.Code}: block entity behaviour '{name}' has no constructor taking the block entity.");
-            }
+        foreach (var t in block.BlockEntityBehaviors ?? Array.Empty<BlockEntityBehaviorType>())
+            if (registry.CreateBlockEntityBehavior(t.Name, be) is BlockEntityBehavior b) be.Behaviors.Add(b);
         return be;
     }
 
