@@ -67,7 +67,7 @@ public partial class Game
     {
         var p = Join(Server, name);
         Join(Client, name);
-        Server.FirePlayerJoin(p);
+        Server.FirePlayerJoin((ServerPlayer)p);
         return p;
     }
 

@@ -25,7 +25,8 @@ public partial class Game
     public const int TickMs = 50;
     static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
-    public readonly HostSide Server, Client;
+    public readonly ServerSide Server;
+    public readonly ClientSide Client;
     public readonly ClassRegistry Registry = new();
     public readonly HashSet<string> LoadedModIds = new(StringComparer.OrdinalIgnoreCase) { "game", "creative", "survival" };
     public readonly Dictionary<string, int> LogCounts = new();
@@ -40,8 +41,8 @@ public partial class Game
     public Game(string repoRoot, string dataPath, IEnumerable<string> extraMods = null)
     {
         RepoRoot = repoRoot; DataPath = dataPath;
-        Server = new HostSide(this, EnumAppSide.Server);
-        Client = new HostSide(this, EnumAppSide.Client);
+        Server = new ServerSide(this);
+        Client = new ClientSide(this);
         modAssemblies.Add(typeof(ImmersiveWoodworking.FeatureGate).Assembly);
         LoadedModIds.Add(JsonConvert.DeserializeObject<Dictionary<string, object>>(File.ReadAllText(Path.Combine(repoRoot, "src", "modinfo.json")))["modid"].ToString());
         foreach (var mod in extraMods ?? Enumerable.Empty<string>())
@@ -58,12 +59,12 @@ public partial class Game
     // Loads the mod on both sides in the game's order, then lets the player join.
     public void Start()
     {
-        foreach (var side in new[] { Server, Client }) StartSide(side);
+        foreach (var side in new HostSide[] { Server, Client }) StartSide(side);
         serverPlayer = Join(Server, "player");
         clientPlayer = Join(Client, "player");
         Client.FireLevelFinalize();
         Client.GetModSystem<ModSystemSurvivalHandbook>().OnInitCustomPages?.Invoke(HandbookPages);
-        Server.FirePlayerJoin(serverPlayer);
+        Server.FirePlayerJoin((ServerPlayer)serverPlayer);
         Sync();
         Print("started: " + string.Join(", ", Server.Systems.Select(s => s.GetType().Name)) + " (server); "
             + string.Join(", ", Client.Systems.Select(s => s.GetType().Name)) + " (client)");
@@ -89,7 +90,7 @@ public partial class Game
         side.Loader = loader;
         foreach (var s in side.Systems) s.AssetsFinalize(side);
         foreach (var c in side.World_.Collectibles) c.OnLoaded(side);
-        foreach (var s in side.Systems) { if (side == Server) s.StartServerSide(side); else s.StartClientSide(side); }
+        foreach (var s in side.Systems) { if (side == Server) s.StartServerSide(Server); else s.StartClientSide(Client); }
     }
 
     void LoadLang()
@@ -107,7 +108,7 @@ public partial class Game
 
     HostPlayer Join(HostSide side, string name)
     {
-        var p = new HostPlayer(side, name);
+        var p = side == Server ? new ServerPlayer(side, name) : (HostPlayer)new ClientPlayer(side, name);
         p.Entity.Behaviors.AddRange(side.Loader.CreateEntityBehaviors(p.Entity, new AssetLocation("game:entities/humanoid/player.json"), side.Side));
         p.Entity.AnimManager = new NoRender();
         side.World_.Players.Add(p);
@@ -180,7 +181,7 @@ public partial class Game
 
     void Step()
     {
-        foreach (var side in new[] { Server, Client })
+        foreach (var side in new HostSide[] { Server, Client })
         {
             side.World_.Millis += TickMs;
             AdvancePower(side);

@@ -8,7 +8,7 @@ using Vintagestory.API.Server;
 
 namespace Host;
 
-public class HostPlayer : IServerPlayer, IClientPlayer, IPlayerInventoryManager, IWorldPlayerData
+public class HostPlayer : IPlayer, IPlayerInventoryManager, IWorldPlayerData
 {
     public readonly HostSide Side;
     public readonly InventoryGeneric Hotbar, Backpack, Offhand;
@@ -58,4 +58,14 @@ public class HostPlayer : IServerPlayer, IClientPlayer, IPlayerInventoryManager,
         }
         return source.Empty;
     }
+}
+
+public class ServerPlayer : HostPlayer, IServerPlayer
+{
+    public ServerPlayer(HostSide side, string name) : base(side, name) { }
+}
+
+public class ClientPlayer : HostPlayer, IClientPlayer
+{
+    public ClientPlayer(HostSide side, string name) : base(side, name) { }
 }

@@ -13,7 +13,7 @@ using Vintagestory.API.Server;
 
 namespace Host;
 
-public partial class HostSide : ICoreServerAPI, ICoreClientAPI, IModLoader, IClientEventAPI, IServerEventAPI, ILogger, IServerNetworkAPI, IClientNetworkAPI, ITagRegistry<TagSet>
+public partial class HostSide : ICoreAPI, IModLoader, IEventAPI, ILogger, ITagRegistry<TagSet>
 {
     public readonly Game Game;
     public readonly EnumAppSide Side_;
@@ -25,21 +25,16 @@ public partial class HostSide : ICoreServerAPI, ICoreClientAPI, IModLoader, ICli
 
     public HostSide(Game game, EnumAppSide side)
     {
-        Game = game; Side_ = side; World_ = new HostWorld(this);
+        Game = game; Side_ = side; World_ = side == EnumAppSide.Client ? new ClientWorld(this) : new HostWorld(this);
     }
 
     public EnumAppSide Side => Side_;
     public IWorldAccessor World => World_;
-    IClientWorldAccessor ICoreClientAPI.World => World_;
     public ILogger Logger => this;
     public IModLoader ModLoader => this;
     public IAssetManager Assets => Assets_;
     public IEventAPI Event => this;
-    IClientEventAPI ICoreClientAPI.Event => this;
-    IServerEventAPI ICoreServerAPI.Event => this;
-    IClientNetworkAPI ICoreClientAPI.Network => this;
     public ITagRegistry<TagSet> CollectibleTagRegistry => this;
-    public IServerNetworkAPI Network => this;
     public IRenderAPI Render => noRender;
     public ITesselatorAPI Tesselator => noRender;
     public ITesselatorManager TesselatorManager => noRender;
@@ -89,9 +84,7 @@ public partial class HostSide : ICoreServerAPI, ICoreClientAPI, IModLoader, ICli
 
     // ---- network: a channel per name on each side; a message crosses as protobuf bytes, as in the game
     public readonly Dictionary<string, HostChannel> Channels = new();
-    HostChannel Channel(string name) => Channels.TryGetValue(name, out var c) ? c : Channels[name] = new HostChannel(this);
-    IServerNetworkChannel IServerNetworkAPI.RegisterChannel(string channelName) => Channel(channelName);
-    IClientNetworkChannel IClientNetworkAPI.RegisterChannel(string channelName) => Channel(channelName);
+    protected HostChannel Channel(string name) => Channels.TryGetValue(name, out var c) ? c : Channels[name] = new HostChannel(this);
 
     public class HostChannel : IServerNetworkChannel, IClientNetworkChannel
     {
@@ -169,4 +162,23 @@ public partial class HostSide : ICoreServerAPI, ICoreClientAPI, IModLoader, ICli
         tagSet = new TagSet(tags.Select(Game.TagId).ToArray());
         return TagRegistryError.Success;
     }
+}
+
+// The server's api: its events, its network.
+public class ServerSide : HostSide, ICoreServerAPI, IServerEventAPI, IServerNetworkAPI
+{
+    public ServerSide(Game game) : base(game, EnumAppSide.Server) { }
+    IServerEventAPI ICoreServerAPI.Event => this;
+    public IServerNetworkAPI Network => this;
+    public IServerNetworkChannel RegisterChannel(string channelName) => Channel(channelName);
+}
+
+// The client's api: its world, events, network, and the no-op renderer.
+public class ClientSide : HostSide, ICoreClientAPI, IClientEventAPI, IClientNetworkAPI
+{
+    public ClientSide(Game game) : base(game, EnumAppSide.Client) { }
+    IClientWorldAccessor ICoreClientAPI.World => (ClientWorld)World_;
+    IClientEventAPI ICoreClientAPI.Event => this;
+    public IClientNetworkAPI Network => this;
+    public IClientNetworkChannel RegisterChannel(string channelName) => Channel(channelName);
 }

@@ -16,7 +16,7 @@ public class ItemDrop : Entity
     public ItemStack Stack;
 }
 
-public class HostWorld : IClientWorldAccessor, IBlockAccessor, ILandClaimAPI, IGameCalendar
+public class HostWorld : IWorldAccessor, IBlockAccessor, ILandClaimAPI, IGameCalendar
 {
     public readonly HostSide Side_;
     public readonly Dictionary<BlockPos, int> BlockIds = new();
@@ -42,7 +42,7 @@ public class HostWorld : IClientWorldAccessor, IBlockAccessor, ILandClaimAPI, IG
     public IList<Block> Blocks => BlockList;
     public IList<Item> Items => ItemList;
     public IList<CollectibleObject> Collectibles => BlockList.Cast<CollectibleObject>().Concat(ItemList).ToList();
-    public IClientPlayer Player => Players.FirstOrDefault();
+    public IClientPlayer Player => Players.FirstOrDefault() as IClientPlayer;
     public double TotalHours => StartHours + Millis / 1000.0 / Host.Game.SecondsPerGameHour;
     public int MapSizeY => 256;
 
@@ -152,4 +152,10 @@ public class HostWorld : IClientWorldAccessor, IBlockAccessor, ILandClaimAPI, IG
     // ---- claims: the player may do anything anywhere
     public bool TryAccess(IPlayer player, BlockPos pos, EnumBlockAccessFlags accessFlag) => true;
     public EnumWorldAccessResponse TestAccess(IPlayer player, BlockPos pos, EnumBlockAccessFlags accessFlag) => EnumWorldAccessResponse.Granted;
+}
+
+// The client's world: the same, seen from the client.
+public class ClientWorld : HostWorld, IClientWorldAccessor
+{
+    public ClientWorld(HostSide side) : base(side) { }
 }
