@@ -170,8 +170,9 @@ public partial class Game
             held?.OnHeldInteractStart(slot, player.Entity, sel, null, true, ref hh);
             if (hh != EnumHandHandling.NotHandled) h.Mode = "held";
         }
-        if (h.Mode == null && sel != null && slot.Itemstack?.Collectible is Block toPlace && side == Server)
+        if (h.Mode == null && sel != null && slot.Itemstack?.Collectible is Block heldBlock && side == Server)
         {
+            var toPlace = Placed(world, player, heldBlock);
             var at = sel.Clone();
             if (world.GetBlock(sel.Position).Replaceable < 6000) { at.Position = sel.Position.AddCopy(sel.Face); at.DidOffset = true; }
             string failure = null;
@@ -189,12 +190,17 @@ public partial class Game
             string failure = null;
             var at = sel.Clone();
             if (world.GetBlock(sel.Position).Replaceable < 6000) at.Position = sel.Position.AddCopy(sel.Face);
-            if (!((Block)slot.Itemstack.Collectible).CanPlaceBlock(world, player, at, ref failure) && failure != null)
+            if (!Placed(world, player, (Block)slot.Itemstack.Collectible).CanPlaceBlock(world, player, at, ref failure) && failure != null)
                 side.TriggerIngameError(this, failure, Lang.Get("placefailure-" + failure));
         }
         h.Going = h.Mode is "block" or "held";
         return h;
     }
+
+    // The block a held block places as: a horizontally orientable one as its variant facing the player.
+    static Block Placed(HostWorld world, HostPlayer player, Block block) =>
+        block.GetBehavior<HostBlockBehaviorHorizontalOrientable>() is { } ho
+            ? world.GetBlock(ho.CodeFacing(BlockFacing.HorizontalFromYaw(player.Entity.Pos.Yaw).Opposite.Code)) : block;
 
     bool StepHold(Hold h, float t)
     {

@@ -169,7 +169,7 @@ public class Block : CollectibleObject
     public BlockEntityBehaviorType[] BlockEntityBehaviors = Array.Empty<BlockEntityBehaviorType>();
     public BlockBehavior[] BlockBehaviors = Array.Empty<BlockBehavior>();
     public BlockDropItemStack[] Drops;
-    public BlockSounds Sounds;
+    public BlockSounds Sounds = new();
     public CompositeShape Shape;
     public Dictionary<string, CompositeTexture> Textures = new();
     public Dictionary<string, CompositeTexture> TexturesInventory = new();
