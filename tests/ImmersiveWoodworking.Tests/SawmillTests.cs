@@ -23,7 +23,7 @@ public class SawmillTests
         var w = Sawmill();
         foreach (var p in Parts) w.Run($"give {Mod}{p}", "select 0", "use 1 2 0 up 0.05");
         Assert.Contains("name: Sawmill\n", w.Run("show 0 1 0"));
-        var output = w.Run("keys ctrl", "use 0 1 0 up 0.05", "keys", "inv", "break -1 3 0", "show 0 1 0", "show 1 2 0");
+        var output = w.Run("keys ctrl", "use 0 1 0 up 0.05", "keys", "inv", "break -1 3 0");
         Assert.Contains($"hotbar 0*: 1x {Mod}sawmillblade-iron", output);
         Assert.Equal(new[] { "sawmill-frame-north", "sawmillsash", "sawmillcrankshaft", "sawmilllevers", "sawmillcarriage", "sawmillflywheel" },
             Regex.Matches(output, @"drop 1x immersivewoodworking:(\S+) at").Select(m => m.Groups[1].Value));
