@@ -38,7 +38,7 @@ public partial class Game
                 case "useheld": Use(null, null, float.Parse(a[1], Inv), null); break;
                 case "break": Break(Pos(a, 1)); break;
                 case "tick": Tick(double.Parse(a[1], Inv)); break;
-                case "power": powered[Pos(a, 1)] = float.Parse(a[4], Inv); break;
+                case "power": Power(Pos(a, 1), float.Parse(a[4], Inv)); break;
                 case "push": Push(Pos(a, 1), BlockFacing.FromCode(a[4]), a[5], a.Length > 6 ? int.Parse(a[6]) : 1); break;
                 case "pile": Pile(Pos(a, 1), a[4], a.Length > 5 ? int.Parse(a[5]) : 1); break;
                 case "show": Show(Pos(a, 1)); break;
@@ -254,17 +254,28 @@ public partial class Game
         Print($"pile of {n}x {code} at {pos}");
     }
 
-    // ---- mechanical power: the network at a block turns at a speed
+    // ---- mechanical power: the block joins a network that turns at a speed (5 rad per speed-second)
+
+    const float RadPerSpeedSecond = 5f;
+
+    void Power(BlockPos pos, float speed)
+    {
+        foreach (var side in new HostSide[] { Server, Client })
+        {
+            var mp = side.World_.GetBlockEntity(pos)?.GetBehavior<BEBehaviorMPBase>();
+            if (mp == null) { Print($"no mechanical block at {pos}"); return; }
+            mp.JoinNetwork(new MechanicalNetwork { Speed = speed, clientSpeed = speed });
+            powered.Add(pos.Copy());
+        }
+        Print($"power at {pos}: speed {Server.World_.GetBlockEntity(pos).GetBehavior<BEBehaviorMPBase>().Network.Speed.ToString("0.###", Inv)}");
+    }
 
     void AdvancePower(HostSide side)
     {
-        foreach (var (pos, speed) in powered)
+        foreach (var pos in powered)
         {
-            var mp = side.World_.GetBlockEntity(pos)?.GetBehavior<BEBehaviorMPBase>();
-            if (mp == null) continue;
-            mp.Network ??= new MechanicalNetwork();
-            mp.Network.Speed = speed;
-            mp.Network.AngleRad = (mp.Network.AngleRad + speed * TickMs / 1000f * GameMath.PIHALF) % (2 * MathF.PI);
+            var net = side.World_.GetBlockEntity(pos)?.GetBehavior<BEBehaviorMPBase>()?.Network;
+            if (net != null) net.AngleRad = (net.AngleRad + net.Speed * RadPerSpeedSecond * TickMs / 1000f) % (2 * MathF.PI);
         }
     }
 

@@ -34,7 +34,7 @@ public partial class Game
     public TextWriter Out = Console.Out;
     readonly List<Assembly> modAssemblies = new();
     readonly Dictionary<string, int> tagIds = new();
-    readonly Dictionary<BlockPos, float> powered = new();
+    readonly HashSet<BlockPos> powered = new();
     HostPlayer serverPlayer, clientPlayer;
     public readonly List<GuiHandbookPage> HandbookPages = new();
 

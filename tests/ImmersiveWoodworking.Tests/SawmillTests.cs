@@ -38,7 +38,7 @@ public class SawmillTests
         var output = w.Run("give game:log-placed-oak-ud", "select 0", "use 0 1 0 up 0.05", "tick 5", "show 0 1 0");
         Assert.Contains("No power", output);
         Assert.Contains("sawmillProgress=0,", output);
-        output = w.Run("power -1 4 0 10", "tick 25", "show 0 1 0");
+        output = w.Run("power -1 4 0 10", "tick 125", "show 0 1 0");
         var drops = Regex.Matches(output, @"drop (\d+)x game:plank-oak at \S+ \S+ (\S+)");
         Assert.Equal(new[] { 6, 6, 6, 6 }, drops.Select(m => int.Parse(m.Groups[1].Value)));
         Assert.All(drops, m => Assert.True(double.Parse(m.Groups[2].Value) < -1));
@@ -74,7 +74,7 @@ public class SawmillTests
         Assert.Contains($"block {Mod}sawmill-ghostpower-{side}", output);
         Assert.Equal(18, w.Game.Server.World_.BlockIds.Values.Count(id => w.Game.Server.World_.GetBlock(id).Code.Path.StartsWith("sawmill-ghost")));
         foreach (var p in Parts) w.Run($"give {Mod}{p}", "select 0", "use 0 1 0 up 0.05");
-        Assert.Contains("Speed: 1.00", w.Run($"power {powerCell} 1", "tick 0.1", "show 0 1 0"));
+        Assert.Contains("Speed: 0.50", w.Run($"power {powerCell} 0.5", "tick 0.1", "show 0 1 0"));
     }
 
     // Every footprint cell must be free: a block in the way refuses the frame.
@@ -100,7 +100,7 @@ public class SawmillTests
         var w = Sawmill(null, Parts);
         w.Run("select 9", "keys shift");
         for (int i = 0; i < clicks; i++) w.Run("use 0 1 0 up 0.05");
-        var output = w.Run("keys", $"give {log}", "select 0", "use 0 1 0 up 0.05", "power -1 4 0 10", "tick 25");
+        var output = w.Run("keys", $"give {log}", "select 0", "use 0 1 0 up 0.05", "power -1 4 0 10", "tick 125");
         Assert.Contains("drop " + drop + " at", output);
     }
 
@@ -125,7 +125,7 @@ public class SawmillTests
     {
         var w = Sawmill(config, Parts[..^1]);
         w.Run($"give {Mod}sawmillblade-iron 1 {{\"durability\":{durability}}}", "select 0", "use 0 1 0 up 0.05");
-        var output = w.Run("give game:log-placed-oak-ud", "select 0", "use 0 1 0 up 0.05", "power -1 4 0 10", "tick 25", "show 0 1 0");
+        var output = w.Run("give game:log-placed-oak-ud", "select 0", "use 0 1 0 up 0.05", "power -1 4 0 10", "tick 125", "show 0 1 0");
         Assert.Contains("drop 6x game:plank-oak", output);
         Assert.Contains(info, output);
     }
