@@ -45,6 +45,7 @@ public partial class Game
                 case "inv": ShowInventory(); break;
                 case "drops": foreach (var d in Server.World_.Drops) Print($"drop {d.Stack.StackSize}x {d.Stack.Collectible?.Code}"); break;
                 case "handbook": Handbook(a[1]); break;
+                case "recipes": Recipes(a.Length > 1 ? a[1] : ""); break;
                 default: Print("unknown command " + a[0]); break;
             }
         }
@@ -311,6 +312,19 @@ public partial class Game
         var attrs = DumpTree((TreeAttribute)s.Attributes);
         if (attrs != "{}") sb.Append(' ').Append(attrs);
         return sb.ToString();
+    }
+
+    // The server's recipe files as its recipe loaders read them (patches applied): a root with "enabled": false is not loaded.
+    void Recipes(string prefix)
+    {
+        foreach (var asset in Server.Assets_.Many("recipes/").Where(x => x.Location.ToString().StartsWith(prefix, StringComparison.Ordinal)))
+        {
+            var json = Server.Loader.PatchedJson(asset.Location);
+            var roots = json is JArray arr ? arr.ToList() : json == null ? new List<JToken>() : new List<JToken> { json };
+            var recipes = roots.OfType<JObject>().ToList();
+            int on = recipes.Count(o => !(TypeLoader.Prop(o, "enabled") is JValue { Type: JTokenType.Boolean } en && !(bool)en));
+            Print($"recipes {asset.Location}: {on} loaded, {recipes.Count - on} off");
+        }
     }
 
     void Handbook(string code)

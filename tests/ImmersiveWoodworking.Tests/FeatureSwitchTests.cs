@@ -1,0 +1,119 @@
+using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
+using Host;
+using ImmersiveWoodworking;
+using Vintagestory.API.Common;
+using Xunit;
+
+public class FeatureSwitchTests
+{
+    const string Bark = @"^immersivewoodworking:(bark|barkcrushed|barktar|barkbrew|tarpot|perforatedpot)(-|$)|^game:poultice-(bast-.*|.*-bark-medicinal)$";
+
+    static string[] Hidden(World w) => w.Game.Server.World_.Collectibles
+        .Where(c => (bool?)c.Attributes?.Token.SelectToken("handbook.exclude") == true && c.CreativeInventoryTabs.Length == 0).Select(c => c.Code.ToString()).ToArray();
+
+    // J3: each feature switched off in the config: its recipes and patches are not loaded, its blocks and items (and
+    // only those) leave the creative tabs and the handbook.
+    [Theory]
+    [InlineData("EnableSawmill", "1 recipe/patch entr(y/ies) in 1", "grid/sawmill_blade.json", "grid/chopper_head.json", "^immersivewoodworking:sawmill")]
+    [InlineData("EnableChopper", "2 recipe/patch entr(y/ies) in 2", "smithing/chopperheadhalf.json", "grid/rope-bast.json", "^immersivewoodworking:chopper")]
+    [InlineData("EnableBarkChain", "13 recipe/patch entr(y/ies) in 13", "grid/rope-bast.json", "grid/sawmill_blade.json", Bark)]
+    public void SwitchedOffFeatureLosesItsRecipesPatchesAndCollectibles(string flag, string count, string offRecipe, string onRecipe, string codes)
+    {
+        var w = new World("{ \"" + flag + "\": false }");
+        Assert.Contains($"[server] notification: [immersivewoodworking] {flag} is off: switched off {count} asset(s).", w.Output);
+        var recipes = w.Run("recipes immersivewoodworking:");
+        Assert.Contains($"recipes/{offRecipe}: 0 loaded, 1 off", recipes);
+        Assert.Contains($"recipes/{onRecipe}: 1 loaded, 0 off", recipes);
+        Assert.Equal(flag != "EnableBarkChain", w.Game.Server.World_.Find("immersivewoodworking:barktar").CombustibleProps != null);
+        var expected = w.Game.Server.World_.Collectibles.Select(c => c.Code.ToString()).Where(c => Regex.IsMatch(c, codes)).ToArray();
+        Assert.NotEmpty(expected);
+        Assert.Equal(expected, Hidden(w));
+        Assert.DoesNotContain("enabled", System.IO.File.ReadAllText(w.Game.Server.Assets_.Find(new AssetLocation("immersivewoodworking:recipes/" + offRecipe)).Origin));
+    }
+
+    [Fact]
+    public void EveryFeatureOnTouchesAndLogsNothing()
+    {
+        var w = new World();
+        Assert.DoesNotContain("is off", w.Output);
+        Assert.DoesNotContain("Hid ", w.Output);
+        Assert.Empty(Hidden(w));
+        Assert.DoesNotContain(w.Game.Server.Assets_.AllAssets.Values, a => a.IsPatched && a.Location.Domain == "immersivewoodworking");
+    }
+
+    // FeatureGate run again on the server's assets after one listed file is replaced (or removed when null).
+    static (string log, HostAsset asset) GateWith(string json)
+    {
+        var w = new World("{ \"EnableSawmill\": false }");
+        var loc = new AssetLocation("immersivewoodworking:recipes/grid/sawmill_blade.json");
+        var assets = new HostAssets();
+        foreach (var a in w.Game.Server.Assets_.AllAssets.Values.Where(a => json != null || !a.Location.Equals(loc))) assets.Add(a.Location, a.Data);
+        if (json != null) assets.Add(loc, Encoding.UTF8.GetBytes(json));
+        w.Game.Server.Assets_ = assets;
+        int from = w.Output.Length;
+        new FeatureGate().AssetsLoaded(w.Game.Server);
+        return (w.Output.Substring(from), assets.Find(loc));
+    }
+
+    // A file holds one recipe or an array of them; every object root is switched off, other roots are left and not counted.
+    [Theory]
+    [InlineData("{ \"output\": {} }", 1, "{\"output\":{},\"enabled\":false}")]
+    [InlineData("[ { \"a\": 1 }, 5, \"x\", { \"enabled\": true } ]", 2, "[{\"a\":1,\"enabled\":false},5,\"x\",{\"enabled\":false}]")]
+    public void EveryObjectRootIsSwitchedOff(string json, int entries, string patched)
+    {
+        var (log, asset) = GateWith(json);
+        Assert.Contains($"EnableSawmill is off: switched off {entries} recipe/patch entr(y/ies) in 1 asset(s).", log);
+        Assert.Equal(patched, asset.ToText());
+        Assert.True(asset.IsPatched);
+    }
+
+    [Fact]
+    public void MissingOrUnparsableFileWarnsAndStaysOn()
+    {
+        var (log, _) = GateWith(null);
+        Assert.Contains("warning: [immersivewoodworking] EnableSawmill is off, but immersivewoodworking:recipes/grid/sawmill_blade.json was not found to switch off.", log);
+        Assert.Contains("switched off 0 recipe/patch entr(y/ies) in 0 asset(s).", log);
+
+        var (log2, asset) = GateWith("{ broken");
+        Assert.Contains("warning: [immersivewoodworking] EnableSawmill is off, but immersivewoodworking:recipes/grid/sawmill_blade.json could not be parsed and stays on.", log2);
+        Assert.Equal("{ broken", asset.ToText());
+        Assert.False(asset.IsPatched);
+    }
+
+    // J4: by default the game's log recipes that the stations replace are off, a class trait's recipe stays;
+    // BarkDryHours sets the green barks' drying time.
+    [Fact]
+    public void VanillaLogRecipesSwitchedOffAndBarkDryHoursApplied()
+    {
+        var w = new World("{ \"BarkDryHours\": 12 }");
+        Assert.Contains("Switched off 4 vanilla log recipe(s) that the woodworking stations replace.", w.Output);
+        Assert.Equal(new[]
+        {
+            "recipes game:recipes/barrel/tannin.json: 0 loaded, 1 off",
+            "recipes game:recipes/grid/debarkedlog.json: 0 loaded, 1 off",
+            "recipes game:recipes/grid/firewood.json: 0 loaded, 1 off",
+            "recipes game:recipes/grid/plank.json: 1 loaded, 1 off",
+            "recipes game:recipes/grid/stick.json: 1 loaded, 0 off",
+        }, w.Run("recipes game:").Split('\n', System.StringSplitOptions.TrimEntries).Where(l => l.StartsWith("recipes ")));
+        foreach (var code in new[] { "bark-birch-green", "bark-tan-green" })
+            Assert.Equal(12f, w.Game.Server.World_.Find("immersivewoodworking:" + code).TransitionableProps.Single(p => p.Type == EnumTransitionType.Dry).TransitionHours.avg);
+    }
+
+    // Each switch left off keeps its recipes; without KeepTraitRecipes the trait's recipe goes too; all off logs nothing.
+    [Theory]
+    [InlineData("\"KeepTraitRecipes\": false", "grid/plank.json: 0 loaded, 2 off", 5)]
+    [InlineData("\"DisableVanillaPlankCrafting\": false", "grid/plank.json: 2 loaded, 0 off", 3)]
+    [InlineData("\"DisableVanillaFirewoodCrafting\": false", "grid/firewood.json: 1 loaded, 0 off", 3)]
+    [InlineData("\"DisableVanillaDebarkCrafting\": false", "grid/debarkedlog.json: 1 loaded, 0 off", 3)]
+    [InlineData("\"DisableVanillaLogTannin\": false", "barrel/tannin.json: 1 loaded, 0 off", 3)]
+    [InlineData("\"DisableVanillaPlankCrafting\": false, \"DisableVanillaFirewoodCrafting\": false, \"DisableVanillaDebarkCrafting\": false, \"DisableVanillaLogTannin\": false", "grid/firewood.json: 1 loaded, 0 off", 0)]
+    public void VanillaSwitchesEachTakeEffect(string config, string line, int off)
+    {
+        var w = new World("{ " + config + " }");
+        Assert.Contains("recipes game:recipes/" + line, w.Run("recipes game:"));
+        if (off > 0) Assert.Contains($"Switched off {off} vanilla log recipe(s)", w.Output);
+        else Assert.DoesNotContain("vanilla log recipe", w.Output);
+    }
+}
