@@ -320,8 +320,7 @@ public partial class Game
         foreach (var asset in Server.Assets_.Many("recipes/").Where(x => x.Location.ToString().StartsWith(prefix, StringComparison.Ordinal)))
         {
             var json = Server.Loader.PatchedJson(asset.Location);
-            var roots = json is JArray arr ? arr.ToList() : json == null ? new List<JToken>() : new List<JToken> { json };
-            var recipes = roots.OfType<JObject>().ToList();
+            var recipes = (json is JArray arr ? arr.OfType<JObject>() : new[] { json }.OfType<JObject>()).ToList();
             int on = recipes.Count(o => !(TypeLoader.Prop(o, "enabled") is JValue { Type: JTokenType.Boolean } en && !(bool)en));
             Print($"recipes {asset.Location}: {on} loaded, {recipes.Count - on} off");
         }
