@@ -47,8 +47,9 @@ public partial class Game
         LoadedModIds.Add(JsonConvert.DeserializeObject<Dictionary<string, object>>(File.ReadAllText(Path.Combine(repoRoot, "src", "modinfo.json")))["modid"].ToString());
         foreach (var mod in extraMods ?? Enumerable.Empty<string>())
         {
-            modAssemblies.Add(Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, mod + ".dll")));
-            LoadedModIds.Add(mod);
+            var asm = Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, mod + ".dll"));
+            modAssemblies.Add(asm);
+            LoadedModIds.Add(asm.GetCustomAttribute<ModInfoAttribute>()?.ModID ?? mod);
         }
     }
 

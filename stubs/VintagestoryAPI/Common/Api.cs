@@ -172,6 +172,14 @@ public abstract class ModSystem
     public virtual void Dispose() { }
 }
 
+// A code mod's name and id, given on its assembly.
+[AttributeUsage(AttributeTargets.Assembly)]
+public class ModInfoAttribute : Attribute
+{
+    public string Name, ModID;
+    public ModInfoAttribute(string name, string modID) { Name = name; ModID = modID; }
+}
+
 public enum EnumAppSide { Server = 1, Client = 2, Universal = 3 }
 
 public class BlockSelection
