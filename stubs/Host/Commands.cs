@@ -32,9 +32,13 @@ public partial class Game
                 case "offhand": Give(a[1], a.Length > 2 ? int.Parse(a[2]) : 1, null, true); break;
                 case "select": serverPlayer.ActiveSlot = int.Parse(a[1]); break;
                 case "keys": serverPlayer.Entity.Controls.ShiftKey = a.Contains("shift"); serverPlayer.Entity.Controls.CtrlKey = a.Contains("ctrl"); break;
+                case "tp": serverPlayer.Entity.Pos.X = double.Parse(a[1], Inv); serverPlayer.Entity.Pos.Y = double.Parse(a[2], Inv); serverPlayer.Entity.Pos.Z = double.Parse(a[3], Inv); break;
                 case "yaw": serverPlayer.Entity.Pos.Yaw = float.Parse(a[1], Inv) * GameMath.DEG2RAD; break;
                 case "setblock": SetBlock(a[1], Pos(a, 2)); break;
                 case "use": Use(Pos(a, 1), BlockFacing.FromCode(a[4]), float.Parse(a[5], Inv), a.Length > 6 ? a[6] : null); break;
+                case "toolmode": ToolMode(Pos(a, 1), int.Parse(a[4])); break;
+                case "hold": HoldOpen(Pos(a, 1), BlockFacing.FromCode(a[4]), a.Length > 5 ? a[5] : null); break;
+                case "release": Release(); break;
                 case "useheld": Use(null, null, float.Parse(a[1], Inv), null); break;
                 case "break": Break(Pos(a, 1)); break;
                 case "tick": Tick(double.Parse(a[1], Inv)); break;
@@ -109,7 +113,38 @@ public partial class Game
 
     // ---- right-click
 
-    class Hold { public HostSide Side; public HostPlayer Player; public string Mode; public BlockSelection Sel; public bool Going; }
+    class Hold { public HostSide Side; public HostPlayer Player; public string Mode; public BlockSelection Sel; public bool Going; public float T; }
+
+    // Holds kept going across commands (`hold` ... `release`), so that another player can act meanwhile.
+    readonly List<Hold> open = new();
+
+    void HoldOpen(BlockPos pos, BlockFacing face, string hit)
+    {
+        BlockSelection Sel() => new BlockSelection { Position = pos.Copy(), Face = face, HitPosition = HitPosition(face, hit) };
+        var holds = new[] { Begin(Client, clientPlayer, Sel()), Begin(Server, serverPlayer, Sel()) };
+        open.AddRange(holds.Where(h => h.Going));
+        Print($"holding: client {holds[0].Mode ?? "nothing"}, server {holds[1].Mode ?? "nothing"}");
+    }
+
+    void Release()
+    {
+        foreach (var h in open.Where(h => h.Going && h.Player.PlayerUID == serverPlayer.PlayerUID)) StopHold(h, h.T);
+        open.RemoveAll(h => !h.Going);
+    }
+
+    // Every tick: the open holds step on, and stop when their step says so.
+    void StepOpenHolds()
+    {
+        foreach (var h in open.Where(h => h.Going).ToList())
+        {
+            h.T += TickMs / 1000f;
+            h.Going = StepHold(h, h.T);
+            if (h.Going) continue;
+            StopHold(h, h.T);
+            if (h.Side == Server) Print($"{h.Player.PlayerUID}'s hold ended after {h.T.ToString("0.##", Inv)}s");
+        }
+        open.RemoveAll(h => !h.Going);
+    }
 
     void Use(BlockPos pos, BlockFacing face, float seconds, string hit)
     {
@@ -216,6 +251,17 @@ public partial class Game
         h.Going = false;
         if (h.Mode == "block") world.GetBlock(h.Sel.Position).OnBlockInteractStop(t, world, h.Player, h.Sel);
         else h.Player.ActiveHotbarSlot.Itemstack?.Collectible.OnHeldInteractStop(t, h.Player.ActiveHotbarSlot, h.Player.Entity, h.Sel, null);
+    }
+
+    // ---- the held tool's mode, chosen from the modes it offers at the aimed block: set on the client and the server
+
+    void ToolMode(BlockPos pos, int mode)
+    {
+        var sel = new BlockSelection { Position = pos.Copy(), Face = BlockFacing.UP, HitPosition = new Vec3d(0.5, 1, 0.5) };
+        var modes = clientPlayer.ActiveHotbarSlot.Itemstack?.Collectible.GetToolModes(clientPlayer.ActiveHotbarSlot, clientPlayer, sel);
+        if (modes == null || mode < 0 || mode >= modes.Length) { Print($"no tool mode {mode} here"); return; }
+        foreach (var p in new[] { clientPlayer, serverPlayer }) p.ActiveHotbarSlot.Itemstack.Collectible.SetToolMode(p.ActiveHotbarSlot, p, sel, mode);
+        Print($"tool mode {mode}: {modes[mode].Name}");
     }
 
     // ---- left-click break: the block's break path with its drops

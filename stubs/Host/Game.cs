@@ -143,7 +143,7 @@ public partial class Game
             if (cp == null) continue;
             cp.ActiveSlot = player.ActiveSlot;
             cp.Entity.Controls.ShiftKey = player.Entity.Controls.ShiftKey; cp.Entity.Controls.CtrlKey = player.Entity.Controls.CtrlKey;
-            cp.Entity.Pos.Yaw = player.Entity.Pos.Yaw;
+            cp.Entity.Pos.Yaw = player.Entity.Pos.Yaw; cp.Entity.Pos.X = player.Entity.Pos.X; cp.Entity.Pos.Y = player.Entity.Pos.Y; cp.Entity.Pos.Z = player.Entity.Pos.Z;
             foreach (var (s, c) in new[] { (player.Hotbar, cp.Hotbar), (player.Backpack, cp.Backpack), (player.Offhand, cp.Offhand) })
                 for (int i = 0; i < s.Count; i++) c[i].Itemstack = Remap(s[i].Itemstack, Client.World_);
         }
@@ -187,6 +187,7 @@ public partial class Game
             AdvancePower(side);
             side.RunListeners();
         }
+        StepOpenHolds();
         Sync();
     }
 }

@@ -93,7 +93,10 @@ public class HostWorld : IWorldAccessor, IBlockAccessor, ILandClaimAPI, IGameCal
     public Block GetBlock(BlockPos pos, int layer) => GetBlock(pos);
     public BlockEntity GetBlockEntity(BlockPos position) => position != null && BlockEntities.TryGetValue(position, out var be) ? be : null;
     public bool IsValidPos(BlockPos pos) => pos.Y >= 0 && pos.Y < MapSizeY;
-    public IWorldChunk GetChunkAtBlockPos(BlockPos pos) => null;
+    // The whole small world is loaded: every valid position is in the one chunk.
+    public IWorldChunk GetChunkAtBlockPos(BlockPos pos) => IsValidPos(pos) ? chunk : null;
+    readonly IWorldChunk chunk = new HostChunk();
+    class HostChunk : IWorldChunk { }
 
     public void SetBlock(int blockId, BlockPos pos) => Place(blockId, pos, true);
     // The client follows the server's block: a block entity of another class is made anew.

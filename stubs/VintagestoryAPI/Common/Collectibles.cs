@@ -147,6 +147,13 @@ public abstract class CollectibleObject : RegistryObject
     public virtual bool OnHeldInteractCancel(float secondsUsed, ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, EnumItemUseCancelReason cancelReason)
         => RunBehaviors(CollectibleBehaviors, (CollectibleBehavior b, ref EnumHandling h) => b.OnHeldInteractCancel(secondsUsed, slot, byEntity, blockSel, entitySel, cancelReason, ref h), () => true);
 
+    // Tool modes: the first behaviour that offers modes gives them; a chosen mode goes to every behaviour.
+    public virtual SkillItem[] GetToolModes(ItemSlot slot, IClientPlayer forPlayer, BlockSelection blockSel)
+        => CollectibleBehaviors.Select(b => b.GetToolModes(slot, forPlayer, blockSel)).FirstOrDefault(m => m != null);
+    public virtual void SetToolMode(ItemSlot slot, IPlayer byPlayer, BlockSelection blockSelection, int toolMode)
+    {
+        foreach (var b in CollectibleBehaviors) b.SetToolMode(slot, byPlayer, blockSelection, toolMode);
+    }
     public virtual WorldInteraction[] GetHeldInteractionHelp(ItemSlot inSlot)
     {
         var list = new List<WorldInteraction>();
