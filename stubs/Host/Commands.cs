@@ -258,7 +258,7 @@ public partial class Game
     void ToolMode(BlockPos pos, int mode)
     {
         var sel = new BlockSelection { Position = pos.Copy(), Face = BlockFacing.UP, HitPosition = new Vec3d(0.5, 1, 0.5) };
-        var modes = clientPlayer.ActiveHotbarSlot.Itemstack?.Collectible.GetToolModes(clientPlayer.ActiveHotbarSlot, clientPlayer, sel);
+        var modes = clientPlayer.ActiveHotbarSlot.Itemstack?.Collectible.GetToolModes(clientPlayer.ActiveHotbarSlot, (ClientPlayer)clientPlayer, sel);
         if (modes == null || mode < 0 || mode >= modes.Length) { Print($"no tool mode {mode} here"); return; }
         foreach (var p in new[] { clientPlayer, serverPlayer }) p.ActiveHotbarSlot.Itemstack.Collectible.SetToolMode(p.ActiveHotbarSlot, p, sel, mode);
         Print($"tool mode {mode}: {modes[mode].Name}");
