@@ -84,8 +84,16 @@ public partial class Game
         foreach (var s in side.Systems) s.StartPre(side);
         foreach (var s in side.Systems) s.Start(side);
         foreach (var s in side.Systems) s.AssetsLoaded(side);
-        var loader = TypeLoader.Load(side.Assets_, Registry, side, out var blocks, out var items, side.Side, LoadedModIds, w => side.Warning("{0}", w));
+        // The client gets its block and item types from the server, as in the game: built from the server's
+        // (possibly switched-off) assets, with what the server changed on them at AssetsFinalize.
+        var loader = TypeLoader.Load(side == Client ? Server.Assets_ : side.Assets_, Registry, side, out var blocks, out var items, side.Side, LoadedModIds, w => side.Warning("{0}", w));
         side.World_.BlockList = blocks; side.World_.ItemList = items;
+        if (side == Client)
+            foreach (var c in side.World_.Collectibles)
+            {
+                var s = c is Block ? (CollectibleObject)Server.World_.GetBlock(c.Id) : Server.World_.GetItem(c.Id);
+                (c.CreativeInventoryTabs, c.Attributes, c.TransitionableProps) = (s.CreativeInventoryTabs, s.Attributes, s.TransitionableProps);
+            }
         loader.ResolveStacks(side.World_);
         loader.ApplyTags(TagId);
         side.Loader = loader;
