@@ -199,6 +199,7 @@ public partial class Game
         if (h.Mode == null && sel != null && world.GetBlock(sel.Position).BlockId != 0)
         {
             if (world.GetBlock(sel.Position).OnBlockInteractStart(world, player, sel)) h.Mode = "block";
+            if (h.Mode != null && side == Server) Server.FireDidUseBlock((ServerPlayer)player, sel);
         }
         if (h.Mode == null && held != null && !held.HeldPriorityInteract)
         {
@@ -206,15 +207,17 @@ public partial class Game
             held?.OnHeldInteractStart(slot, player.Entity, sel, null, true, ref hh);
             if (hh != EnumHandHandling.NotHandled) h.Mode = "held";
         }
-        if (h.Mode == null && sel != null && slot.Itemstack?.Collectible is Block heldBlock && side == Server)
+        if (h.Mode == null && sel != null && slot.Itemstack?.Collectible is Block heldBlock && side == Server && heldBlock.GetBehavior<HostBlockBehaviorUnplaceable>() == null)
         {
             var toPlace = Placed(world, player, heldBlock);
             var at = sel.Clone();
             if (world.GetBlock(sel.Position).Replaceable < 6000) { at.Position = sel.Position.AddCopy(sel.Face); at.DidOffset = true; }
             string failure = null;
+            int oldId = world.GetBlock(at.Position).BlockId;
             if (toPlace.TryPlaceBlock(world, player, slot.Itemstack, at, ref failure))
             {
                 Print($"placed {world.GetBlock(at.Position).Code} at {at.Position}");
+                Server.FireDidPlaceBlock((ServerPlayer)player, oldId, at, slot.Itemstack);
                 if (player.CurrentGameMode != EnumGameMode.Creative) { slot.TakeOut(1); slot.MarkDirty(); }
                 h.Mode = "place";
             }

@@ -33,6 +33,7 @@ public class ClassRegistry
     public ClassRegistry()
     {
         BlockClasses["Block"] = typeof(Block);
+        BlockClasses["BlockGroundStorage"] = typeof(BlockGroundStorage);
         ItemClasses["Item"] = typeof(Item);
         CollectibleBehaviorClasses["GroundStorable"] = typeof(CollectibleBehaviorGroundStorable);
         BlockBehaviorClasses["Reinforcable"] = typeof(BlockBehaviorReinforcable);

@@ -1,5 +1,6 @@
 // Stand-in of the game engine's API, written from the mod's calls: only what the mod uses.
 // Ground storage piles: an inventory of stacks laid on the ground and the storage properties taken from them.
+using System.Text;
 using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;
 
@@ -42,6 +43,24 @@ public class BlockEntityGroundStorage : BlockEntityContainer
 
     // The slot the selection points at: the first filled slot (slot 0 of an empty pile).
     public virtual ItemSlot GetSlotAt(BlockSelection bs) => inventory.FirstNonEmptySlot ?? inventory[0];
+
+    // A right-click on the pile goes to what the selected slot holds, when it takes contained interactions.
+    public bool OnPlayerInteractStart(IPlayer player, BlockSelection bs)
+        => GetSlotAt(bs) is ItemSlot slot && slot.Itemstack?.Collectible is IContainedInteractable ci && ci.OnContainedInteractStart(this, slot, player, bs);
+
+    // Each stack's own line when it gives one, else its count and name.
+    public override void GetBlockInfo(IPlayer forPlayer, StringBuilder sb)
+    {
+        foreach (var slot in inventory)
+            if (!slot.Empty) sb.AppendLine((slot.Itemstack.Collectible as IContainedCustomName)?.GetContainedInfo(slot) ?? $"{slot.StackSize}x {slot.Itemstack.GetName()}");
+    }
+}
+
+// The block of a ground pile: its interaction is the block entity's.
+public class BlockGroundStorage : Block
+{
+    public override bool OnBlockInteractStart(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel)
+        => world.BlockAccessor.GetBlockEntity(blockSel.Position) is BlockEntityGroundStorage be && be.OnPlayerInteractStart(byPlayer, blockSel);
 }
 
 public class BlockEntityPitKiln : BlockEntityGroundStorage { }
