@@ -45,17 +45,19 @@ public class HostPlayer : IPlayer, IPlayerInventoryManager, IWorldPlayerData
     public IInventory GetOwnInventory(string inventoryClassName) =>
         new InventoryBase[] { Hotbar, Backpack, Offhand }.FirstOrDefault(i => i.ClassName == inventoryClassName);
 
-    // Fills stacks of the same kind first, then empty slots; the hotbar before the backpack.
+    // Fills stacks of the same kind first, then empty slots; the hotbar before the backpack. The given stack keeps
+    // what did not fit.
     public bool TryGiveItemstack(ItemStack itemstack, bool slotNotifyEffect = false)
     {
         if (itemstack == null || itemstack.StackSize <= 0) return false;
         var slots = Hotbar.Concat(Backpack).ToList();
-        var source = new DummySlot(itemstack);
+        var source = new DummySlot(itemstack.Clone());
         foreach (var slot in slots.Where(s => !s.Empty).Concat(slots.Where(s => s.Empty)))
         {
             if (source.Empty) break;
             source.TryPutInto(Side.World_, slot, source.StackSize);
         }
+        itemstack.StackSize = source.StackSize;
         return source.Empty;
     }
 }

@@ -92,7 +92,10 @@ public abstract class BlockEntityContainer : BlockEntity
         for (int i = 0; i < Inventory.Count; i++)
         {
             ItemSlot slot = Inventory[i];
+            ItemStack before = slot.Itemstack;
             slot.Itemstack?.Collectible.UpdateAndGetTransitionStates(Api.World, slot);
+            // A finished transition changed what the container holds.
+            if (slot.Itemstack != before) MarkDirty(true);
         }
     }
 

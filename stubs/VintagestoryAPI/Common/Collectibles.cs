@@ -112,7 +112,6 @@ public abstract class CollectibleObject : RegistryObject
             stack.Attributes["transitionstate"] = state;
         }
         float hours = (float)(now - state.GetDouble("lastUpdatedTotalHours", now));
-        state.SetDouble("lastUpdatedTotalHours", now);
         float[] fresh = ((FloatArrayAttribute)state["freshHours"]).value, span = ((FloatArrayAttribute)state["transitionHours"]).value, done = ((FloatArrayAttribute)state["transitionedHours"]).value;
         var states = new TransitionState[props.Length];
         for (int i = 0; i < props.Length; i++)
@@ -128,6 +127,8 @@ public abstract class CollectibleObject : RegistryObject
             inslot.MarkDirty();
             break;
         }
+        // Updated after the rates are taken, so a rate may look at the time since the last update.
+        state.SetDouble("lastUpdatedTotalHours", now);
         return states;
     }
 
