@@ -44,7 +44,7 @@ public partial class Game
                 case "tick": Tick(double.Parse(a[1], Inv)); break;
                 case "power": Power(Pos(a, 1), float.Parse(a[4], Inv)); break;
                 case "push": Push(Pos(a, 1), BlockFacing.FromCode(a[4]), a[5], a.Length > 6 ? int.Parse(a[6]) : 1); break;
-                case "pile": Pile(Pos(a, 1), a[4], a.Length > 5 ? int.Parse(a[5]) : 1); break;
+                case "pile": Pile(Pos(a, 1), a[4], a.Length > 5 ? int.Parse(a[5]) : 1, a.Length > 6 ? string.Join(" ", a.Skip(6)) : null); break;
                 case "show": Show(Pos(a, 1)); break;
                 case "inv": ShowInventory(); break;
                 case "drops": foreach (var d in Server.World_.Drops) Print($"drop {d.Stack.StackSize}x {d.Stack.Collectible?.Code}"); break;
@@ -83,11 +83,17 @@ public partial class Game
         return c;
     }
 
-    void Give(string code, int n, string attrsJson, bool offhand)
+    ItemStack NewStack(string code, int n, string attrsJson)
     {
         var stack = new ItemStack(Resolve(Server.World_, code), n);
         if (attrsJson != null)
             foreach (var p in JObject.Parse(attrsJson).Properties()) SetAttr(stack.Attributes, p.Name, p.Value);
+        return stack;
+    }
+
+    void Give(string code, int n, string attrsJson, bool offhand)
+    {
+        var stack = NewStack(code, n, attrsJson);
         if (offhand) serverPlayer.Offhand[0].Itemstack = stack;
         else if (!serverPlayer.TryGiveItemstack(stack)) Print("inventory full");
         Print($"gave {n}x {stack.Collectible.Code}");
@@ -293,12 +299,12 @@ public partial class Game
 
     // ---- a ground-storage pile holding a stack
 
-    void Pile(BlockPos pos, string code, int n)
+    void Pile(BlockPos pos, string code, int n, string attrsJson)
     {
         var world = Server.World_;
         world.SetBlock(world.GetBlock(new AssetLocation("game:groundstorage")).BlockId, pos);
         var be = (BlockEntityGroundStorage)world.GetBlockEntity(pos);
-        be.Inventory[0].Itemstack = new ItemStack(Resolve(world, code), n);
+        be.Inventory[0].Itemstack = NewStack(code, n, attrsJson);
         be.Inventory[0].MarkDirty();
         be.MarkDirty(true);
         Print($"pile of {n}x {code} at {pos}");
