@@ -1,6 +1,7 @@
 // Stand-in of the game engine's API, written from the mod's calls: only what the mod uses.
 // Ground storage piles: an inventory of stacks laid on the ground and the storage properties taken from them.
 using System.Text;
+using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;
 
@@ -61,6 +62,11 @@ public class BlockGroundStorage : Block
 {
     public override bool OnBlockInteractStart(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel)
         => world.BlockAccessor.GetBlockEntity(blockSel.Position) is BlockEntityGroundStorage be && be.OnPlayerInteractStart(byPlayer, blockSel);
+
+    // The help of what the selected slot holds, where it takes contained interactions.
+    public override WorldInteraction[] GetPlacedBlockInteractionHelp(IWorldAccessor world, BlockSelection selection, IPlayer forPlayer)
+        => world.BlockAccessor.GetBlockEntity(selection.Position) is BlockEntityGroundStorage be && be.GetSlotAt(selection) is ItemSlot slot
+            && slot.Itemstack?.Collectible is IContainedInteractable ci ? ci.GetContainedInteractionHelp(be, slot, forPlayer, selection) : base.GetPlacedBlockInteractionHelp(world, selection, forPlayer);
 }
 
 public class BlockEntityPitKiln : BlockEntityGroundStorage { }
