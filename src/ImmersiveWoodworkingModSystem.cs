@@ -335,7 +335,7 @@ namespace ImmersiveWoodworking
                 if (!CodeParts.Is(block?.Code, 0, "log") || !CodeParts.Is(block.Code, 1, "placed")) continue;
                 string wood = CodeParts.At(block.Code, 2);
                 if (wood == null) continue;
-                // As in the handbook: when several domains place the same species, the first block found sets its domain.
+                // When several domains place the same species, the first block found sets its domain.
                 domains.TryAdd(wood, block.Code.Domain);
                 if (block.CombustibleProps == null) nonCombustible.Add(block.Code.Domain + ":" + wood);
             }

@@ -456,16 +456,14 @@ namespace ImmersiveWoodworking
             return null;
         }
 
-        private static string WoodWord(string wood, Dictionary<string, string> domains) =>
+        private static string WoodWord(string wood, IReadOnlyDictionary<string, string> domains) =>
             WoodName.SpeciesWord(wood, domains.TryGetValue(wood, out string domain) ? domain : "game");
-
-        // Species → domain of its placed log block, built once.
-        private Dictionary<string, string> woodDomains;
 
         private Dictionary<string, string> BuildBarkSources()
         {
             BarkDropTable barkDrops = capi.ModLoader.GetModSystem<ImmersiveWoodworkingModSystem>(true).BarkDrops;
-            Dictionary<string, string> domains = WoodDomains();
+            // Species → domain of its placed log block: the mod system's map, built once.
+            IReadOnlyDictionary<string, string> domains = capi.ModLoader.GetModSystem<ImmersiveWoodworkingModSystem>(true).WoodDomains;
             var pages = new Dictionary<string, string>();
 
             foreach (var (item, kind) in BarkSourcePages)
@@ -497,28 +495,6 @@ namespace ImmersiveWoodworking
                 pages[item] = list.ToString();
             }
             return pages;
-        }
-
-        /// <summary>Maps each species to the domain of its placed log block.</summary>
-        private Dictionary<string, string> WoodDomains()
-        {
-            // The map is built on the first call and reused on every later Compose; it is never
-            // rebuilt.
-            if (woodDomains != null) return woodDomains;
-
-            woodDomains = [];
-            foreach (var block in capi.World.Blocks)
-            {
-                if (block?.Code == null) continue;
-                if (CodeParts.Is(block.Code, 0, "log") && CodeParts.Is(block.Code, 1, "placed"))
-                {
-                    string wood = CodeParts.At(block.Code, 2);
-                    // When several domains have a placed log of the same species, the first block
-                    // found sets the domain.
-                    if (wood != null && !woodDomains.ContainsKey(wood)) woodDomains[wood] = block.Code.Domain;
-                }
-            }
-            return woodDomains;
         }
 
         /// <summary>

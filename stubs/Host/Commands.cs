@@ -392,8 +392,14 @@ public partial class Game
         }
     }
 
+    // A collectible's handbook page: its texts, sections and custom content; or a custom page by its code.
     void Handbook(string code)
     {
+        if (HandbookPages.OfType<GuiHandbookTextPage>().FirstOrDefault(p => p.pageCode == code) is { } page)
+        {
+            Print($"handbook page {code}: {Lang.Get(page.Title)}\n{page.Text}");
+            return;
+        }
         var c = Resolve(Client.World_, code);
         var dsc = new StringBuilder();
         c.GetHeldItemInfo(new DummySlot(new ItemStack(c)), dsc, Client.World_, false);
@@ -401,5 +407,10 @@ public partial class Game
         var hb = c.GetBehavior<CollectibleBehaviorHandbookTextAndExtraInfo>();
         foreach (var sec in hb?.ExtraHandBookSections ?? Array.Empty<ExtraHandbookSection>())
             Print($"  {Lang.Get(sec.Title)}: {Lang.Get(sec.Text)}");
+        var comps = new List<RichTextComponentBase>();
+        foreach (var b in c.CollectibleBehaviors.OfType<ICustomHandbookPageContent>())
+            b.OnHandbookPageComposed(comps, new DummySlot(new ItemStack(c)), Client, Array.Empty<ItemStack>(), _ => true);
+        var text = string.Concat(comps.Select(x => x is RichTextComponent r ? r.DisplayText : x is SlideshowItemstackTextComponent s ? $"[{s.Itemstacks[0].GetName()}]" : ""));
+        if (text.Trim().Length > 0) Print("  " + text.Trim().Replace("\n", "\n  "));
     }
 }

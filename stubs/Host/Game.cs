@@ -98,6 +98,8 @@ public partial class Game
         loader.ApplyTags(TagId);
         side.Loader = loader;
         foreach (var s in side.Systems) s.AssetsFinalize(side);
+        // The game's handbook gives every collectible on the client its text-and-sections behaviour.
+        if (side == Client) foreach (var c in side.World_.Collectibles) c.CollectibleBehaviors = c.CollectibleBehaviors.Append(new CollectibleBehaviorHandbookTextAndExtraInfo(c)).ToArray();
         foreach (var c in side.World_.Collectibles) c.OnLoaded(side);
         foreach (var s in side.Systems) { if (side == Server) s.StartServerSide(Server); else s.StartClientSide(Client); }
     }

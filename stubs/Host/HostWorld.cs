@@ -42,7 +42,7 @@ public class HostWorld : IWorldAccessor, IBlockAccessor, ILandClaimAPI, IGameCal
     public IList<Block> Blocks => BlockList;
     public IList<Item> Items => ItemList;
     public IList<CollectibleObject> Collectibles => BlockList.Cast<CollectibleObject>().Concat(ItemList).ToList();
-    public IClientPlayer Player => Players.FirstOrDefault() as IClientPlayer;
+    public IClientPlayer Player => Side_.Game.PlayerOf(Side_) as IClientPlayer;
     public double TotalHours => StartHours + Millis / 1000.0 / Host.Game.SecondsPerGameHour;
     public int MapSizeY => 256;
 

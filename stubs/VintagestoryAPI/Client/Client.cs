@@ -260,11 +260,13 @@ public static class ColorUtil
     public static int ToRgba(int a, int r, int g, int b) => (a << 24) | (b << 16) | (g << 8) | r;
 }
 
+// Handbook text components draw nothing; they keep what they show, so a host can print it.
 public abstract class RichTextComponentBase { }
 
 public class RichTextComponent : RichTextComponentBase
 {
-    public RichTextComponent(ICoreClientAPI api, string displayText, CairoFont font) { }
+    public string DisplayText;
+    public RichTextComponent(ICoreClientAPI api, string displayText, CairoFont font) { DisplayText = displayText; }
 }
 
 public class ClearFloatTextComponent : RichTextComponentBase
@@ -274,7 +276,8 @@ public class ClearFloatTextComponent : RichTextComponentBase
 
 public class SlideshowItemstackTextComponent : RichTextComponentBase
 {
-    public SlideshowItemstackTextComponent(ICoreClientAPI capi, ItemStack[] itemstacks, double unscaledSize, EnumFloat floatType, Action<ItemStack> onStackClicked) { }
+    public ItemStack[] Itemstacks;
+    public SlideshowItemstackTextComponent(ICoreClientAPI capi, ItemStack[] itemstacks, double unscaledSize, EnumFloat floatType, Action<ItemStack> onStackClicked) { Itemstacks = itemstacks; }
 }
 
 public enum EnumFloat { Inline }

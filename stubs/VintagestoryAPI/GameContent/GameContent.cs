@@ -22,6 +22,10 @@ public class CollectibleBehaviorHandbookTextAndExtraInfo : CollectibleBehavior
 
     public CollectibleBehaviorHandbookTextAndExtraInfo(CollectibleObject collObj) : base(collObj) { }
 
+    // The sections a collectible's JSON gives under attributes.handbook.extraSections.
+    public override void OnLoaded(ICoreAPI api) =>
+        ExtraHandBookSections = collObj.Attributes?["handbook"]["extraSections"].AsObject<ExtraHandbookSection[]>();
+
     // Adds the translated heading as a text component; afterwards there is text above.
     public static void AddHeading(List<RichTextComponentBase> components, ICoreClientAPI capi, string heading, ref bool haveText)
     {
