@@ -49,15 +49,17 @@ public class ClientTests
         Assert.Null(Cache(sawmill)); Assert.Null(Cache(chopper));
     }
 
-    // J25: a right-click runs on the client first; its in-game error shows once (the server's side has none), and show prints the client's info and help.
+    // J25: a right-click runs on the client first; its in-game errors (sneak to place, a refused part) show once (the server's side has none), and show prints the client's info and help.
     [Fact]
     public void ClientShowsItsErrorOnceAndTheBlockHelp()
     {
         var w = new World();
         var output = w.Run("setblock game:rock-granite 0 0 0", "give game:log-placed-oak-ud", "give immersivewoodworking:perforatedpot-blue-raw", "select 1", "use 0 0 0 up 0.05",
-            "setblock immersivewoodworking:choppingblock 5 1 0", "select 0", "use 5 1 0 up 0.05", "show 5 1 0");
+            "setblock immersivewoodworking:choppingblock 5 1 0", "select 0", "use 5 1 0 up 0.05", "show 5 1 0",
+            "setblock immersivewoodworking:sawmill-frame-north 10 1 0", "give immersivewoodworking:sawmillblade-iron", "select 0", "use 10 1 0 up 0.05");
         Assert.Single(Regex.Matches(output, "error onlywhensneaking: Sneak to place this."));
         Assert.Contains("[client] error onlywhensneaking", output);
         Assert.Contains("info: Oak log\nhelp: Chop\nhelp: Take back [ctrl]", output);
+        Assert.Single(Regex.Matches(output, "error sawmill-need-sash: Install the sash first"));
     }
 }
