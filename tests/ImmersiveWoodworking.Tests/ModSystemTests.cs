@@ -27,7 +27,7 @@ public class ModSystemTests
     public void ToolFactorsAreNeutralWithoutAToolAndFollowTheirSwitches(string config, float tier, float metal, float sharpness, float chop)
     {
         var w = new World(config);
-        foreach (HostSide side in new[] { w.Game.Server, w.Game.Client })
+        foreach (var side in new HostSide[] { w.Game.Server, w.Game.Client })
         {
             var ms = side.GetModSystem<ImmersiveWoodworkingModSystem>();
             Assert.Equal((1f, 1f, 1f, 0f), (ms.ToolTierSpeedFactor(null), ms.SharpnessSpeedFactor(null), ms.ChopSharpnessFactor(null), ms.MetalTierBonusFraction(null)));
