@@ -358,7 +358,12 @@ public partial class Game
     }
 
     static string DumpTree(TreeAttribute tree) =>
-        "{" + string.Join(", ", Keys(tree).Where(k => !k.StartsWith("pos")).Select(k => k + "=" + (tree[k] is TreeAttribute t ? DumpTree(t) : tree[k]?.GetValue()?.ToString()))) + "}";
+        "{" + string.Join(", ", Keys(tree).Where(k => !k.StartsWith("pos")).Select(k => k + "=" + (tree[k] switch
+        {
+            TreeAttribute t => DumpTree(t),
+            ItemstackAttribute { value: ItemStack s } => $"{s.StackSize}x {s.Collectible?.Code}",
+            var v => v?.GetValue()?.ToString(),
+        }))) + "}";
 
     void ShowInventory()
     {
