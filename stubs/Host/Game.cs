@@ -67,6 +67,10 @@ public partial class Game
         Client.GetModSystem<ModSystemSurvivalHandbook>().OnInitCustomPages?.Invoke(HandbookPages);
         Server.FirePlayerJoin((ServerPlayer)serverPlayer);
         Sync();
+        foreach (var (kind, map) in new[] { ("block", Registry.BlockClasses), ("item", Registry.ItemClasses), ("block entity", Registry.BlockEntityClasses),
+            ("block entity behaviour", Registry.BlockEntityBehaviorClasses), ("collectible behaviour", Registry.CollectibleBehaviorClasses),
+            ("block behaviour", Registry.BlockBehaviorClasses), ("entity behaviour", Registry.EntityBehaviorClasses) })
+            Print($"registered {kind} classes: " + string.Join(", ", map.Where(kv => modAssemblies.Contains(kv.Value.Assembly)).Select(kv => kv.Key)));
         Print("started: " + string.Join(", ", Server.Systems.Select(s => s.GetType().Name)) + " (server); "
             + string.Join(", ", Client.Systems.Select(s => s.GetType().Name)) + " (client)");
     }
