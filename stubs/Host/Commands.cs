@@ -41,6 +41,7 @@ public partial class Game
                 case "release": Release(); break;
                 case "useheld": Use(null, null, float.Parse(a[1], Inv), null); break;
                 case "break": Break(Pos(a, 1)); break;
+                case "wrench": Wrench(Pos(a, 1), BlockFacing.FromCode(a[4]), a[5] == "left" ? 1 : a[5] == "right" ? -1 : throw new FormatException("left or right")); break;
                 case "tick": Tick(double.Parse(a[1], Inv)); break;
                 case "power": Power(Pos(a, 1), float.Parse(a[4], Inv)); break;
                 case "push": Push(Pos(a, 1), BlockFacing.FromCode(a[4]), a[5], a.Length > 6 ? int.Parse(a[6]) : 1); break;
@@ -282,6 +283,17 @@ public partial class Game
         var block = world.GetBlock(pos);
         Print($"break {block.Code} at {pos}");
         block.OnBlockBroken(world, pos, serverPlayer);
+    }
+
+    // ---- the held wrench clicked on a block face turns a block that can be turned: right-click -1, left-click +1
+
+    void Wrench(BlockPos pos, BlockFacing face, int dir)
+    {
+        var world = Server.World_;
+        if (serverPlayer.ActiveHotbarSlot.Itemstack?.Collectible.FirstCodePart() != "wrench") { Print("no wrench in hand"); return; }
+        if (world.GetBlock(pos) is IWrenchOrientable turnable)
+            turnable.Rotate(serverPlayer.Entity, new BlockSelection { Position = pos.Copy(), Face = face, HitPosition = HitPosition(face, null) }, dir);
+        Print($"wrench: {world.GetBlock(pos).Code} at {pos}");
     }
 
     // ---- a hopper feeding the block from a face
