@@ -1,5 +1,6 @@
 // Stand-in of the game engine's API, written from the mod's calls: only what the mod uses.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
 
@@ -12,16 +13,17 @@ public static class GlobalConstants
 }
 
 // Translations per language code, keyed "domain:key"; a key given without a domain is in the "game" domain.
-// A host fills them with Load. Lookups of a key no table holds give back the key.
+// A host fills them with Load. Lookups of a key no table holds give back the key. The tables are shared by every
+// game in the process (several at once in a test run), so they take concurrent loads.
 public static class Lang
 {
     const string DefaultLanguage = "en";
-    static readonly Dictionary<string, Dictionary<string, string>> byLanguage = new();
+    static readonly ConcurrentDictionary<string, ConcurrentDictionary<string, string>> byLanguage = new();
 
     // Adds (or replaces) translations of one language; keys without a domain go to "game".
     public static void Load(IDictionary<string, string> translations, string languageCode = DefaultLanguage)
     {
-        if (!byLanguage.TryGetValue(languageCode, out var table)) byLanguage[languageCode] = table = new Dictionary<string, string>();
+        var table = byLanguage.GetOrAdd(languageCode, _ => new ConcurrentDictionary<string, string>());
         foreach (var kv in translations) table[WithDomain(kv.Key)] = kv.Value;
     }
 
