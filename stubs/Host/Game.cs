@@ -90,7 +90,7 @@ public partial class Game
         foreach (var s in side.Systems) s.AssetsLoaded(side);
         // The client gets its block and item types from the server, as in the game: built from the server's
         // (possibly switched-off) assets, with what the server changed on them at AssetsFinalize.
-        var loader = TypeLoader.Load(side == Client ? Server.Assets_ : side.Assets_, Registry, side, out var blocks, out var items, side.Side, LoadedModIds, w => side.Warning("{0}", w));
+        var loader = TypeLoader.Load(side == Client ? Server.Assets_ : side.Assets_, Registry, out var blocks, out var items, LoadedModIds, w => side.Warning("{0}", w));
         side.World_.BlockList = blocks; side.World_.ItemList = items;
         if (side == Client)
             foreach (var c in side.World_.Collectibles)

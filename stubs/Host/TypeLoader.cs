@@ -32,97 +32,55 @@ public class ClassRegistry
 
     public ClassRegistry()
     {
-        BlockClasses["Block"] = typeof(Block);
         BlockClasses["BlockGroundStorage"] = typeof(BlockGroundStorage);
-        ItemClasses["Item"] = typeof(Item);
         CollectibleBehaviorClasses["GroundStorable"] = typeof(CollectibleBehaviorGroundStorable);
-        BlockBehaviorClasses["Reinforcable"] = typeof(BlockBehaviorReinforcable);
         BlockBehaviorClasses["HeatSource"] = typeof(HostBlockBehaviorHeatSource);
         BlockBehaviorClasses["HorizontalOrientable"] = typeof(HostBlockBehaviorHorizontalOrientable);
         BlockBehaviorClasses["Unplaceable"] = typeof(HostBlockBehaviorUnplaceable);
         BlockEntityClasses["GroundStorage"] = typeof(BlockEntityGroundStorage);
-        BlockEntityClasses["PitKiln"] = typeof(BlockEntityPitKiln);
     }
 
-    public void RegisterBlockClass(string name, Type type) => Add(BlockClasses, name, type, typeof(Block));
-    public void RegisterItemClass(string name, Type type) => Add(ItemClasses, name, type, typeof(Item));
-    public void RegisterBlockEntityClass(string name, Type type) => Add(BlockEntityClasses, name, type, typeof(BlockEntity));
-    public void RegisterBlockEntityBehaviorClass(string name, Type type) => Add(BlockEntityBehaviorClasses, name, type, typeof(BlockEntityBehavior));
-    public void RegisterCollectibleBehaviorClass(string name, Type type) => Add(CollectibleBehaviorClasses, name, type, typeof(CollectibleBehavior));
-    public void RegisterBlockBehaviorClass(string name, Type type) => Add(BlockBehaviorClasses, name, type, typeof(BlockBehavior));
-    public void RegisterEntityBehaviorClass(string name, Type type) => Add(EntityBehaviorClasses, name, type, typeof(EntityBehavior));
-
-    static void Add(Dictionary<string, Type> map, string name, Type type, Type baseType)
-    {
-        if (string.IsNullOrEmpty(name)) throw new ArgumentException("A class needs a name.", nameof(name));
-        if (type == null || !baseType.IsAssignableFrom(type))
-            throw new ArgumentException($"{type?.FullName ?? "null"} registered as '{name}' is not a {baseType.Name}.", nameof(type));
-        map[name] = type;
-    }
+    public void RegisterBlockClass(string name, Type type) => BlockClasses[name] = type;
+    public void RegisterItemClass(string name, Type type) => ItemClasses[name] = type;
+    public void RegisterBlockEntityClass(string name, Type type) => BlockEntityClasses[name] = type;
+    public void RegisterBlockEntityBehaviorClass(string name, Type type) => BlockEntityBehaviorClasses[name] = type;
+    public void RegisterCollectibleBehaviorClass(string name, Type type) => CollectibleBehaviorClasses[name] = type;
+    public void RegisterBlockBehaviorClass(string name, Type type) => BlockBehaviorClasses[name] = type;
+    public void RegisterEntityBehaviorClass(string name, Type type) => EntityBehaviorClasses[name] = type;
 
     public Type BlockEntityType(string name) => name != null && BlockEntityClasses.TryGetValue(name, out var t) ? t : null;
     public Type BlockEntityBehaviorType(string name) => name != null && BlockEntityBehaviorClasses.TryGetValue(name, out var t) ? t : null;
     public Type EntityBehaviorType(string name) => name != null && EntityBehaviorClasses.TryGetValue(name, out var t) ? t : null;
-
-    /// <summary>A new block entity of the registered class, or null when the name is not registered.</summary>
-    public BlockEntity CreateBlockEntity(string name)
-        => BlockEntityType(name) is Type t ? (BlockEntity)Activator.CreateInstance(t) : null;
-
-    /// <summary>A new block entity behaviour of the registered class for the block entity (its (BlockEntity)
-    /// constructor), or null when the name is not registered.</summary>
-    public BlockEntityBehavior CreateBlockEntityBehavior(string name, BlockEntity blockEntity)
-        => BlockEntityBehaviorType(name) is Type t ? (BlockEntityBehavior)Activator.CreateInstance(t, blockEntity) : null;
-
-    /// <summary>A new entity behaviour of the registered class for the entity (its (Entity) constructor), or null
-    /// when the name is not registered.</summary>
-    public EntityBehavior CreateEntityBehavior(string name, Entity entity)
-        => EntityBehaviorType(name) is Type t ? (EntityBehavior)Activator.CreateInstance(t, entity) : null;
 }
 
 /// <summary>
-/// Loads the block and item types of one side. Usage:
-/// <code>var loader = TypeLoader.Load(assets, registry, api, out var blocks, out var items);</code>
-/// then, once the world can look up collectibles, <c>loader.ResolveStacks(world)</c> (drops, transitioned stacks,
-/// creative stacks). OnLoaded is not called here.
-/// blocks[i].BlockId == i, blocks[0] is game:air; items carry ItemId 1.. in list order (no placeholder at index 0).
-/// Patches are applied to parsed copies kept by this loader; the assets' bytes are left as they are, so loading
-/// again (the other side) applies them once more to fresh copies.
+/// Loads the block and item types of one side: <c>TypeLoader.Load(...)</c>, then, once the world can look up
+/// collectibles, <c>ResolveStacks(world)</c>. blocks[i].BlockId == i, blocks[0] is game:air; items carry ItemId 1..
+/// Patches are applied to parsed copies kept by this loader; the assets' bytes are left as they are.
 /// </summary>
 public sealed class TypeLoader
 {
-    public static readonly string[] DefaultLoadedMods = { "game", "creative", "survival", "immersivewoodworking" };
-
     readonly HostAssets assets;
     readonly ClassRegistry registry;
-    readonly EnumAppSide side;
     readonly HashSet<string> loadedMods;
     readonly Action<string> log;
     readonly Dictionary<AssetLocation, JToken> json = new();
     readonly List<(JsonItemStack stack, string source, Action<ItemStack> onResolved)> pendingStacks = new();
 
-    /// <summary>Every warning the load gave (also passed to the log delegate).</summary>
-    public readonly List<string> Warnings = new();
-    /// <summary>Patch operations applied, and those skipped (disabled, dependsOn, side) or failed.</summary>
-    public int PatchesApplied, PatchesSkipped, PatchesFailed;
-
-    TypeLoader(HostAssets assets, ClassRegistry registry, EnumAppSide side, IEnumerable<string> loadedModIds, Action<string> log)
+    TypeLoader(HostAssets assets, ClassRegistry registry, IEnumerable<string> loadedModIds, Action<string> log)
     {
-        this.assets = assets ?? throw new ArgumentNullException(nameof(assets));
-        this.registry = registry ?? throw new ArgumentNullException(nameof(registry));
-        this.side = side;
-        loadedMods = new HashSet<string>(loadedModIds ?? DefaultLoadedMods, StringComparer.OrdinalIgnoreCase);
+        this.assets = assets;
+        this.registry = registry;
+        loadedMods = new HashSet<string>(loadedModIds, StringComparer.OrdinalIgnoreCase);
         this.log = log;
     }
 
-    /// <summary>
-    /// Applies every domain's patches, then builds the blocks and items of <paramref name="side"/>.
-    /// <paramref name="loadedModIds"/> are the mod ids patches may depend on (default: game, creative, survival and this
-    /// mod); <paramref name="log"/> receives each warning. The api is not touched (OnLoaded is the caller's step).
-    /// </summary>
-    public static TypeLoader Load(HostAssets assets, ClassRegistry reg, ICoreAPI api, out List<Block> blocks, out List<Item> items,
-        EnumAppSide side = EnumAppSide.Server, IEnumerable<string> loadedModIds = null, Action<string> log = null)
+    /// <summary>Applies every patch (dependsOn checked against <paramref name="loadedModIds"/>), then builds the blocks
+    /// and items; <paramref name="log"/> receives each warning.</summary>
+    public static TypeLoader Load(HostAssets assets, ClassRegistry reg, out List<Block> blocks, out List<Item> items,
+        IEnumerable<string> loadedModIds, Action<string> log)
     {
-        var loader = new TypeLoader(assets, reg, side, loadedModIds, log);
+        var loader = new TypeLoader(assets, reg, loadedModIds, log);
         loader.ApplyPatches();
         loader.BuildAll(out blocks, out items);
         return loader;
@@ -139,11 +97,9 @@ public sealed class TypeLoader
         return JToken.ReadFrom(reader, LoadSettings);
     }
 
-    /// <summary>The asset's JSON as this loader sees it (with patches applied), or null when missing or unparsable.
-    /// The token is this loader's copy: reading is fine, changing it changes what later builds see.</summary>
+    /// <summary>The asset's JSON as this loader sees it (patches applied; this loader's copy), or null when missing or unparsable.</summary>
     public JToken PatchedJson(AssetLocation location)
     {
-        if (location == null) return null;
         if (json.TryGetValue(location, out var token)) return token;
         var asset = assets.Find(location);
         if (asset == null) return null;
@@ -158,9 +114,7 @@ public sealed class TypeLoader
     // Each distinct message once: a type's problem is told once, not once per variant.
     void Warn(string message)
     {
-        if (!warned.Add(message)) return;
-        Warnings.Add(message);
-        log?.Invoke(message);
+        if (warned.Add(message)) log?.Invoke(message);
     }
 
     // The type file being built, named in its warnings instead of each variant's code.
@@ -170,75 +124,34 @@ public sealed class TypeLoader
 
     // ------------------------------------------------------------------ patches
 
-    /// <summary>Applies the patch files under every domain's patches/ folder, in domain then path order.</summary>
+    /// <summary>Applies the "add" patches under every domain's patches/ folder, in domain then path order.</summary>
     void ApplyPatches()
     {
-        foreach (var asset in assets.Many("patches/").Where(a => a.Location.Path.EndsWith(".json", StringComparison.OrdinalIgnoreCase)).OrderBy(a => a.Location, AssetOrder.Instance))
+        foreach (var asset in assets.Many("patches/").Where(a => a.Location.Path.EndsWith(".json", StringComparison.OrdinalIgnoreCase)))
         {
             JToken root;
             try { root = ParseJson(asset.ToText()); }
             catch (Exception e) { Warn($"Patch file {asset.Location} is not valid JSON: {e.Message}"); continue; }
-            IEnumerable<JToken> ops = root is JArray arr ? arr : new[] { root };
             int index = 0;
-            foreach (var op in ops)
+            foreach (var op in (IEnumerable<JToken>)(root as JArray) ?? new[] { root })
             {
-                if (op is JObject patch) ApplyPatch(patch, asset.Location, index);
+                if (op is JObject patch) ApplyPatch(patch, $"patch {index} of {asset.Location}");
                 index++;
             }
         }
     }
 
-    void ApplyPatch(JObject patch, AssetLocation source, int index)
+    void ApplyPatch(JObject patch, string where)
     {
-        string where = $"patch {index} of {source}";
-        if (Prop(patch, "enabled") is JValue en && en.Type == JTokenType.Boolean && !(bool)en) { PatchesSkipped++; return; }
-        if (!DependenciesMet(patch) || !SideMatches(patch)) { PatchesSkipped++; return; }
-        if (Prop(patch, "condition") != null) Warn($"{where}: 'condition' is not evaluated by the host; applied unconditionally.");
-
-        string op = ((string)Prop(patch, "op") ?? "").ToLowerInvariant();
-        string path = (string)Prop(patch, "path");
-        string file = (string)Prop(patch, "file");
-        if (string.IsNullOrEmpty(file) || path == null) { Warn($"{where}: needs 'file' and 'path'."); PatchesFailed++; return; }
-
-        var target = new AssetLocation(file);
-        if (!target.Path.EndsWith(".json", StringComparison.OrdinalIgnoreCase) && !target.Path.Contains('*')) target.Path += ".json";
-        var targets = target.Path.Contains('*')
-            ? assets.Many("", target.Domain).Where(a => WildcardMatch(target.Path, a.Location.Path)).Select(a => a.Location).ToList()
-            : new List<AssetLocation> { target };
-        if (targets.Count == 0) { Warn($"{where}: no asset matches {target}."); PatchesFailed++; return; }
-
-        foreach (var loc in targets)
-        {
-            JToken doc = PatchedJson(loc);
-            if (doc == null) { Warn($"{where}: target {loc} not found."); PatchesFailed++; continue; }
-            try
-            {
-                JToken result = JsonPatch.Apply(doc, op, path, Prop(patch, "value"), (string)Prop(patch, "frompath") ?? (string)Prop(patch, "fromPath"));
-                json[loc] = result;
-                PatchesApplied++;
-            }
-            catch (Exception e) { Warn($"{where}: {op} {path} on {loc} failed: {e.Message}"); PatchesFailed++; }
-        }
-    }
-
-    bool DependenciesMet(JObject patch)
-    {
-        if (Prop(patch, "dependsOn") is not JArray deps) return true;
-        foreach (var dep in deps.OfType<JObject>())
-        {
-            string modid = (string)Prop(dep, "modid");
-            bool invert = Prop(dep, "invert") is JValue v && v.Type == JTokenType.Boolean && (bool)v;
-            if (modid == null) continue;
-            if (loadedMods.Contains(modid) == invert) return false;
-        }
-        return true;
-    }
-
-    bool SideMatches(JObject patch)
-    {
-        string s = (string)Prop(patch, "side");
-        if (string.IsNullOrEmpty(s) || !Enum.TryParse<EnumAppSide>(s, true, out var want)) return true;
-        return want == EnumAppSide.Universal || want == side;
+        if (Prop(patch, "enabled") is JValue en && en.Type == JTokenType.Boolean && !(bool)en) return;
+        if (Prop(patch, "dependsOn") is JArray deps && deps.OfType<JObject>().Any(d => (string)Prop(d, "modid") is string id && !loadedMods.Contains(id))) return;
+        string op = (string)Prop(patch, "op"), path = (string)Prop(patch, "path"), file = (string)Prop(patch, "file");
+        if (string.IsNullOrEmpty(file) || path == null) { Warn($"{where}: needs 'file' and 'path'."); return; }
+        var loc = new AssetLocation(file);
+        JToken doc = PatchedJson(loc);
+        if (doc == null) { Warn($"{where}: target {loc} not found."); return; }
+        try { JsonPatch.Add(doc, op, path, Prop(patch, "value")); }
+        catch (Exception e) { Warn($"{where}: {op} {path} on {loc} failed: {e.Message}"); }
     }
 
     // ------------------------------------------------------------------ types
@@ -248,10 +161,7 @@ public sealed class TypeLoader
         blocks = new List<Block>();
         items = new List<Item>();
         Block air = null;
-        var blockTypes = TypeFiles("blocktypes/");
-        var itemTypes = TypeFiles("itemtypes/");
-
-        foreach (var (loc, type) in blockTypes)
+        foreach (var (loc, type) in TypeFiles("blocktypes/"))
             foreach (var (code, variant, resolved) in Expand(loc, type))
             {
                 (currentFile, currentType) = (loc, (string)Prop(type, "code"));
@@ -264,7 +174,7 @@ public sealed class TypeLoader
         blocks.Insert(0, air);
         for (int i = 0; i < blocks.Count; i++) blocks[i].BlockId = i;
 
-        foreach (var (loc, type) in itemTypes)
+        foreach (var (loc, type) in TypeFiles("itemtypes/"))
             foreach (var (code, variant, resolved) in Expand(loc, type))
             {
                 (currentFile, currentType) = (loc, (string)Prop(type, "code"));
@@ -283,18 +193,16 @@ public sealed class TypeLoader
             Warn($"{g.Count()} {kind}s have the code {g.Key}; lookups find the first.");
     }
 
-    /// <summary>Every enabled type object in the folder: a file holds one type (or an array of them).</summary>
+    /// <summary>Every type object in the folder: a file holds one type (or an array of them).</summary>
     List<(AssetLocation, JObject)> TypeFiles(string folder)
     {
         var list = new List<(AssetLocation, JObject)>();
-        foreach (var asset in assets.Many(folder).Where(a => a.Location.Path.EndsWith(".json", StringComparison.OrdinalIgnoreCase)).OrderBy(a => a.Location, AssetOrder.Instance))
+        foreach (var asset in assets.Many(folder).Where(a => a.Location.Path.EndsWith(".json", StringComparison.OrdinalIgnoreCase)))
         {
             JToken root = PatchedJson(asset.Location);
-            IEnumerable<JToken> types = root is JArray arr ? arr : new[] { root };
-            foreach (var t in types)
+            foreach (var t in (IEnumerable<JToken>)(root as JArray) ?? new[] { root })
             {
                 if (t is not JObject obj) continue;
-                if (Prop(obj, "enabled") is JValue en && en.Type == JTokenType.Boolean && !(bool)en) continue;
                 if ((string)Prop(obj, "code") == null) { Warn($"{asset.Location} has a type without a code; skipped."); continue; }
                 list.Add((asset.Location, obj));
             }
@@ -302,42 +210,24 @@ public sealed class TypeLoader
         return list;
     }
 
-    /// <summary>One (code, variant, resolved JSON) per variant: the groups multiplied (or added), skipVariants and
-    /// allowedVariants applied, then the *ByType keys resolved and {group} placeholders filled for that code.</summary>
+    /// <summary>One (code, variant, resolved JSON) per variant: the groups multiplied, skipVariants applied, then the
+    /// *ByType keys resolved and {group} placeholders filled for that code.</summary>
     IEnumerable<(AssetLocation code, Dictionary<string, string> variant, JObject resolved)> Expand(AssetLocation file, JObject type)
     {
-        string domain = file.Domain;
         string baseCode = (string)Prop(type, "code");
         var combos = new List<List<(string group, string state)>> { new() };
-        if (Prop(type, "variantgroups") is JArray groups)
+        foreach (var g in (Prop(type, "variantgroups") as JArray)?.OfType<JObject>() ?? Enumerable.Empty<JObject>())
         {
-            var added = new List<List<(string, string)>>();
-            foreach (var g in groups.OfType<JObject>())
-            {
-                string gcode = (string)Prop(g, "code");
-                var states = GroupStates(g, file);
-                string combine = ((string)Prop(g, "combine") ?? "multiply").ToLowerInvariant();
-                if (combine == "add")
-                    foreach (var s in states) added.Add(new List<(string, string)> { (gcode, s) });
-                else
-                {
-                    if (combine != "multiply") Warn($"{file}: variant group '{gcode}' combine '{combine}' is read as multiply.");
-                    combos = combos.SelectMany(c => states.Select(s => new List<(string, string)>(c) { (gcode, s) })).ToList();
-                }
-            }
-            if (added.Count > 0)
-                combos = groups.OfType<JObject>().Any(g => ((string)Prop(g, "combine") ?? "multiply").ToLowerInvariant() != "add")
-                    ? combos.Concat(added).ToList() : added;
+            string gcode = (string)Prop(g, "code");
+            var states = GroupStates(g, file);
+            combos = combos.SelectMany(c => states.Select(s => new List<(string, string)>(c) { (gcode, s) })).ToList();
         }
 
         var skip = Patterns(Prop(type, "skipVariants"));
-        var allowed = Patterns(Prop(type, "allowedVariants"));
         foreach (var combo in combos)
         {
-            string path = baseCode + string.Concat(combo.Select(p => "-" + p.state));
-            var code = baseCode.Contains(':') ? new AssetLocation(path) : new AssetLocation(domain, path);
-            if (skip.Any(p => CodeMatch(p, code, domain))) continue;
-            if (allowed.Count > 0 && !allowed.Any(p => CodeMatch(p, code, domain))) continue;
+            var code = new AssetLocation(file.Domain, baseCode + string.Concat(combo.Select(p => "-" + p.state)));
+            if (skip.Any(p => WildcardMatch(p, code.Path))) continue;
             var variant = new Dictionary<string, string>();
             foreach (var (g, s) in combo) variant[g] = s;
             var resolved = (JObject)type.DeepClone();
@@ -347,14 +237,12 @@ public sealed class TypeLoader
         }
     }
 
+    // A group's "states", or the variant codes of its "loadFromProperties" world properties.
     List<string> GroupStates(JObject group, AssetLocation file)
     {
         var states = new List<string>();
         if (Prop(group, "states") is JArray arr) states.AddRange(arr.Select(s => (string)s));
-        var fromProps = new List<string>();
-        if (Prop(group, "loadFromProperties") is JValue one) fromProps.Add((string)one);
-        if (Prop(group, "loadFromPropertiesCombine") is JArray many) fromProps.AddRange(many.Select(s => (string)s));
-        foreach (string p in fromProps)
+        if ((string)Prop(group, "loadFromProperties") is string p)
         {
             var loc = new AssetLocation(p);
             loc = new AssetLocation(loc.Domain, "worldproperties/" + loc.Path + ".json");
@@ -367,54 +255,20 @@ public sealed class TypeLoader
 
     static List<string> Patterns(JToken token) => token is JArray a ? a.Select(t => (string)t).Where(s => s != null).ToList() : new List<string>();
 
-    /// <summary>A code pattern ("*" wildcards, "@" regex) against a full code; a pattern without a domain takes the file's.</summary>
-    static bool CodeMatch(string pattern, AssetLocation code, string defaultDomain)
-    {
-        int colon = pattern.IndexOf(':');
-        if (colon >= 0 && !pattern.StartsWith("@"))
-        {
-            if (!string.Equals(pattern.Substring(0, colon), code.Domain, StringComparison.OrdinalIgnoreCase)) return false;
-            pattern = pattern.Substring(colon + 1);
-        }
-        else if (!string.Equals(defaultDomain, code.Domain, StringComparison.OrdinalIgnoreCase)) return false;
-        return WildcardMatch(pattern, code.Path);
-    }
+    /// <summary>"*" matches any run of characters. Case-insensitive.</summary>
+    static bool WildcardMatch(string pattern, string text)
+        => Regex.IsMatch(text, "^" + Regex.Escape(pattern).Replace("\\*", ".*") + "$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
 
-    /// <summary>"*" matches any run of characters; a leading "@" makes the rest a regular expression. Case-insensitive.</summary>
-    public static bool WildcardMatch(string pattern, string text)
+    /// <summary>Each top-level "xByType": { pattern: value } becomes "x": the first value whose pattern matches the code's
+    /// path; no match leaves "x" out.</summary>
+    static void ResolveByType(JObject obj, AssetLocation code)
     {
-        if (pattern == null || text == null) return false;
-        if (pattern.StartsWith("@")) return Regex.IsMatch(text, "^(" + pattern.Substring(1) + ")$", RegexOptions.IgnoreCase);
-        if (!pattern.Contains('*')) return string.Equals(pattern, text, StringComparison.OrdinalIgnoreCase);
-        return Regex.IsMatch(text, "^" + Regex.Escape(pattern).Replace("\\*", ".*") + "$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
-    }
-
-    /// <summary>At any depth, "xByType": { pattern: value } becomes "x": the first value whose pattern matches the code
-    /// (path, or domain:path when the pattern names a domain); no match leaves "x" out.</summary>
-    static void ResolveByType(JToken token, AssetLocation code)
-    {
-        if (token is JObject obj)
+        foreach (var prop in obj.Properties().Where(p => p.Name.Length > 6 && p.Name.EndsWith("ByType", StringComparison.OrdinalIgnoreCase)).ToList())
         {
-            foreach (var prop in obj.Properties().ToList())
-            {
-                if (prop.Name.Length > 6 && prop.Name.EndsWith("ByType", StringComparison.OrdinalIgnoreCase))
-                {
-                    string name = prop.Name.Substring(0, prop.Name.Length - 6);
-                    prop.Remove();
-                    if (prop.Value is not JObject cases) continue;
-                    JProperty hit = cases.Properties().FirstOrDefault(c => c.Name.Contains(':') && !c.Name.StartsWith("@")
-                        ? WildcardMatch(c.Name.Substring(c.Name.IndexOf(':') + 1), code.Path) && string.Equals(c.Name.Substring(0, c.Name.IndexOf(':')), code.Domain, StringComparison.OrdinalIgnoreCase)
-                        : WildcardMatch(c.Name, code.Path));
-                    if (hit == null) continue;
-                    JToken value = hit.Value.DeepClone();
-                    ResolveByType(value, code);
-                    obj[name] = value;
-                }
-                else ResolveByType(prop.Value, code);
-            }
+            prop.Remove();
+            if ((prop.Value as JObject)?.Properties().FirstOrDefault(c => WildcardMatch(c.Name, code.Path)) is JProperty hit)
+                obj[prop.Name.Substring(0, prop.Name.Length - 6)] = hit.Value.DeepClone();
         }
-        else if (token is JArray arr)
-            foreach (var t in arr) ResolveByType(t, code);
     }
 
     /// <summary>"{group}" in every string value becomes the variant's state of that group.</summary>
@@ -439,9 +293,7 @@ public sealed class TypeLoader
     // Keys read by hand (or not properties of the collectible); the rest map onto same-named stand-in fields.
     static readonly HashSet<string> HandledKeys = new(StringComparer.OrdinalIgnoreCase)
     {
-        "code", "class", "enabled", "variantgroups", "skipVariants", "allowedVariants", "behaviors", "entityBehaviors",
-        "drops", "creativeinventory", "creativeinventoryStacks", "attributes", "id", "blockId", "itemId", "variant", "tags",
-        "api", "collectibleBehaviors", "blockBehaviors", "itemClass",
+        "code", "class", "variantgroups", "skipVariants", "behaviors", "entityBehaviors", "drops", "creativeinventory", "attributes", "tags",
     };
 
     Block CreateBlock(AssetLocation file, AssetLocation code, Dictionary<string, string> variant, JObject json)
@@ -463,10 +315,10 @@ public sealed class TypeLoader
             var list = new List<BlockDropItemStack>();
             foreach (var d in drops.OfType<JObject>())
             {
-                var js = ToObject<JsonItemStack>(d, file.Domain, code);
+                var js = ToObject<JsonItemStack>(d, file.Domain);
                 if (js?.Code == null) continue;
                 var drop = new BlockDropItemStack();
-                if (Prop(d, "quantity") is JObject q) drop.Quantity = ToObject<NatFloat>(q, file.Domain, code) ?? NatFloat.One;
+                if (Prop(d, "quantity") is JObject q) drop.Quantity = ToObject<NatFloat>(q, file.Domain) ?? NatFloat.One;
                 list.Add(drop);
                 pendingStacks.Add((js, $"drop of {code}", s => drop.ResolvedItemstack = s));
             }
@@ -507,33 +359,22 @@ public sealed class TypeLoader
         }
 
         if (Prop(json, "creativeinventory") is JObject tabs)
-            obj.CreativeInventoryTabs = tabs.Properties()
-                .Where(t => Patterns(t.Value).Any(p => CodeMatch(p, code, file.Domain)))
-                .Select(t => t.Name).ToArray();
-        if (Prop(json, "creativeinventoryStacks") is JArray cstacks)
-        {
-            obj.CreativeInventoryStacks = ToObject<Vintagestory.API.Common.CreativeTabAndStackList[]>(cstacks, file.Domain, code);
-            foreach (var list in obj.CreativeInventoryStacks ?? Array.Empty<Vintagestory.API.Common.CreativeTabAndStackList>())
-                foreach (var s in list.Stacks ?? Array.Empty<JsonItemStack>())
-                    pendingStacks.Add((s, $"creative stack of {code}", null));
-        }
+            obj.CreativeInventoryTabs = tabs.Properties().Where(t => Patterns(t.Value).Any(p => WildcardMatch(p, code.Path))).Select(t => t.Name).ToArray();
         foreach (var tp in obj.TransitionableProps ?? Array.Empty<TransitionableProperties>())
             if (tp?.TransitionedStack != null) pendingStacks.Add((tp.TransitionedStack, $"transitioned stack of {code}", null));
 
-        if (Prop(json, "tags") is JArray tags) CollectibleTags[obj] = tags.Select(t => (string)t).Where(t => !string.IsNullOrEmpty(t)).ToArray();
+        if (Prop(json, "tags") is JArray tags) collectibleTags[obj] = tags.Select(t => (string)t).Where(t => !string.IsNullOrEmpty(t)).ToArray();
 
-        CreateBehaviors(obj, code, Prop(json, "behaviors") as JArray);
+        CreateBehaviors(obj, Prop(json, "behaviors") as JArray);
     }
 
-    /// <summary>The "tags" names each collectible's JSON gave (the stand-in's TagSet holds ids, which a tag registry
-    /// hands out: see <see cref="ApplyTags"/>).</summary>
-    public readonly Dictionary<CollectibleObject, string[]> CollectibleTags = new();
+    /// <summary>The "tags" names each collectible's JSON gave; <see cref="ApplyTags"/> turns them into ids.</summary>
+    readonly Dictionary<CollectibleObject, string[]> collectibleTags = new();
 
-    /// <summary>Sets each tagged collectible's Tags from its tag names, with the ids the given registry function
-    /// gives a name.</summary>
+    /// <summary>Sets each tagged collectible's Tags, with the ids the given registry function gives a name.</summary>
     public void ApplyTags(Func<string, int> tagId)
     {
-        foreach (var (obj, names) in CollectibleTags) obj.Tags = new TagSet(names.Select(tagId).ToArray());
+        foreach (var (obj, names) in collectibleTags) obj.Tags = new TagSet(names.Select(tagId).ToArray());
     }
 
     // Public writable fields and properties declared by the stand-in's types (not the mod's subclasses).
@@ -560,14 +401,12 @@ public sealed class TypeLoader
 
     /// <summary>"behaviors": [{ "name", "properties" }]: a block behaviour goes into a block's BlockBehaviors and its
     /// CollectibleBehaviors, a collectible behaviour into CollectibleBehaviors only; JSON order is kept.</summary>
-    void CreateBehaviors(CollectibleObject obj, AssetLocation code, JArray list)
+    void CreateBehaviors(CollectibleObject obj, JArray list)
     {
         var all = new List<CollectibleBehavior>();
-        var blockOnes = new List<BlockBehavior>();
         foreach (var entry in list?.OfType<JObject>() ?? Enumerable.Empty<JObject>())
         {
             string name = (string)Prop(entry, "name");
-            if (Prop(entry, "enabled") is JValue en && en.Type == JTokenType.Boolean && !(bool)en) continue;
             JToken propsToken = Prop(entry, "properties");
             var props = new JsonObject(propsToken?.Type == JTokenType.Null ? null : propsToken);
             Type type = null;
@@ -582,10 +421,9 @@ public sealed class TypeLoader
             try { Initialize(behavior, props); }
             catch (Exception e) { WarnType($"behaviour '{name}' Initialize failed: {e.InnerException?.Message ?? e.Message}"); }
             all.Add(behavior);
-            if (behavior is BlockBehavior b) blockOnes.Add(b);
         }
         obj.CollectibleBehaviors = all.ToArray();
-        if (obj is Block block) block.BlockBehaviors = blockOnes.ToArray();
+        if (obj is Block block) block.BlockBehaviors = all.OfType<BlockBehavior>().ToArray();
     }
 
     // The constructor taking the collectible (Block for block behaviours), as the game calls it.
@@ -622,59 +460,31 @@ public sealed class TypeLoader
         block.BlockEntityBehaviors = types.ToArray();
     }
 
-    /// <summary>A new block entity of the block's entityClass (null when it has none or it is not registered), with
-    /// the block's registered entity behaviours created by their (BlockEntity) constructor and added to Behaviors in
-    /// JSON order. Pos and Initialize are the caller's; each behaviour's properties are in Block.BlockEntityBehaviors.</summary>
-    public BlockEntity CreateBlockEntity(Block block)
+    /// <summary>Resolves the JSON item stacks the types named (drops, transitioned stacks) against the world's
+    /// collectibles; call once the world can look blocks and items up.</summary>
+    public void ResolveStacks(IWorldAccessor world)
     {
-        var be = registry.CreateBlockEntity(block?.EntityClass);
-        if (be == null) return null;
-        be.Block = block;
-        foreach (var t in block.BlockEntityBehaviors ?? Array.Empty<BlockEntityBehaviorType>())
-            if (registry.CreateBlockEntityBehavior(t.Name, be) is BlockEntityBehavior b) be.Behaviors.Add(b);
-        return be;
-    }
-
-    /// <summary>Resolves the JSON item stacks the types named (drops, transitioned stacks, creative stacks) against the
-    /// world's collectibles; call once the world can look blocks and items up. Returns how many did not resolve.</summary>
-    public int ResolveStacks(IWorldAccessor world)
-    {
-        int missing = 0;
         foreach (var (stack, source, onResolved) in pendingStacks)
         {
             bool ok;
             try { ok = stack.Resolve(world, source, false); }
             catch (Exception e) { Warn($"{source}: {e.Message}"); ok = false; }
-            if (!ok) { missing++; Warn($"{source}: {stack.Type.ToString().ToLowerInvariant()} {stack.Code} not found."); }
+            if (!ok) Warn($"{source}: {stack.Type.ToString().ToLowerInvariant()} {stack.Code} not found.");
             onResolved?.Invoke(ok ? stack.ResolvedItemstack : null);
         }
-        return missing;
     }
 
     // ------------------------------------------------------------------ entity types
 
-    /// <summary>The behaviours an entity type file (e.g. game:entities/humanoid/player.json, patched) gives one side:
-    /// its "client"/"server" "behaviors" entries as (code, whole entry as properties).</summary>
-    public List<(string code, JsonObject properties)> EntityBehaviors(AssetLocation entityFile, EnumAppSide forSide)
-    {
-        var result = new List<(string, JsonObject)>();
-        if (PatchedJson(entityFile) is not JObject root) return result;
-        string key = forSide == EnumAppSide.Client ? "client" : "server";
-        if (Prop(root, key) is JObject sideObj && Prop(sideObj, "behaviors") is JArray list)
-            foreach (var e in list.OfType<JObject>())
-            {
-                string code = (string)Prop(e, "code") ?? (string)Prop(e, "name");
-                if (code != null) result.Add((code, new JsonObject(e)));
-            }
-        return result;
-    }
-
-    /// <summary>Creates the registered entity behaviours an entity type file lists for a side, with the (Entity)
-    /// constructor; unregistered codes (the game's own behaviours) are left out.</summary>
+    /// <summary>Creates the registered entity behaviours an entity type file (patched) lists under "client"/"server"
+    /// "behaviors" by "code", with the (Entity) constructor; unregistered codes (the game's own) are left out.</summary>
     public List<EntityBehavior> CreateEntityBehaviors(Entity entity, AssetLocation entityFile, EnumAppSide forSide)
     {
         var list = new List<EntityBehavior>();
-        foreach (var (code, props) in EntityBehaviors(entityFile, forSide))
+        if (PatchedJson(entityFile) is not JObject root
+            || Prop(root, forSide == EnumAppSide.Client ? "client" : "server") is not JObject sideObj
+            || Prop(sideObj, "behaviors") is not JArray entries) return list;
+        foreach (var code in entries.OfType<JObject>().Select(e => (string)Prop(e, "code")))
         {
             Type t = registry.EntityBehaviorType(code);
             if (t == null) continue;
@@ -693,7 +503,7 @@ public sealed class TypeLoader
     /// <summary>A property by name, ignoring case (the game's JSON reading ignores case too).</summary>
     public static JToken Prop(JObject obj, string name) => obj?.GetValue(name, StringComparison.OrdinalIgnoreCase);
 
-    T ToObject<T>(JToken token, string domain, AssetLocation forCode)
+    T ToObject<T>(JToken token, string domain)
     {
         try { return token.ToObject<T>(Serializer(domain)); }
         catch (Exception e) { WarnType($"{typeof(T).Name} could not be read: {e.Message}"); return default; }
@@ -722,7 +532,6 @@ public sealed class TypeLoader
         public AssetLocationConverter(string domain) { this.domain = domain; }
         public override AssetLocation ReadJson(JsonReader reader, Type objectType, AssetLocation existing, bool hasExisting, JsonSerializer serializer)
         {
-            if (reader.TokenType == JsonToken.Null) return null;
             string s = reader.Value?.ToString();
             if (s == null) return null;
             return s.Contains(':') ? new AssetLocation(s) : new AssetLocation(domain, s);
@@ -736,150 +545,22 @@ public sealed class TypeLoader
             => reader.TokenType == JsonToken.Null ? null : new JsonObject(JToken.Load(reader));
         public override void WriteJson(JsonWriter writer, JsonObject value, JsonSerializer serializer) => (value?.Token ?? JValue.CreateNull()).WriteTo(writer);
     }
-
-    /// <summary>The game domain first, then the other domains, each by path.</summary>
-    sealed class AssetOrder : IComparer<AssetLocation>
-    {
-        public static readonly AssetOrder Instance = new();
-        public int Compare(AssetLocation a, AssetLocation b)
-        {
-            bool ga = a.Domain == "game", gb = b.Domain == "game";
-            if (ga != gb) return ga ? -1 : 1;
-            int c = string.CompareOrdinal(a.Domain, b.Domain);
-            return c != 0 ? c : string.CompareOrdinal(a.Path, b.Path);
-        }
-    }
 }
 
-/// <summary>
-/// The game's JSON patch operations on a parsed document: add, addmerge, addeach, replace, remove, move, copy.
-/// Paths are JSON pointers ("/a/0/b", "~1" for "/", "~0" for "~"); "-" as the last array index appends.
-/// </summary>
+/// <summary>The one JSON patch operation the patch files use: "add" at a path of object names, a last "-" appending
+/// to an array.</summary>
 public static class JsonPatch
 {
-    /// <summary>Applies one operation and returns the (possibly new) document root.</summary>
-    public static JToken Apply(JToken doc, string op, string path, JToken value, string fromPath = null)
+    public static void Add(JToken doc, string op, string path, JToken value)
     {
-        switch (op)
-        {
-            case "add": return Add(doc, path, Need(value, op), merge: false);
-            case "addmerge": return Add(doc, path, Need(value, op), merge: true);
-            case "addeach":
-                if (Need(value, op) is not JArray each) throw new InvalidOperationException("addeach needs an array value");
-                foreach (var v in each) doc = Add(doc, path, v, merge: false);
-                return doc;
-            case "replace":
-                if (Get(doc, path) == null) throw new InvalidOperationException("nothing at the path to replace");
-                return Set(doc, path, Need(value, op).DeepClone(), insert: false);
-            case "remove": return Remove(doc, path);
-            case "move":
-            {
-                var v = Get(doc, fromPath) ?? throw new InvalidOperationException("nothing at frompath");
-                doc = Remove(doc, fromPath);
-                return Add(doc, path, v, merge: false);
-            }
-            case "copy":
-            {
-                var v = Get(doc, fromPath) ?? throw new InvalidOperationException("nothing at frompath");
-                return Add(doc, path, v, merge: false);
-            }
-            default: throw new InvalidOperationException($"unknown op '{op}'");
-        }
-    }
-
-    static JToken Need(JToken value, string op) => value ?? throw new InvalidOperationException($"{op} needs a value");
-
-    static List<string> Parts(string path)
-    {
-        if (string.IsNullOrEmpty(path) || path == "/") return new List<string>();
-        if (!path.StartsWith("/")) path = "/" + path;
-        return path.Substring(1).Split('/').Select(p => p.Replace("~1", "/").Replace("~0", "~")).ToList();
-    }
-
-    /// <summary>The token at the path, or null.</summary>
-    public static JToken Get(JToken doc, string path)
-    {
-        JToken cur = doc;
-        foreach (var part in Parts(path))
-        {
-            cur = cur switch
-            {
-                JObject o => o.Properties().FirstOrDefault(p => p.Name == part)?.Value,
-                JArray a when int.TryParse(part, out int i) && i >= 0 && i < a.Count => a[i],
-                _ => null,
-            };
-            if (cur == null) return null;
-        }
-        return cur;
-    }
-
-    static JToken Parent(JToken doc, List<string> parts)
-    {
-        JToken cur = doc;
-        for (int i = 0; i < parts.Count - 1; i++)
-        {
-            string part = parts[i];
-            cur = cur switch
-            {
-                JObject o => o[part],
-                JArray a when int.TryParse(part, out int n) && n >= 0 && n < a.Count => a[n],
-                _ => null,
-            };
-            if (cur == null) throw new InvalidOperationException($"no '{string.Join("/", parts.Take(i + 1))}'");
-        }
-        return cur;
-    }
-
-    static JToken Add(JToken doc, string path, JToken value, bool merge)
-    {
+        if (op != "add") throw new InvalidOperationException($"unknown op '{op}'");
+        if (value == null) throw new InvalidOperationException("add needs a value");
+        var parts = path.TrimStart('/').Split('/');
+        JToken parent = doc;
+        foreach (var part in parts[..^1]) parent = (parent as JObject)?[part] ?? throw new InvalidOperationException($"no '{part}' in '{path}'");
         value = value.DeepClone();
-        if (merge && Get(doc, path) is JToken existing)
-        {
-            if (existing is JObject eo && value is JObject vo)
-            {
-                eo.Merge(vo, new JsonMergeSettings { MergeArrayHandling = MergeArrayHandling.Concat, MergeNullValueHandling = MergeNullValueHandling.Merge });
-                return doc;
-            }
-            if (existing is JArray ea && value is JArray va)
-            {
-                foreach (var v in va) ea.Add(v);
-                return doc;
-            }
-        }
-        return Set(doc, path, value, insert: true);
-    }
-
-    static JToken Set(JToken doc, string path, JToken value, bool insert)
-    {
-        var parts = Parts(path);
-        if (parts.Count == 0) return value;
-        JToken parent = Parent(doc, parts);
-        string last = parts[^1];
-        switch (parent)
-        {
-            case JObject o: o[last] = value; break;
-            case JArray a:
-                if (last == "-") { a.Add(value); break; }
-                if (!int.TryParse(last, out int i) || i < 0 || i > a.Count || (!insert && i == a.Count)) throw new InvalidOperationException($"bad array index '{last}'");
-                if (insert) a.Insert(i, value); else a[i] = value;
-                break;
-            default: throw new InvalidOperationException("the parent is not an object or array");
-        }
-        return doc;
-    }
-
-    static JToken Remove(JToken doc, string path)
-    {
-        var parts = Parts(path);
-        if (parts.Count == 0) throw new InvalidOperationException("cannot remove the root");
-        JToken parent = Parent(doc, parts);
-        string last = parts[^1];
-        switch (parent)
-        {
-            case JObject o when o.ContainsKey(last): o.Remove(last); break;
-            case JArray a when int.TryParse(last, out int i) && i >= 0 && i < a.Count: a.RemoveAt(i); break;
-            default: throw new InvalidOperationException($"nothing at '{path}' to remove");
-        }
-        return doc;
+        if (parent is JArray a && parts[^1] == "-") a.Add(value);
+        else if (parent is JObject o) o[parts[^1]] = value;
+        else throw new InvalidOperationException($"cannot add at '{path}'");
     }
 }

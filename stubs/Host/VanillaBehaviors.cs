@@ -10,11 +10,9 @@ using Vintagestory.GameContent;
 
 namespace Host;
 
-/// <summary>"HeatSource": a block that warms what is around it (a lit firepit, hot coals), with a fixed strength
-/// from its "heatStrength" property.</summary>
+/// <summary>"HeatSource": a block that warms what is around it, with its "heatStrength".</summary>
 public class HostBlockBehaviorHeatSource : BlockBehavior, IHeatSource
 {
-    /// <summary>Heat given to a receiver, before the receiver's distance falloff.</summary>
     public float HeatStrength = 10f;
 
     public HostBlockBehaviorHeatSource(Block block) : base(block) { }
@@ -27,12 +25,9 @@ public class HostBlockBehaviorHeatSource : BlockBehavior, IHeatSource
     public float GetHeatStrength(IWorldAccessor world, BlockPos heatSourcePos, BlockPos heatReceiverPos) => HeatStrength;
 }
 
-/// <summary>"HorizontalOrientable": a block with a north/east/south/west last code part, placed facing a side and
-/// picked (middle-click) as its "dropBlockFace" variant. The host's placement asks <see cref="CodeFacing"/> for the
-/// variant to place.</summary>
+/// <summary>"HorizontalOrientable": a block whose last code part is its side, picked as its "dropBlockFace" variant.</summary>
 public class HostBlockBehaviorHorizontalOrientable : BlockBehavior
 {
-    /// <summary>The side of the variant that stands for the block in inventories and drops.</summary>
     public string DropBlockFace = "north";
 
     public HostBlockBehaviorHorizontalOrientable(Block block) : base(block) { }
@@ -42,7 +37,7 @@ public class HostBlockBehaviorHorizontalOrientable : BlockBehavior
         if (properties?["dropBlockFace"].Token is JValue v && v.Type == JTokenType.String) DropBlockFace = (string)v;
     }
 
-    /// <summary>This block's code with its last part (the side) replaced by the given side code.</summary>
+    /// <summary>This block's code facing the given side (the host's placement asks it).</summary>
     public AssetLocation CodeFacing(string side)
         => new AssetLocation(block.Code.Domain, Regex.Replace(block.Code.Path, "-[^-]*$", "-" + side));
 
