@@ -29,7 +29,6 @@ public partial class Game
     public readonly ClientSide Client;
     public readonly ClassRegistry Registry = new();
     public readonly HashSet<string> LoadedModIds = new(StringComparer.OrdinalIgnoreCase) { "game", "creative", "survival" };
-    public readonly Dictionary<string, int> LogCounts = new();
     public readonly string DataPath, RepoRoot;
     public TextWriter Out = Console.Out;
     readonly List<Assembly> modAssemblies = new();

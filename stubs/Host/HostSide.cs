@@ -60,7 +60,6 @@ public partial class HostSide : ICoreAPI, IModLoader, IEventAPI, ILogger, ITagRe
         string msg;
         try { msg = args == null || args.Length == 0 ? format : string.Format(format, args); } catch (FormatException) { msg = format; }
         Game.Print($"{Tag} {level}: {msg}");
-        if (level != "notification") Game.LogCounts[level] = Game.LogCounts.GetValueOrDefault(level) + 1;
     }
 
     // ---- class registry, shared by both sides

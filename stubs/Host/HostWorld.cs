@@ -51,7 +51,6 @@ public class HostWorld : IWorldAccessor, IBlockAccessor, ILandClaimAPI, IGameCal
     public Block GetBlock(int id) => id >= 0 && id < BlockList.Count ? BlockList[id] : null;
     public Item GetItem(int id) => ItemList.FirstOrDefault(i => i != null && i.ItemId == id);
     public Item[] SearchItems(AssetLocation wildcard) => ItemList.Where(i => i?.Code != null && WildcardMatch(wildcard, i.Code)).ToArray();
-    public Block[] SearchBlocks(AssetLocation wildcard) => BlockList.Where(b => b?.Code != null && WildcardMatch(wildcard, b.Code)).ToArray();
     public CollectibleObject Find(string code)
     {
         var loc = new AssetLocation(code);
@@ -66,7 +65,6 @@ public class HostWorld : IWorldAccessor, IBlockAccessor, ILandClaimAPI, IGameCal
     }
 
     public IPlayer PlayerByUid(string playerUid) => Players.FirstOrDefault(p => p.PlayerUID == playerUid);
-    public IPlayer[] AllOnlinePlayers => Players.ToArray<IPlayer>();
     public IPlayer[] GetPlayersAround(Vec3d position, float horRange, float vertRange) =>
         Players.Where(p => Math.Abs(p.Entity.Pos.X - position.X) <= horRange && Math.Abs(p.Entity.Pos.Z - position.Z) <= horRange
             && Math.Abs(p.Entity.Pos.Y - position.Y) <= vertRange).ToArray<IPlayer>();
