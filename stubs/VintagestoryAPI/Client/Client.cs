@@ -1,7 +1,6 @@
 // Stand-in of the game engine's API, written from the mod's calls: only what the mod uses.
 // Rendering, sound and GUI draw nothing here: the interfaces are for a host to implement, the classes are plain no-ops.
 using System;
-using System.Collections.Generic;
 using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;
 
@@ -39,12 +38,7 @@ public interface IClientEventAPI : IEventAPI
     void UnregisterRenderer(IRenderer renderer, EnumRenderStage renderStage);
 }
 
-public interface IRenderer
-{
-    double RenderOrder { get; }
-    int RenderRange { get; }
-    void OnRenderFrame(float deltaTime, EnumRenderStage stage);
-}
+public interface IRenderer { }
 
 public enum EnumRenderStage { Opaque, ShadowFar, ShadowNear }
 public enum EnumChunkRenderPass { BlendNoCull }
@@ -91,7 +85,6 @@ public class MultiTextureMeshRef
 public class LoadedTexture
 {
     public LoadedTexture(ICoreClientAPI capi) { }
-    public void Dispose() { }
 }
 
 public class ItemRenderInfo
@@ -120,7 +113,6 @@ public interface ITesselatorManager
 
 public interface ITexPositionSource
 {
-    Size2i AtlasSize { get; }
     TextureAtlasPosition this[string textureCode] { get; }
 }
 

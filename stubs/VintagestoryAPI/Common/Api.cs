@@ -127,7 +127,7 @@ public interface ILandClaimAPI
 
 [Flags]
 public enum EnumBlockAccessFlags { BuildOrBreak = 1 }
-public enum EnumWorldAccessResponse { Granted, NoPrivilege }
+public enum EnumWorldAccessResponse { Granted }
 
 public interface IGameCalendar
 {
@@ -169,7 +169,6 @@ public abstract class ModSystem
     public virtual void AssetsFinalize(ICoreAPI api) { }
     public virtual void StartServerSide(Vintagestory.API.Server.ICoreServerAPI api) { }
     public virtual void StartClientSide(Vintagestory.API.Client.ICoreClientAPI api) { }
-    public virtual void Dispose() { }
 }
 
 // A code mod's name and id, given on its assembly.
@@ -180,7 +179,7 @@ public class ModInfoAttribute : Attribute
     public ModInfoAttribute(string name, string modID) { Name = name; ModID = modID; }
 }
 
-public enum EnumAppSide { Server = 1, Client = 2, Universal = 3 }
+public enum EnumAppSide { Server = 1, Client = 2 }
 
 public class BlockSelection
 {
@@ -212,6 +211,7 @@ public interface IMountableSeat
     EntityControls Controls { get; }
 }
 
-public enum EnumHand { Left, Right }
+// Right keeps the game's number.
+public enum EnumHand { Right = 1 }
 
 public delegate bool ActionConsumable<T>(T t1);

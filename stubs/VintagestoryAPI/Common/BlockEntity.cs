@@ -120,10 +120,7 @@ public abstract class BlockEntityContainer : BlockEntity
     }
 }
 
-public interface IMultiblockOffset
-{
-    BlockPos GetControlBlockPos(BlockPos pos);
-}
+public interface IMultiblockOffset { }
 
 public abstract class BlockEntityBehavior
 {
@@ -131,6 +128,5 @@ public abstract class BlockEntityBehavior
     protected BlockEntityBehavior(BlockEntity blockentity) { Blockentity = blockentity; }
     public ICoreAPI Api => Blockentity.Api;
     public Block Block => Blockentity.Block;
-    public BlockPos Pos => Blockentity.Pos;
     public virtual void Initialize(ICoreAPI api, JsonObject properties) { }
 }

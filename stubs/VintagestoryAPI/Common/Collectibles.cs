@@ -145,8 +145,6 @@ public abstract class CollectibleObject : RegistryObject
         => RunBehaviors(CollectibleBehaviors, (CollectibleBehavior b, ref EnumHandling h) => b.OnHeldInteractStep(secondsUsed, slot, byEntity, blockSel, entitySel, ref h), () => false);
     public virtual void OnHeldInteractStop(float secondsUsed, ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel)
         => RunBehaviors(CollectibleBehaviors, (CollectibleBehavior b, ref EnumHandling h) => { b.OnHeldInteractStop(secondsUsed, slot, byEntity, blockSel, entitySel, ref h); return false; }, () => false);
-    public virtual bool OnHeldInteractCancel(float secondsUsed, ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, EnumItemUseCancelReason cancelReason)
-        => RunBehaviors(CollectibleBehaviors, (CollectibleBehavior b, ref EnumHandling h) => b.OnHeldInteractCancel(secondsUsed, slot, byEntity, blockSel, entitySel, cancelReason, ref h), () => true);
 
     // Tool modes: the first behaviour that offers modes gives them; a chosen mode goes to every behaviour.
     public virtual SkillItem[] GetToolModes(ItemSlot slot, IClientPlayer forPlayer, BlockSelection blockSel)
@@ -392,7 +390,6 @@ public class CompositeShape
 public class CompositeTexture
 {
     public AssetLocation Base;
-    public CompositeTexture() { }
     public CompositeTexture(AssetLocation Base) { this.Base = Base; }
     public CompositeTexture Clone() => new CompositeTexture(Base?.Clone());
     // Without overlays the baked texture is the base texture itself.
@@ -430,11 +427,12 @@ public class SkillItem : IDisposable
 }
 
 public enum EnumTool { Knife, Axe, Hammer, Saw }
-public enum EnumTransitionType { Perish, Dry, Melt, Convert, Cure, Ripen, None }
-public enum EnumHandling { PassThrough, Handled, PreventDefault, PreventSubsequent }
-public enum EnumHandHandling { NotHandled, Handled, PreventDefault, PreventDefaultAction, PreventDefaultAnimation }
-public enum EnumItemUseCancelReason { ReleasedMouse, ChangeSlot, Death, OpenedGui, MovedAway, Destroyed, SelectionChanged }
-public enum EnumItemRenderTarget { Gui, HandTp, HandTpOff, Ground, HandFp }
+// The values left keep the game's numbers (so 0, a transition without a type, is not Dry).
+public enum EnumTransitionType { Dry = 1 }
+public enum EnumHandling { PassThrough, PreventDefault = 2, PreventSubsequent }
+public enum EnumHandHandling { NotHandled, PreventDefault = 2, PreventDefaultAction }
+public enum EnumItemUseCancelReason { SelectionChanged = 6 }
+public enum EnumItemRenderTarget { }
 
 // A set of tag ids: empty when it has none, overlapping another when one id is in both.
 public struct TagSet
@@ -444,7 +442,7 @@ public struct TagSet
     public bool IsEmpty => Ids == null || Ids.Length == 0;
     public bool Overlaps(ref TagSet other) { var o = other.Ids; return !IsEmpty && o != null && Ids.Any(i => Array.IndexOf(o, i) >= 0); }
 }
-public enum TagRegistryError { Success, NotFound }
+public enum TagRegistryError { Success }
 public interface ITagRegistry<T>
 {
     TagRegistryError TryCreateTagSet(out T tagSet, params string[] tags);

@@ -1,7 +1,6 @@
 // Stand-in of the game engine's API, written from the mod's calls: only what the mod uses.
 // Entities are plain data holders; animations are plain state (the host supplies the animation manager).
 using System.Collections.Generic;
-using Vintagestory.API.Common.Entities;
 using Vintagestory.API.MathTools;
 
 namespace Vintagestory.API.Common.Entities

@@ -109,10 +109,7 @@ public class JsonItemStack
     }
 }
 
-public interface ISlotProvider
-{
-    ItemSlot[] Slots { get; }
-}
+public interface ISlotProvider { }
 
 public interface IInventory
 {

@@ -18,14 +18,14 @@ public abstract class ScalarAttribute<T> : IAttribute
     public abstract IAttribute Clone();
 }
 
-public class IntAttribute : ScalarAttribute<int> { public IntAttribute() { } public IntAttribute(int value) { this.value = value; } public override IAttribute Clone() => new IntAttribute(value); }
-public class LongAttribute : ScalarAttribute<long> { public LongAttribute() { } public LongAttribute(long value) { this.value = value; } public override IAttribute Clone() => new LongAttribute(value); }
-public class FloatAttribute : ScalarAttribute<float> { public FloatAttribute() { } public FloatAttribute(float value) { this.value = value; } public override IAttribute Clone() => new FloatAttribute(value); }
-public class DoubleAttribute : ScalarAttribute<double> { public DoubleAttribute() { } public DoubleAttribute(double value) { this.value = value; } public override IAttribute Clone() => new DoubleAttribute(value); }
-public class BoolAttribute : ScalarAttribute<bool> { public BoolAttribute() { } public BoolAttribute(bool value) { this.value = value; } public override IAttribute Clone() => new BoolAttribute(value); }
-public class StringAttribute : ScalarAttribute<string> { public StringAttribute() { } public StringAttribute(string value) { this.value = value; } public override IAttribute Clone() => new StringAttribute(value); }
-public class FloatArrayAttribute : ScalarAttribute<float[]> { public FloatArrayAttribute() { } public FloatArrayAttribute(float[] value) { this.value = value; } public override IAttribute Clone() => new FloatArrayAttribute((float[])value?.Clone()); }
-public class ItemstackAttribute : ScalarAttribute<ItemStack> { public ItemstackAttribute() { } public ItemstackAttribute(ItemStack value) { this.value = value; } public override IAttribute Clone() => new ItemstackAttribute(value?.Clone()); }
+public class IntAttribute : ScalarAttribute<int> { public IntAttribute(int value) { this.value = value; } public override IAttribute Clone() => new IntAttribute(value); }
+public class LongAttribute : ScalarAttribute<long> { public LongAttribute(long value) { this.value = value; } public override IAttribute Clone() => new LongAttribute(value); }
+public class FloatAttribute : ScalarAttribute<float> { public FloatAttribute(float value) { this.value = value; } public override IAttribute Clone() => new FloatAttribute(value); }
+public class DoubleAttribute : ScalarAttribute<double> { public DoubleAttribute(double value) { this.value = value; } public override IAttribute Clone() => new DoubleAttribute(value); }
+public class BoolAttribute : ScalarAttribute<bool> { public BoolAttribute(bool value) { this.value = value; } public override IAttribute Clone() => new BoolAttribute(value); }
+public class StringAttribute : ScalarAttribute<string> { public StringAttribute(string value) { this.value = value; } public override IAttribute Clone() => new StringAttribute(value); }
+public class FloatArrayAttribute : ScalarAttribute<float[]> { public FloatArrayAttribute(float[] value) { this.value = value; } public override IAttribute Clone() => new FloatArrayAttribute((float[])value?.Clone()); }
+public class ItemstackAttribute : ScalarAttribute<ItemStack> { public ItemstackAttribute(ItemStack value) { this.value = value; } public override IAttribute Clone() => new ItemstackAttribute(value?.Clone()); }
 
 internal static class AttributeCompare
 {

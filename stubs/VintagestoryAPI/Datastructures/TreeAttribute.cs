@@ -8,7 +8,6 @@ public interface ITreeAttribute : IAttribute
 {
     IAttribute this[string key] { get; set; }
     bool HasAttribute(string key);
-    void RemoveAttribute(string key);
     int GetInt(string key, int defaultValue = 0);
     void SetInt(string key, int value);
     float GetFloat(string key, float defaultValue = 0f);
@@ -36,7 +35,6 @@ public class TreeAttribute : ITreeAttribute
         set { if (value == null) attributes.Remove(key); else attributes[key] = value; }
     }
     public bool HasAttribute(string key) => attributes.ContainsKey(key);
-    public void RemoveAttribute(string key) => attributes.Remove(key);
 
     public int GetInt(string key, int defaultValue = 0) => this[key] switch
     {

@@ -6,7 +6,6 @@ using System.Runtime.CompilerServices;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Config;
-using Vintagestory.API.MathTools;
 
 namespace Vintagestory.GameContent;
 
@@ -50,41 +49,25 @@ public class ModSystemSurvivalHandbook : ModSystem
     public Action<List<GuiHandbookPage>> OnInitCustomPages;
 }
 
-public class CreativeTabAndStackList
-{
-    public string[] Tabs;
-    public JsonItemStack[] Stacks;
-}
-
 public interface ICustomHandbookPageContent
 {
     void OnHandbookPageComposed(List<RichTextComponentBase> components, ItemSlot inSlot, ICoreClientAPI capi, ItemStack[] allStacks, ActionConsumable<string> openDetailPageFor);
 }
 
-public interface IHandBookPageCodeProvider
-{
-    string HandbookPageCodeForStack(IWorldAccessor world, ItemStack stack);
-}
+public interface IHandBookPageCodeProvider { }
 
 public interface IContainedCustomName
 {
     string GetContainedInfo(ItemSlot inSlot);
-    string GetContainedName(ItemSlot inSlot, int quantity);
 }
 
 public interface IContainedInteractable
 {
     bool OnContainedInteractStart(BlockEntityContainer be, ItemSlot slot, IPlayer byPlayer, BlockSelection blockSel);
-    bool OnContainedInteractStep(float secondsUsed, BlockEntityContainer be, ItemSlot slot, IPlayer byPlayer, BlockSelection blockSel);
-    void OnContainedInteractStop(float secondsUsed, BlockEntityContainer be, ItemSlot slot, IPlayer byPlayer, BlockSelection blockSel);
     WorldInteraction[] GetContainedInteractionHelp(BlockEntityContainer be, ItemSlot slot, IPlayer byPlayer, BlockSelection blockSel);
 }
 
-public interface IContainedMeshSource
-{
-    MeshData GenMesh(ItemSlot slot, ITextureAtlasAPI targetAtlas, BlockPos atBlockPos);
-    string GetMeshCacheKey(ItemSlot slot);
-}
+public interface IContainedMeshSource { }
 
 public interface IWrenchOrientable
 {
@@ -99,7 +82,6 @@ public class ShapeTextureSource : ITexPositionSource
 
     public ShapeTextureSource(ICoreClientAPI capi, Shape shape, string filenameForLogging) { this.capi = capi; }
 
-    public Size2i AtlasSize => capi.BlockTextureAtlas.Size;
     public TextureAtlasPosition this[string textureCode] => null;
 }
 

@@ -2,7 +2,6 @@
 // A network is plain state (speed, angle) that a host program sets and advances; devices read it through their behaviour.
 using System;
 using Vintagestory.API.Common;
-using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
 
 namespace Vintagestory.GameContent.Mechanics;
@@ -32,9 +31,4 @@ public class BEBehaviorMPConsumer : BEBehaviorMPBase
 
 public abstract class BlockMPBase : Block { }
 
-public interface IMechanicalPowerBlock
-{
-    bool HasMechPowerConnectorAt(IWorldAccessor world, BlockPos pos, BlockFacing face, BlockMPBase forBlock);
-    MechanicalNetwork GetNetwork(IWorldAccessor world, BlockPos pos);
-    void DidConnectAt(IWorldAccessor world, BlockPos pos, BlockFacing face);
-}
+public interface IMechanicalPowerBlock { }

@@ -13,7 +13,6 @@ public enum EnumRecipeMatchType { Exact, ByTags }
 public struct ComplexTagCondition<T>
 {
     readonly T[] anyOf;
-    public ComplexTagCondition(params T[] anyOf) { this.anyOf = anyOf; }
 
     public bool IsEmpty => anyOf == null || anyOf.Length == 0;
 

@@ -6,7 +6,6 @@ namespace Vintagestory.API.MathTools;
 public class Cuboidf
 {
     public float X1, Y1, Z1, X2, Y2, Z2;
-    public Cuboidf() { }
     public Cuboidf(float x1, float y1, float z1, float x2, float y2, float z2) { X1 = x1; Y1 = y1; Z1 = z1; X2 = x2; Y2 = y2; Z2 = z2; }
     public Cuboidf Clone() => (Cuboidf)MemberwiseClone();
     public Cuboidf OffsetCopy(float dx, float dy, float dz) => new(X1 + dx, Y1 + dy, Z1 + dz, X2 + dx, Y2 + dy, Z2 + dz);
@@ -41,6 +40,3 @@ public class Cuboidf
     // Drops float noise from cos(90°) and the like.
     static double R(double v) => Math.Round(v, 5);
 }
-
-// Only passed as null (Block.CanAttachBlockAt's attachment area).
-public class Cuboidi { }
