@@ -298,12 +298,8 @@ public sealed class TypeLoader
 
     Block CreateBlock(AssetLocation file, AssetLocation code, Dictionary<string, string> variant, JObject json)
     {
-        string cls = (string)Prop(json, "class");
-        Type type = typeof(Block);
-        if (cls != null && !registry.BlockClasses.TryGetValue(cls, out type)) { WarnType($"block class '{cls}' is not registered; using Block."); type = typeof(Block); }
-        Block block;
-        try { block = (Block)Activator.CreateInstance(type); }
-        catch (Exception e) { WarnType($"cannot create {type.Name}: {e.InnerException?.Message ?? e.Message}"); return null; }
+        var block = Instance<Block>(registry.BlockClasses, json, "block");
+        if (block == null) return null;
         Fill(block, file, code, variant, json);
 
         string entityClass = (string)Prop(json, "entityClass");
@@ -329,14 +325,19 @@ public sealed class TypeLoader
 
     Item CreateItem(AssetLocation file, AssetLocation code, Dictionary<string, string> variant, JObject json)
     {
-        string cls = (string)Prop(json, "class");
-        Type type = typeof(Item);
-        if (cls != null && !registry.ItemClasses.TryGetValue(cls, out type)) { WarnType($"item class '{cls}' is not registered; using Item."); type = typeof(Item); }
-        Item item;
-        try { item = (Item)Activator.CreateInstance(type); }
-        catch (Exception e) { WarnType($"cannot create {type.Name}: {e.InnerException?.Message ?? e.Message}"); return null; }
-        Fill(item, file, code, variant, json);
+        var item = Instance<Item>(registry.ItemClasses, json, "item");
+        if (item != null) Fill(item, file, code, variant, json);
         return item;
+    }
+
+    // A new collectible of the type's registered class (the base class when none or unknown), or null when it cannot be made.
+    T Instance<T>(Dictionary<string, Type> classes, JObject json, string kind) where T : CollectibleObject
+    {
+        string cls = (string)Prop(json, "class");
+        Type type = typeof(T);
+        if (cls != null && !classes.TryGetValue(cls, out type)) { WarnType($"{kind} class '{cls}' is not registered; using {typeof(T).Name}."); type = typeof(T); }
+        try { return (T)Activator.CreateInstance(type); }
+        catch (Exception e) { WarnType($"cannot create {type.Name}: {e.InnerException?.Message ?? e.Message}"); return null; }
     }
 
     void Fill(CollectibleObject obj, AssetLocation file, AssetLocation code, Dictionary<string, string> variant, JObject json)
