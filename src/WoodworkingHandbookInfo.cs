@@ -152,6 +152,9 @@ namespace ImmersiveWoodworking
                 // instead.
                 if (obj.Code.Domain == Domain) continue;
                 var key = NoteKeyFor(obj, config);
+                // A collectible that gets no note now loses the one an earlier run wrote.
+                if (key == null && obj.GetBehavior<CollectibleBehaviorHandbookTextAndExtraInfo>() is { ExtraHandBookSections: { } sections } bh)
+                    bh.ExtraHandBookSections = Array.FindAll(sections, s => s?.Title != SectionTitle);
                 // SetSection always returns true, so count is the number of collectibles that
                 // received a note key.
                 if (key != null && SetSection(GetOrAddHandbookBehavior(obj), SectionTitle, key)) count++;

@@ -31,6 +31,15 @@ public class ClientTests
         Assert.Equal(on, output.Contains("Debarking yields bark"));
     }
 
+    // J23: a collectible the server's config gives no note loses the one composed from the client's defaults; the others keep theirs.
+    [Fact]
+    public void HandbookDropsANoteTheSyncedConfigNoLongerGives()
+    {
+        var output = new World("{ \"AllowFirewoodToSticks\": false, \"FlotsamSticksLarge\": 0, \"FlotsamSticksNormal\": 0, \"FlotsamSticksSmall\": 0 }").Run("handbook game:stick", "handbook game:plank-oak");
+        Assert.DoesNotContain("Woodworking: Sticks", output);
+        Assert.Contains("Woodworking: Planks", output);
+    }
+
     // J24: the client's sawmill and chopper initialize and register their renderers (the server's do not); a config sync drops their matrix caches.
     [Fact]
     public void ClientMachinesRegisterRenderersAndDropCachesOnConfigSync()
