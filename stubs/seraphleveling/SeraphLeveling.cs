@@ -24,6 +24,7 @@ namespace SeraphLeveling
             if (player == null || code == null || quantity <= 0) return;
             Crafted.Add((player.PlayerUID, code, quantity));
             CraftingExperience[player.PlayerUID] = CraftingExperience.GetValueOrDefault(player.PlayerUID) + quantity;
+            player.Entity.Api.Logger.Notification("[seraphlevelingreclassed] {0} credited with crafting {1} {2}", player.PlayerName, quantity, code);
         }
     }
 }

@@ -17,9 +17,11 @@ public class XLeveling : ModSystem
 {
     readonly List<Skill> skills = new();
     public IReadOnlyList<Skill> Skills => skills;
+    ILogger serverLog;
 
     public override void Start(ICoreAPI api)
     {
+        if (api.Side == EnumAppSide.Server) serverLog = api.Logger;
         foreach (var name in new[] { "forestry", "mining", "digging", "farming", "husbandry", "cooking" }) RegisterSkill(new Skill(name));
     }
 
@@ -36,6 +38,7 @@ public class XLeveling : ModSystem
     public bool RegisterSkill(Skill skill)
     {
         if (skills.Any(s => s.Name == skill.Name)) return false;
+        skill.ServerLog = serverLog;
         skills.Add(skill);
         return true;
     }
@@ -53,6 +56,8 @@ public class Skill
     /// <summary>Applied to gained experience when the gain invokes the modifiers.</summary>
     public float ExpMultiplier = 1f;
     public readonly List<Ability> Abilities = new();
+    /// <summary>The server's log, where what the skill receives is told; null on the client.</summary>
+    internal ILogger ServerLog;
 
     public Skill(string name, int maxLevel = 25, float expPerLevel = 1f) { Name = name; MaxLevel = maxLevel; ExpPerLevel = expPerLevel; }
 
@@ -64,6 +69,7 @@ public class Skill
         if (Abilities.Any(a => a.Name == ability.Name)) return -1;
         ability.Skill = this;
         Abilities.Add(ability);
+        ServerLog?.Notification("[xskills] {0} ability {1} added, {2} tier(s)", Name, ability.Name, ability.MaxTier);
         return Abilities.Count - 1;
     }
 
@@ -169,6 +175,7 @@ public class PlayerSkill
             Level++;
             AbilityPoints++;
         }
+        Skill.ServerLog?.Notification("[xskills] +{0} {1} experience: level {2}, experience {3}", experience, Skill.Name, Level, Experience);
     }
 
     /// <summary>The player's own instance of one of the skill's abilities, at tier 0 until learned.</summary>
