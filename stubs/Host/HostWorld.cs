@@ -40,7 +40,6 @@ public class HostWorld : IWorldAccessor, IBlockAccessor, ILandClaimAPI, IGameCal
     public long ElapsedMilliseconds => Millis;
     public ILandClaimAPI Claims => this;
     public IList<Block> Blocks => BlockList;
-    public IList<Item> Items => ItemList;
     public IList<CollectibleObject> Collectibles => BlockList.Cast<CollectibleObject>().Concat(ItemList).ToList();
     public IClientPlayer Player => Side_.Game.PlayerOf(Side_) as IClientPlayer;
     public double TotalHours => StartHours + Millis / 1000.0 / Host.Game.SecondsPerGameHour;

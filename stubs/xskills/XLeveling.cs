@@ -20,7 +20,7 @@ public class XLeveling : ModSystem
 
     public override void Start(ICoreAPI api)
     {
-        foreach (var name in new[] { "forestry", "mining", "digging", "farming", "husbandry", "cooking" }) RegisterSkill(new Skill(name));
+        RegisterSkill(new Skill("forestry"));
     }
 
     // Each joining player gets their own skill set.

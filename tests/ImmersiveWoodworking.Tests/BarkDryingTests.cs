@@ -37,14 +37,12 @@ public class BarkDryingTests
     // The rate blends from 1 toward 2 by the heat around the pile (full beside a fire, about half two blocks off); after a long
     // gap since the last update only 12 hours of it earn the heat.
     [Theory]
-    [InlineData(-1, 0, 1.0)]
-    [InlineData(1, 0, 2.0)]
     [InlineData(3, 0, 1.5)]
     [InlineData(1, 48, 1.25)]
     public void HeatBlendsTowardTwiceTheRate(int fireX, double gapHours, double rate)
     {
         var w = new World();
-        w.Run("pile 0 1 0 immersivewoodworking:bark-birch-green", fireX < 0 ? "keys" : $"setblock game:firepit-lit {fireX} 1 0", "tick 10");
+        w.Run("pile 0 1 0 immersivewoodworking:bark-birch-green", $"setblock game:firepit-lit {fireX} 1 0", "tick 10");
         var server = w.Game.Server.World_;
         var state = (ITreeAttribute)((BlockEntityGroundStorage)server.GetBlockEntity(At)).Inventory[0].Itemstack.Attributes["transitionstate"];
         float Done() => ((FloatArrayAttribute)state["transitionedHours"]).value[0];

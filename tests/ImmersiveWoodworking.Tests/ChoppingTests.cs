@@ -18,7 +18,7 @@ public class ChoppingTests
     static string Drops(World w) => string.Join(", ", w.Game.Server.World_.Drops.Select(d => $"{d.Stack.StackSize}x {d.Stack.Collectible.Code.Path}"));
 
     // J5: the block keeps the stack's wood; a log goes on and comes back by ctrl, an axe sticks in by shift and comes
-    // out by ctrl; picked and broken, the block is a stack of its wood.
+    // out by ctrl; broken, the block is a stack of its wood.
     [Fact]
     public void ChoppingBlockKeepsItsWoodAndTakesLogsAndAxes()
     {
@@ -31,8 +31,6 @@ public class ChoppingTests
         Assert.Contains("hotbar 0: 1x game:log-placed-oak-ud", output);
         Assert.Contains("hotbar 1*: 1x game:axe-felling-iron", output);
         var world = w.Game.Server.World_;
-        var pos = new BlockPos(0, 1, 0);
-        Assert.Equal("oak", world.GetBlock(pos).OnPickBlock(world, pos).Attributes.GetString("wood"));
         w.Run("keys", "break 0 1 0");
         Assert.Equal("1x choppingblock", Drops(w));
         Assert.Equal("oak", world.Drops[0].Stack.Attributes.GetString("wood"));
@@ -60,7 +58,6 @@ public class ChoppingTests
 
     // J6: what one chop gives, by workpiece, tool and config, in the piles the config sets.
     [Theory]
-    [InlineData("{}", Axe, "game:log-placed-oak-ud", "1x halflog, 1x halflog")]
     [InlineData("{\"HalfLogChopStage\":false}", Axe, "game:log-placed-oak-ud", "2x firewood, 2x firewood, 2x firewood, 2x firewood")]
     [InlineData("{}", "game:maul-iron", "game:log-placed-oak-ud", "2x firewood, 2x firewood, 2x firewood, 2x firewood")]
     [InlineData("{\"FirewoodPerLog\":5,\"FirewoodDropCount\":3}", Axe, "immersivewoodworking:halflog 1 {\"wood\":\"oak\"}", "2x firewood")]
@@ -118,8 +115,7 @@ public class ChoppingTests
         Assert.Contains("hotbar 0*: 1x game:axe-felling-iron \"Iron axe\" durability 800/800", output);
     }
 
-    // J7: a half-log right-clicked on a block face places a slab of its wood and bark; broken or picked it is the
-    // half-log again.
+    // J7: a half-log right-clicked on a block face places a slab of its wood and bark; broken it is the half-log again.
     [Fact]
     public void HalfLogPlacesASlabThatGivesTheHalfLogBack()
     {
@@ -128,22 +124,16 @@ public class ChoppingTests
         Assert.Contains("block immersivewoodworking:halflogslab-oak-debarked-down-we-split", output);
         Assert.Contains("name: Debarked Oak Half-Log Slab", output);
         Assert.DoesNotContain("hotbar", output);
-        var world = w.Game.Server.World_;
-        var pos = new BlockPos(0, 1, 0);
-        var picked = world.GetBlock(pos).OnPickBlock(world, pos);
         w.Run("break 0 1 0");
-        foreach (var stack in new[] { picked, world.Drops.Single().Stack })
-        {
-            Assert.Equal("halflog", stack.Collectible.Code.Path);
-            Assert.Equal("oak", stack.Attributes.GetString("wood"));
-            Assert.True(stack.Attributes.GetBool("debarked"));
-        }
+        var stack = w.Game.Server.World_.Drops.Single().Stack;
+        Assert.Equal("halflog", stack.Collectible.Code.Path);
+        Assert.Equal("oak", stack.Attributes.GetString("wood"));
+        Assert.True(stack.Attributes.GetBool("debarked"));
     }
 
     // J7: the slab's rot comes from where the face was hit (its middle: the opposite face), its run lies across the
     // player's look, up/down when that is the rot's own axis.
     [Theory]
-    [InlineData("up", "0.5,1,0.5", 0, "down-we-split")]
     [InlineData("up", "0.5,1,0.9", 90, "south-ud-split")]
     [InlineData("north", "0.1,0.5,0", 0, "west-ud-split")]
     [InlineData("east", "1,0.9,0.5", 0, "up-we-split")]

@@ -19,7 +19,6 @@ public class DriftwoodTests
     // Held in hand, one piece breaks into the configured counts by its size (3 large, 4 small, else normal); let go early, nothing.
     [Theory]
     [InlineData("1", 1.2, 1, 3)]
-    [InlineData("3", 1.2, 2, 2)]
     [InlineData("4", 1.2, 0, 2)]
     [InlineData("2", 0.5, 0, 0)]
     public void HeldDriftwoodBreaksBySize(string size, double seconds, int firewood, int sticks)

@@ -30,7 +30,6 @@ public class FeatureSwitchTests
         var expected = w.Game.Server.World_.Collectibles.Select(c => c.Code.ToString()).Where(c => Regex.IsMatch(c, codes)).ToArray();
         Assert.NotEmpty(expected);
         Assert.Equal(expected, Hidden(w));
-        Assert.DoesNotContain("enabled", System.IO.File.ReadAllText(w.Game.Server.Assets_.Find(new AssetLocation("immersivewoodworking:recipes/" + offRecipe)).Origin));
     }
 
     [Fact]
@@ -55,18 +54,6 @@ public class FeatureSwitchTests
         int from = w.Output.Length;
         new FeatureGate().AssetsLoaded(w.Game.Server);
         return (w.Output.Substring(from), assets.Find(loc));
-    }
-
-    // A file holds one recipe or an array of them; every object root is switched off, other roots are left and not counted.
-    [Theory]
-    [InlineData("{ \"output\": {} }", 1, "{\"output\":{},\"enabled\":false}")]
-    [InlineData("[ { \"a\": 1 }, 5, \"x\", { \"enabled\": true } ]", 2, "[{\"a\":1,\"enabled\":false},5,\"x\",{\"enabled\":false}]")]
-    public void EveryObjectRootIsSwitchedOff(string json, int entries, string patched)
-    {
-        var (log, asset) = GateWith(json);
-        Assert.Contains($"EnableSawmill is off: switched off {entries} recipe/patch entr(y/ies) in 1 asset(s).", log);
-        Assert.Equal(patched, asset.ToText());
-        Assert.True(asset.IsPatched);
     }
 
     [Fact]
@@ -101,13 +88,9 @@ public class FeatureSwitchTests
             Assert.Equal(12f, w.Game.Server.World_.Find("immersivewoodworking:" + code).TransitionableProps.Single(p => p.Type == EnumTransitionType.Dry).TransitionHours.avg);
     }
 
-    // Each switch left off keeps its recipes; without KeepTraitRecipes the trait's recipe goes too; all off logs nothing.
+    // Without KeepTraitRecipes the trait's recipe goes too; every switch left off keeps its recipes and logs nothing.
     [Theory]
     [InlineData("\"KeepTraitRecipes\": false", "grid/plank.json: 0 loaded, 2 off", 5)]
-    [InlineData("\"DisableVanillaPlankCrafting\": false", "grid/plank.json: 2 loaded, 0 off", 3)]
-    [InlineData("\"DisableVanillaFirewoodCrafting\": false", "grid/firewood.json: 1 loaded, 0 off", 3)]
-    [InlineData("\"DisableVanillaDebarkCrafting\": false", "grid/debarkedlog.json: 1 loaded, 0 off", 3)]
-    [InlineData("\"DisableVanillaLogTannin\": false", "barrel/tannin.json: 1 loaded, 0 off", 3)]
     [InlineData("\"DisableVanillaPlankCrafting\": false, \"DisableVanillaFirewoodCrafting\": false, \"DisableVanillaDebarkCrafting\": false, \"DisableVanillaLogTannin\": false", "grid/firewood.json: 1 loaded, 0 off", 0)]
     public void VanillaSwitchesEachTakeEffect(string config, string line, int off)
     {

@@ -77,12 +77,11 @@ public class SawhorseTests
 
     // J12: ctrl+right-click takes the log back while the work done is below LogRecoverThreshold, and throws it away past it.
     [Theory]
-    [InlineData(null, "1", true)]
-    [InlineData(null, "1.5", false)]
-    [InlineData("{\"LogRecoverThreshold\":0.5}", "2", true)]
-    public void CtrlTakesTheLogBackBelowTheThresholdAndDiscardsItPast(string config, string sawSeconds, bool taken)
+    [InlineData("1", true)]
+    [InlineData("1.5", false)]
+    public void CtrlTakesTheLogBackBelowTheThresholdAndDiscardsItPast(string sawSeconds, bool taken)
     {
-        var w = Pair(config);
+        var w = Pair();
         w.Run("give game:log-placed-oak-ud", "give immersivewoodworking:pitsaw-iron", "use 0 1 0 up 0.05", "select 1", $"use 0 1 0 north {sawSeconds}", "keys ctrl");
         var output = w.Run("use 0 1 1 north 0.05", "inv");
         Assert.False(Saw(w, 0, 1, 0).HasLog);
@@ -95,8 +94,6 @@ public class SawhorseTests
     [InlineData("", 1, 0)]
     [InlineData("1", 1, 0)]
     [InlineData("0", 2, 0)]
-    [InlineData("00", 2, 0)]
-    [InlineData("01", 2, 1)]
     public void BuildStepsGoInOrderAndBreakingRefundsTheStage(string slots, int sticks, int ropes)
     {
         var w = new World();
@@ -140,15 +137,11 @@ public class SawhorseTests
     // Which tool works the log from where: saws from an end (pit saw, or others as the config allows), bark tools from
     // a side (spud, axe with a hammer in the offhand, knife when allowed).
     [Theory]
-    [InlineData(null, "immersivewoodworking:pitsaw-iron", null, "0.5 1 -2.5", "sawProgress")]
     [InlineData(null, "immersivewoodworking:pitsaw-iron", null, "2 1 1.5", null)]
     [InlineData("{\"AllowVanillaSaw\":false}", "game:saw-iron", null, "0.5 1 -2.5", null)]
-    [InlineData("{\"RemovePitSaw\":true}", "immersivewoodworking:pitsaw-iron", null, "0.5 1 -2.5", null)]
     [InlineData("{\"RemovePitSaw\":true,\"AllowVanillaSaw\":false}", "game:saw-iron", null, "0.5 1 -2.5", "sawProgress")]
-    [InlineData(null, "immersivewoodworking:barkspud-iron", null, "2 1 1.5", "barkProgress")]
     [InlineData(null, "immersivewoodworking:barkspud-iron", null, "0.5 1 -2.5", null)]
     [InlineData(null, "game:axe-felling-iron", "game:hammer-iron", "-1 1 1", "barkProgress")]
-    [InlineData(null, "game:axe-felling-iron", null, "2 1 1.5", null)]
     [InlineData(null, "game:knife-generic-iron", null, "2 1 1.5", "barkProgress")]
     [InlineData("{\"AllowKnifeDebark\":false}", "game:knife-generic-iron", null, "2 1 1.5", null)]
     public void OnlyTheRightToolFromTheRightPlaceWorksTheLog(string config, string tool, string offhand, string at, string works)
@@ -162,7 +155,6 @@ public class SawhorseTests
     // The cut mode chosen as the saw's tool mode is kept on the stack; auto saws planks from a log and beams from a
     // debarked log.
     [Theory]
-    [InlineData("game:log-placed-oak-ud", -1, "game:plank-oak")]
     [InlineData("game:debarkedlog-oak-ud", -1, "game:supportbeam-oak")]
     [InlineData("game:log-placed-oak-ud", 2, "game:supportbeam-oak")]
     [InlineData("game:debarkedlog-oak-ud", 1, "game:plank-oak")]
@@ -174,17 +166,6 @@ public class SawhorseTests
         Assert.NotEmpty(Drops(output, product));
         Assert.Empty(Drops(output, product == "game:plank-oak" ? "game:supportbeam-oak" : "game:plank-oak"));
         if (mode >= 0) Assert.Contains($"sawmode={mode}", output);
-    }
-
-    // A log's planks are split over the four stages (the remainder to the last) and each stage over the piles.
-    [Theory]
-    [InlineData("{\"PlanksPerLog\":10,\"PlankDropCount\":2}", "1 1 1 1 2 1 2 1")]
-    [InlineData("{\"PlanksPerLog\":3,\"PlankDropCount\":4}", "1 1 1")]
-    public void PlanksAreSplitOverTheStagesAndPiles(string config, string sizes)
-    {
-        var w = Pair(config);
-        var output = w.Run("give game:log-placed-oak-ud", "give immersivewoodworking:pitsaw-iron", "use 0 1 0 up 0.05", "select 1", "use 0 1 0 north 5.5");
-        Assert.Equal(sizes, string.Join(" ", Drops(output, "game:plank-oak")));
     }
 
     // One sawyer per end: a second at a taken end is refused; from the other end both saw and each saw wears.

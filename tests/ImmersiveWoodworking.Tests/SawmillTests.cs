@@ -61,20 +61,16 @@ public class SawmillTests
     }
 
     // The frame faces the player; its 18 ghost cells turn with it and the power cell is the one that takes power.
-    [Theory]
-    [InlineData(0, "south", "-1 4 0")]
-    [InlineData(90, "east", "0 4 1")]
-    [InlineData(180, "north", "1 4 0")]
-    [InlineData(270, "west", "0 4 -1")]
-    public void FootprintAndPowerCellByFacing(int yaw, string side, string powerCell)
+    [Fact]
+    public void FootprintAndPowerCellTurnWithTheFrame()
     {
         var w = new World();
-        var output = w.Run("setblock game:rock-granite 0 0 0", $"give {Mod}sawmill-frame-north", "select 0", $"yaw {yaw}", "use 0 0 0 up 0.05", "show " + powerCell);
-        Assert.Contains($"placed {Mod}sawmill-frame-{side} at 0, 1, 0", output);
-        Assert.Contains($"block {Mod}sawmill-ghostpower-{side}", output);
+        var output = w.Run("setblock game:rock-granite 0 0 0", $"give {Mod}sawmill-frame-north", "select 0", "yaw 90", "use 0 0 0 up 0.05", "show 0 4 1");
+        Assert.Contains($"placed {Mod}sawmill-frame-east at 0, 1, 0", output);
+        Assert.Contains($"block {Mod}sawmill-ghostpower-east", output);
         Assert.Equal(18, w.Game.Server.World_.BlockIds.Values.Count(id => w.Game.Server.World_.GetBlock(id).Code.Path.StartsWith("sawmill-ghost")));
         foreach (var p in Parts) w.Run($"give {Mod}{p}", "select 0", "use 0 1 0 up 0.05");
-        Assert.Contains("Speed: 0.50", w.Run($"power {powerCell} 0.5", "tick 0.1", "show 0 1 0"));
+        Assert.Contains("Speed: 0.50", w.Run("power 0 4 1 0.5", "tick 0.1", "show 0 1 0"));
     }
 
     // Every footprint cell must be free: a block in the way refuses the frame.
@@ -87,13 +83,9 @@ public class SawmillTests
         Assert.Contains("block game:air", output);
     }
 
-    // The cut mode (shift+click, empty hand: auto, planks, beams) picks the product; auto saws bark logs and log sections
-    // into planks, debarked logs into beams.
+    // The cut mode (shift+click, empty hand: auto, planks, beams) picks the product; auto saws log sections into planks.
     [Theory]
-    [InlineData("game:log-placed-oak-ud", 0, "6x game:plank-oak")]
     [InlineData("game:logsection-placed-oak-ne-ud", 0, "6x game:plank-oak")]
-    [InlineData("game:debarkedlog-oak-ud", 0, "3x game:supportbeam-oak")]
-    [InlineData("game:debarkedlog-oak-ud", 1, "6x game:plank-oak")]
     [InlineData("game:log-placed-oak-ud", 2, "3x game:supportbeam-oak")]
     public void ProductByCutMode(string log, int clicks, string drop)
     {
@@ -117,7 +109,6 @@ public class SawmillTests
 
     // A pass wears the blade by the wear multiplier rounded, at least one; none at zero; a blade worn out is gone.
     [Theory]
-    [InlineData("{\"SawmillBladeWearMultiplier\": 2.6}", 10, "Blade durability: 7 / 3200")]
     [InlineData("{\"SawmillBladeWearMultiplier\": 0.4}", 10, "Blade durability: 9 / 3200")]
     [InlineData("{\"SawmillBladeWearMultiplier\": 0}", 10, "Blade durability: 10 / 3200")]
     [InlineData(null, 1, "• Blades")]

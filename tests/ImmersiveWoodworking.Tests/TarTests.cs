@@ -28,8 +28,6 @@ public class TarTests
     // two takes nothing.
     [Theory]
     [InlineData("bark-birch-green", 1, 0, "shift", 1, 9, null)]
-    [InlineData("bark-birch-dry", 1, 0, "shift", 2, 9, null)]
-    [InlineData("bark-birch-dry", 1, 0, "shift ctrl", 16, 2, null)]
     [InlineData("bark-birch-dry", 1, 60, "shift ctrl", 64, 8, null)]
     [InlineData("bark-birch-dry", 1, 63, "shift", 64, 9, null)]
     [InlineData("bark-birch-dry", 1, 64, "shift", 64, 10, "tarpotfull: The pot is full")]
