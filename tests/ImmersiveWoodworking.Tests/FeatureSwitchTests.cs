@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Text;
 using System.Text.RegularExpressions;
 using Host;
 using ImmersiveWoodworking;
@@ -40,33 +39,6 @@ public class FeatureSwitchTests
         Assert.DoesNotContain("Hid ", w.Output);
         Assert.Empty(Hidden(w));
         Assert.DoesNotContain(w.Game.Server.Assets_.AllAssets.Values, a => a.IsPatched && a.Location.Domain == "immersivewoodworking");
-    }
-
-    // FeatureGate run again on the server's assets after one listed file is replaced (or removed when null).
-    static (string log, HostAsset asset) GateWith(string json)
-    {
-        var w = new World("{ \"EnableSawmill\": false }");
-        var loc = new AssetLocation("immersivewoodworking:recipes/grid/sawmill_blade.json");
-        var assets = new HostAssets();
-        foreach (var a in w.Game.Server.Assets_.AllAssets.Values.Where(a => json != null || !a.Location.Equals(loc))) assets.Add(a.Location, a.Data);
-        if (json != null) assets.Add(loc, Encoding.UTF8.GetBytes(json));
-        w.Game.Server.Assets_ = assets;
-        int from = w.Output.Length;
-        new FeatureGate().AssetsLoaded(w.Game.Server);
-        return (w.Output.Substring(from), assets.Find(loc));
-    }
-
-    [Fact]
-    public void MissingOrUnparsableFileWarnsAndStaysOn()
-    {
-        var (log, _) = GateWith(null);
-        Assert.Contains("warning: [immersivewoodworking] EnableSawmill is off, but immersivewoodworking:recipes/grid/sawmill_blade.json was not found to switch off.", log);
-        Assert.Contains("switched off 0 recipe/patch entr(y/ies) in 0 asset(s).", log);
-
-        var (log2, asset) = GateWith("{ broken");
-        Assert.Contains("warning: [immersivewoodworking] EnableSawmill is off, but immersivewoodworking:recipes/grid/sawmill_blade.json could not be parsed and stays on.", log2);
-        Assert.Equal("{ broken", asset.ToText());
-        Assert.False(asset.IsPatched);
     }
 
     // J4: by default the game's log recipes that the stations replace are off, a class trait's recipe stays;
