@@ -362,6 +362,8 @@ public partial class Game
             be.ToTreeAttributes(tree);
             Print($"entity {be.GetType().Name}: {DumpTree(tree)}");
         }
+        string Drawn(Dictionary<BlockPos, List<int>> meshes) => meshes.TryGetValue(pos, out var l) ? $"{l.Count} mesh(es), {l.Sum() / 4} quad(s)" : "nothing";
+        Print($"drawn: tesselated {Drawn(Client.Render_.Tesselated)}; rendered {Drawn(Client.Render_.Rendered)}");
         var info = block.GetPlacedBlockInfo(world, pos, clientPlayer);
         if (!string.IsNullOrWhiteSpace(info)) Print("info: " + info.Trim().Replace("\n", "\n      "));
         var sel = new BlockSelection { Position = pos.Copy(), Face = BlockFacing.UP, HitPosition = new Vec3d(0.5, 1, 0.5) };

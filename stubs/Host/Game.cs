@@ -150,6 +150,7 @@ public partial class Game
             var tree = new TreeAttribute();
             sbe.ToTreeAttributes(tree);
             cbe.FromTreeAttributes(Remap((TreeAttribute)tree.Clone(), Client.World_), Client.World_);
+            Client.World_.MarkBlockDirty(pos);
         }
         foreach (var player in Server.World_.Players)
         {
@@ -203,5 +204,6 @@ public partial class Game
         }
         StepOpenHolds();
         Sync();
+        Client.Render_.Frame(Client, TickMs / 1000f);
     }
 }

@@ -21,7 +21,7 @@ public partial class HostSide : ICoreAPI, IModLoader, IEventAPI, ILogger, ITagRe
     public readonly List<ModSystem> Systems = new();
     public HostAssets Assets_;
     public TypeLoader Loader;
-    readonly NoRender noRender = new();
+    public readonly NoRender Render_ = new();
 
     public HostSide(Game game, EnumAppSide side)
     {
@@ -35,10 +35,10 @@ public partial class HostSide : ICoreAPI, IModLoader, IEventAPI, ILogger, ITagRe
     public IAssetManager Assets => Assets_;
     public IEventAPI Event => this;
     public ITagRegistry<TagSet> CollectibleTagRegistry => this;
-    public IRenderAPI Render => noRender;
-    public ITesselatorAPI Tesselator => noRender;
-    public ITesselatorManager TesselatorManager => noRender;
-    public ITextureAtlasAPI BlockTextureAtlas => noRender;
+    public IRenderAPI Render => Render_;
+    public ITesselatorAPI Tesselator => Render_;
+    public ITesselatorManager TesselatorManager => Render_;
+    public ITextureAtlasAPI BlockTextureAtlas => Render_;
 
     public void TriggerIngameError(object sender, string errorCode, string text) => Game.Print($"[client] error {errorCode}: {text}");
 
@@ -147,9 +147,8 @@ public partial class HostSide : ICoreAPI, IModLoader, IEventAPI, ILogger, ITagRe
     public event Action<BlockPos, Block> BlockChanged;
     public void FireLevelFinalize() => LevelFinalize?.Invoke();
     public void FireBlockChanged(BlockPos pos, Block old) => BlockChanged?.Invoke(pos, old);
-    public readonly List<IRenderer> Renderers = new();
-    public void RegisterRenderer(IRenderer renderer, EnumRenderStage renderStage, string profilingName = null) => Renderers.Add(renderer);
-    public void UnregisterRenderer(IRenderer renderer, EnumRenderStage renderStage) => Renderers.Remove(renderer);
+    public void RegisterRenderer(IRenderer renderer, EnumRenderStage renderStage, string profilingName = null) => Render_.Renderers.Add((renderer, renderStage));
+    public void UnregisterRenderer(IRenderer renderer, EnumRenderStage renderStage) => Render_.Renderers.Remove((renderer, renderStage));
 
     // ---- block entity packets go to the client's copy
     public void SendBlockEntityPacket(IServerPlayer player, BlockPos pos, int packetId, byte[] data = null) =>

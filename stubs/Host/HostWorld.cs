@@ -118,7 +118,7 @@ public class HostWorld : IWorldAccessor, IBlockAccessor, ILandClaimAPI, IGameCal
         else if (oldBe != null) oldBe.Block = block;
         if (block.EntityClass != null && GetBlockEntity(pos) == null) SpawnBlockEntity(block.EntityClass, pos);
         if (Side == EnumAppSide.Server) Side_.Game.OnServerBlockChanged(pos, blockId);
-        else Side_.FireBlockChanged(pos, old);
+        else { MarkBlockDirty(pos); Side_.FireBlockChanged(pos, old); }
     }
 
     public void SpawnBlockEntity(string classname, BlockPos position, ItemStack byItemStack = null)
@@ -138,7 +138,8 @@ public class HostWorld : IWorldAccessor, IBlockAccessor, ILandClaimAPI, IGameCal
         be.Initialize(Side_);
     }
 
-    public void MarkBlockDirty(BlockPos pos) { }
+    // The client draws the block anew at its next frame.
+    public void MarkBlockDirty(BlockPos pos) { if (Side == EnumAppSide.Client) Side_.Render_.Redraw.Add(pos.Copy()); }
     public void MarkBlockEntityDirty(BlockPos pos) { if (Side == EnumAppSide.Server && pos != null) DirtyBlockEntities.Add(pos.Copy()); }
     public void TriggerNeighbourBlockUpdate(BlockPos pos) { }
     public void RedrawNeighbouringChunk(BlockPos pos) { }

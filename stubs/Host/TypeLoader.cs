@@ -499,6 +499,11 @@ public sealed class TypeLoader
         return list;
     }
 
+    /// <summary>The shape asset (domain:shapes/....json) of the entity type's client shape, or null.</summary>
+    public AssetLocation EntityShape(AssetLocation entityFile) =>
+        Prop(Prop(Prop(PatchedJson(entityFile) as JObject, "client") as JObject, "shape") as JObject, "base") is JValue b
+            ? new AssetLocation((string)b).WithPathPrefixOnce("shapes/").WithPathAppendixOnce(".json") : null;
+
     // ------------------------------------------------------------------ JSON helpers
 
     /// <summary>A property by name, ignoring case (the game's JSON reading ignores case too).</summary>

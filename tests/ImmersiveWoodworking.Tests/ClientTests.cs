@@ -1,8 +1,5 @@
 using System.Linq;
-using System.Reflection;
 using System.Text.RegularExpressions;
-using ImmersiveWoodworking;
-using Vintagestory.API.MathTools;
 using Xunit;
 
 public class ClientTests
@@ -31,22 +28,21 @@ public class ClientTests
         Assert.Equal(on, output.Contains("Debarking yields bark"));
     }
 
-    // J24: the client's sawmill and chopper initialize and register their renderers (the server's do not); a config sync drops their matrix caches.
+    // J24: the client draws at each time step: a sawing sawmill's moving parts and its log (gone after the cut), a tar pot in a pile
+    // through its GenMesh, the half-log held in hand, and the player's body shape with the woodworking animations.
     [Fact]
-    public void ClientMachinesRegisterRenderersAndDropCachesOnConfigSync()
+    public void ClientDrawsMachinesPilesHeldItemAndBody()
     {
         var w = new World();
-        var output = w.Run("setblock immersivewoodworking:sawmill-frame-north 0 1 0", "setblock immersivewoodworking:chopper-frame-north 10 1 0");
-        Assert.DoesNotContain("error", output);
-        Assert.Equal(new[] { "ChopperRenderer", "SawmillRenderer" }, w.Game.Client.Renderers.Select(r => r.GetType().Name).Distinct().OrderBy(n => n));
-        Assert.Empty(w.Game.Server.Renderers);
-        var sawmill = (BlockEntitySawmill)w.Game.Client.World_.GetBlockEntity(new BlockPos(0, 1, 0));
-        var chopper = (BlockEntityChopper)w.Game.Client.World_.GetBlockEntity(new BlockPos(10, 1, 0));
-        static object Cache(object be) => be.GetType().GetField("matsCachePivots", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(be);
-        sawmill.GetPartMatrices(0); chopper.GetPartMatrices(0);
-        Assert.NotNull(Cache(sawmill)); Assert.NotNull(Cache(chopper));
-        w.Run("player second");
-        Assert.Null(Cache(sawmill)); Assert.Null(Cache(chopper));
+        w.Run("setblock game:rock-granite 0 0 0", "give immersivewoodworking:sawmill-frame-north", "select 0", "use 0 0 0 up 0.05");
+        foreach (var p in new[] { "sawmillsash", "sawmillcrankshaft", "sawmilllevers", "sawmillcarriage", "sawmillblade-iron" }) w.Run($"give immersivewoodworking:{p}", "use 0 1 0 up 0.05");
+        var output = w.Run("give game:log-placed-oak-ud", "use 0 1 0 up 0.05", "power -1 4 0 10", "tick 20", "show 0 1 0", "tick 105", "show 0 1 0",
+            "pile 5 1 0 immersivewoodworking:tarpot-blue-red-sealed", "give immersivewoodworking:halflog 1 {\"wood\":\"oak\"}", "tick 0.05", "show 5 1 0");
+        Assert.Contains("drawn: tesselated 1 mesh(es), 4 quad(s); rendered 16 mesh(es), 24 quad(s)", output);
+        Assert.Contains("drawn: tesselated 1 mesh(es), 4 quad(s); rendered 15 mesh(es), 15 quad(s)", output);
+        Assert.Contains("drawn: tesselated 1 mesh(es), 1 quad(s); rendered nothing", output);
+        Assert.NotNull(w.Game.Client.Render_.Held);
+        Assert.Equal(12, w.Game.Client.Render_.BodyShapes.Single().Value.Animations.Length);
     }
 
     // J25: a right-click runs on the client first; its in-game errors (sneak to place, a refused part) show once (the server's side has none), and show prints the client's info and help.

@@ -38,7 +38,13 @@ public interface IClientEventAPI : IEventAPI
     void UnregisterRenderer(IRenderer renderer, EnumRenderStage renderStage);
 }
 
-public interface IRenderer { }
+// Called by the client's render loop for each stage it was registered for.
+public interface IRenderer
+{
+    double RenderOrder { get; }
+    int RenderRange { get; }
+    void OnRenderFrame(float deltaTime, EnumRenderStage stage);
+}
 
 public enum EnumRenderStage { Opaque, ShadowFar, ShadowNear }
 public enum EnumChunkRenderPass { BlendNoCull }

@@ -432,7 +432,7 @@ public enum EnumTransitionType { Dry = 1 }
 public enum EnumHandling { PassThrough, PreventDefault = 2, PreventSubsequent }
 public enum EnumHandHandling { NotHandled, PreventDefault = 2, PreventDefaultAction }
 public enum EnumItemUseCancelReason { SelectionChanged = 6 }
-public enum EnumItemRenderTarget { }
+public enum EnumItemRenderTarget { HandFp }
 
 // A set of tag ids: empty when it has none, overlapping another when one id is in both.
 public struct TagSet

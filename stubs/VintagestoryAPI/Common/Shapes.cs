@@ -1,5 +1,5 @@
 // Stand-in of the game engine's API, written from the mod's calls: only what the mod uses.
-// Shapes and particles are plain data here; nothing is loaded from assets and nothing is drawn.
+// Shapes and particles are plain data here; a shape is read from its JSON asset, nothing is drawn.
 using System.Collections.Generic;
 using System.Linq;
 using Vintagestory.API.MathTools;
@@ -12,8 +12,8 @@ public class Shape
     public Dictionary<string, AssetLocation> Textures;
     public Animation[] Animations;
 
-    // No shape assets exist in the stand-in: every lookup finds none.
-    public static Shape TryGet(ICoreAPI api, AssetLocation shapePath) => null;
+    // The shape's JSON asset (domain:shapes/....json), or null when there is none.
+    public static Shape TryGet(ICoreAPI api, AssetLocation shapePath) => api.Assets.TryGet(shapePath)?.ToObject<Shape>();
 
     // Nothing to resolve: elements carry no parent/animation references in the stand-in.
     public void ResolveReferences(ILogger errorLogger, string shapeNameForLogging) { }

@@ -6,6 +6,7 @@ using System.Runtime.CompilerServices;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Config;
+using Vintagestory.API.MathTools;
 
 namespace Vintagestory.GameContent;
 
@@ -67,7 +68,10 @@ public interface IContainedInteractable
     WorldInteraction[] GetContainedInteractionHelp(BlockEntityContainer be, ItemSlot slot, IPlayer byPlayer, BlockSelection blockSel);
 }
 
-public interface IContainedMeshSource { }
+public interface IContainedMeshSource
+{
+    MeshData GenMesh(ItemSlot slot, ITextureAtlasAPI targetAtlas, BlockPos atBlockPos);
+}
 
 public interface IWrenchOrientable
 {

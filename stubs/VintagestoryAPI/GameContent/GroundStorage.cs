@@ -49,6 +49,14 @@ public class BlockEntityGroundStorage : BlockEntityContainer
     public bool OnPlayerInteractStart(IPlayer player, BlockSelection bs)
         => GetSlotAt(bs) is ItemSlot slot && slot.Itemstack?.Collectible is IContainedInteractable ci && ci.OnContainedInteractStart(this, slot, player, bs);
 
+    // The pile is drawn from the meshes of the stacks that give their own.
+    public override bool OnTesselation(ITerrainMeshPool mesher, ITesselatorAPI tessThreadTesselator)
+    {
+        foreach (var slot in inventory)
+            if (slot.Itemstack?.Collectible is IContainedMeshSource source) mesher.AddMeshData(source.GenMesh(slot, ((ICoreClientAPI)Api).BlockTextureAtlas, Pos));
+        return true;
+    }
+
     // Each stack's own line when it gives one, else its count and name.
     public override void GetBlockInfo(IPlayer forPlayer, StringBuilder sb)
     {
