@@ -59,6 +59,7 @@ public partial class Game
             Print("bad command: " + e.Message);
         }
         Sync();
+        Client.Render_.Frame(Client, 0); // the client draws between commands too, so show sees the last change
     }
 
     static BlockPos Pos(string[] a, int i) => new BlockPos(int.Parse(a[i]), int.Parse(a[i + 1]), int.Parse(a[i + 2]));
