@@ -111,9 +111,9 @@ public class NoRender : IRenderAPI, ITesselatorAPI, ITesselatorManager, ITexture
         var info = new ItemRenderInfo();
         slot.Itemstack?.Collectible.OnBeforeRender(capi, slot.Itemstack, EnumItemRenderTarget.HandFp, ref info);
         Held = info.ModelRef;
-        var body = capi.Loader.EntityShape(new AssetLocation("game:entities/humanoid/player.json"));
         foreach (var p in capi.World_.Players.Where(p => !BodyShapes.ContainsKey(p)))
         {
+            var body = capi.Loader.EntityShape(new AssetLocation("game:entities/humanoid/player.json"));
             Shape shape = Shape.TryGet(capi, body);
             bool cloned = false;
             string[] willDelete = null;
