@@ -137,18 +137,18 @@ namespace ImmersiveWoodworking
             return true;
         }
 
-        // Held break: only into open air (no entity selected), without shift or ctrl.
-        private static bool CanBreakInHand(EntityAgent byEntity, EntitySelection entitySel)
+        // Held break: only into open air (no block or entity selected), without shift or ctrl.
+        private static bool CanBreakInHand(EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel)
         {
-            // Any selected entity leaves the click to its normal use.
-            if (entitySel != null) return false;
+            // Any selected block or entity leaves the click to its normal use, such as placing the driftwood.
+            if (blockSel != null || entitySel != null) return false;
             var controls = byEntity?.Controls;
             return controls != null && !controls.ShiftKey && !controls.CtrlKey;
         }
 
         public override void OnHeldInteractStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, bool firstEvent, ref EnumHandHandling handHandling, ref EnumHandling handling)
         {
-            if (!CanBreakInHand(byEntity, entitySel)) return;
+            if (!CanBreakInHand(byEntity, blockSel, entitySel)) return;
             if (firstEvent) byEntity.StartAnimation(BreakAnim);
             handHandling = EnumHandHandling.PreventDefaultAction;
             handling = EnumHandling.PreventSubsequent;

@@ -30,4 +30,13 @@ public class DriftwoodTests
         Assert.Equal(sticks, Dropped("stick"));
         Assert.Equal(firewood + sticks > 0 ? 1 : 2, w.Game.PlayerOf(w.Game.Server).Hotbar[0].Itemstack.StackSize);
     }
+
+    // Held on a block face without shift, driftwood is placed as a block; it breaks only into open air.
+    [Fact]
+    public void HeldDriftwoodOnABlockFaceIsPlaced()
+    {
+        var output = new World().Run("setblock game:rock-granite 0 0 0", "give game:flotsam-1 2", "use 0 0 0 up 1.2");
+        Assert.Contains("placed game:flotsam-1 at 0, 1, 0", output);
+        Assert.DoesNotContain("drop ", output);
+    }
 }
