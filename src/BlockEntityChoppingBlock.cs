@@ -401,6 +401,8 @@ public class BlockEntityChoppingBlock : BlockEntity
         // The maul speed-up applies only to full logs and only while the half-log stage is on,
         // which is exactly when a maul skips that stage.
         float maulMult = hold.IsMaul && Config.HalfLogChopStage && kind == ChopKind.Log ? Config.MaulChopSpeedMultiplier : 1f;
+        // On the server the stand's progress counts, so a workpiece taken, laid or restocked mid-hold starts from 0.
+        if (Api.Side == EnumAppSide.Server) hold.Progress = chopProgress;
         float before = hold.Progress;
         // All factors multiply. Example: metal 1.2, sharp 0.9, half-log 1.5, no maul, config 0.5
         // give a step of 0.81 before jitter, so such a workpiece completes in two strikes.

@@ -115,6 +115,17 @@ public class ChoppingTests
         Assert.Contains("hotbar 0*: 1x game:axe-felling-iron \"Iron axe\" durability 800/800", output);
     }
 
+    // J6: a workpiece another player takes and lays again mid-hold starts from no progress, and the axe wears for that alone.
+    [Fact]
+    public void WorkpieceLaidAgainMidHoldStartsFresh()
+    {
+        var w = WithChoppingBlock("{\"ChopSeconds\":1,\"AxeDurabilityPerLog\":9,\"ChopSpeedMultiplier\":0.28,\"ChopProgressJitter\":0,\"AutoRestock\":false}");
+        w.Run("give game:log-placed-oak-ud", "give " + Axe, "use 0 1 0 up 0.05", "select 1", "hold 0 1 0 up", "tick 2.5", "player second",
+            "keys ctrl", "use 0 1 0 up 0.05", "keys", "use 0 1 0 up 0.05", "player player", "tick 1.5");
+        Assert.Equal("", Drops(w));
+        Assert.Contains("durability 797/800", w.Run("release", "inv"));
+    }
+
     // J7: a half-log right-clicked on a block face places a slab of its wood and bark; broken it is the half-log again.
     [Fact]
     public void HalfLogPlacesASlabThatGivesTheHalfLogBack()
