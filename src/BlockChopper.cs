@@ -277,9 +277,9 @@ namespace ImmersiveWoodworking
         {
             // Falls back to the block's api world when the player or its entity is null.
             var world = player?.Entity?.World ?? api.World;
-            // A ghost with no principal reports 1f so it breaks at normal speed and falls back to
-            // plain ghost behaviour.
-            if (world.BlockAccessor.GetBlockEntity(blockSel.Position) is not BEMultiblockChopper ghost || ghost.Principal == null) return 1f;
+            // A ghost with no principal breaks at normal speed and falls back to plain ghost
+            // behaviour.
+            if (world.BlockAccessor.GetBlockEntity(blockSel.Position) is not BEMultiblockChopper ghost || ghost.Principal == null) return base.OnGettingBroken(player, blockSel, itemslot, remainingResistance, dt, counter);
             var blockAtPrincipal = world.BlockAccessor.GetBlock(ghost.Principal, BlockLayersAccess.Solid);
             // A principal that no longer holds a BlockChopper means this ghost is stale, so it
             // breaks as a plain block.

@@ -19,9 +19,8 @@ public class BlockSawmillGhost : Block
         float remainingResistance, float dt, int counter)
     {
         var world = player?.Entity?.World ?? api.World;
-        // Returning 1 leaves the remaining resistance unchanged, so an orphaned cell cannot be
-        // broken this way.
-        if (world.BlockAccessor.GetBlockEntity(blockSel.Position) is not BEMultiblockSawmill be || be.Principal == null) return 1f;
+        // An orphaned cell breaks as a plain block.
+        if (world.BlockAccessor.GetBlockEntity(blockSel.Position) is not BEMultiblockSawmill be || be.Principal == null) return base.OnGettingBroken(player, blockSel, itemslot, remainingResistance, dt, counter);
         var block = world.BlockAccessor.GetBlock(be.Principal, BlockLayersAccess.Solid);
         if (block is not BlockSawmill) return base.OnGettingBroken(player, blockSel, itemslot, remainingResistance, dt, counter);
         if (player != null)

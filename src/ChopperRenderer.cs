@@ -85,6 +85,7 @@ public class ChopperRenderer : IRenderer, IDisposable
             }
 
             prog.Stop();
+            rapi.GlEnableCullFace();
             return;
         }
 
@@ -111,6 +112,7 @@ public class ChopperRenderer : IRenderer, IDisposable
             if (bedSh != null) rapi.RenderMultiTextureMesh(bedSh, "tex2d");
             if (logSh != null) rapi.RenderMultiTextureMesh(logSh, "tex2d");
         }
+        rapi.GlEnableCullFace();
     }
 
     // mats are per-rule-index (renderer.ruleIdx order), shared by main + shadow passes; a missing matrix

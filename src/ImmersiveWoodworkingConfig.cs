@@ -162,13 +162,13 @@ public class ImmersiveWoodworkingConfig
     public int ChopperFirewoodPerLogEffective => ChopperFirewoodPerLog >= 0 ? ChopperFirewoodPerLog : FirewoodPerLog;
 
     [JsonIgnore]
-    public int ChopperFirewoodDropCountEffective => ChopperFirewoodDropCount >= 0 ? ChopperFirewoodDropCount : FirewoodDropCount;
+    public int ChopperFirewoodDropCountEffective => Math.Min(ChopperFirewoodDropCount >= 0 ? ChopperFirewoodDropCount : FirewoodDropCount, ChopperFirewoodPerLogEffective);
 
     [JsonIgnore]
     public int ChopperSticksPerFirewoodEffective => ChopperSticksPerFirewood >= 0 ? ChopperSticksPerFirewood : SticksPerFirewood;
 
     [JsonIgnore]
-    public int ChopperSticksDropCountEffective => ChopperSticksDropCount >= 0 ? ChopperSticksDropCount : SticksDropCount;
+    public int ChopperSticksDropCountEffective => Math.Min(ChopperSticksDropCount >= 0 ? ChopperSticksDropCount : SticksDropCount, ChopperSticksPerFirewoodEffective);
 
     [JsonIgnore]
     public int SawmillPlanksPerLogEffective => SawmillPlanksPerLog >= 0 ? SawmillPlanksPerLog : PlanksPerLog;

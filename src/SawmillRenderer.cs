@@ -121,6 +121,7 @@ public class SawmillRenderer : IRenderer, IDisposable
                 p.RenderMultiTextureMesh(lm, "tex2d");
             }
         }
+        p.GlEnableCullFace();
     }
 
     // Rule matrix applied over the block transform; with no matrix for the rule

@@ -24,6 +24,7 @@ public class NoRender : IRenderAPI, ITesselatorAPI, ITesselatorManager, ITexture
     public void RenderMultiTextureMesh(MultiTextureMeshRef mmr, string textureSampleName) { if (stage == EnumRenderStage.Opaque) into?.Add(((MeshRef)mmr).Vertices); }
     public void GetOrLoadTexture(AssetLocation name, ref LoadedTexture intoTexture) { }
     public void GlDisableCullFace() { }
+    public void GlEnableCullFace() { }
     public IStandardShaderProgram PreparedStandardShader(int posX, int posY, int posZ)
     {
         var pos = new BlockPos(posX, posY, posZ);

@@ -60,6 +60,7 @@ public interface IRenderAPI
     void RenderMultiTextureMesh(MultiTextureMeshRef mmr, string textureSampleName);
     void GetOrLoadTexture(AssetLocation name, ref LoadedTexture intoTexture);
     void GlDisableCullFace();
+    void GlEnableCullFace();
     IStandardShaderProgram PreparedStandardShader(int posX, int posY, int posZ);
 }
 
