@@ -8,7 +8,7 @@ public class BarkDryingTests
     const string TenHours = "{ \"BarkDryHours\": 10 }";
     static readonly BlockPos At = new(0, 1, 0);
 
-    // J19: green bark in a pile dries over game time, twice as fast beside a lit firepit, and turns into dry bark.
+    // Green bark in a pile dries over game time, twice as fast beside a lit firepit, and turns into dry bark.
     [Fact]
     public void GreenBarkDriesTwiceAsFastBesideAFire()
     {

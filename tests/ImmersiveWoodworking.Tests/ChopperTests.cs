@@ -15,7 +15,7 @@ public class ChopperTests
 
     static int Count(string output, string pattern) => Regex.Matches(output, pattern).Count;
 
-    // J15: the frame fills its footprint with ghost cells; drive, arm, bed and head install by right-click; ctrl+click
+    // The frame fills its footprint with ghost cells; drive, arm, bed and head install by right-click; ctrl+click
     // takes the head out; breaking a ghost cell breaks the whole machine and drops the frame and every part.
     [Fact]
     public void FrameTakesItsPartsAndBreaksWhole()
@@ -34,7 +34,7 @@ public class ChopperTests
         Assert.Contains("block game:air (Block) at 1, 4, 1", broken);
     }
 
-    // J16: a log given by hand lies still without power; with the power cell turning, the arm's strike splits it into
+    // A log given by hand lies still without power; with the power cell turning, the arm's strike splits it into
     // the shared 8 firewood in 4 drops behind the machine (south), and the head wears by a point.
     [Fact]
     public void PoweredChopperSplitsALogIntoFirewoodBehind()

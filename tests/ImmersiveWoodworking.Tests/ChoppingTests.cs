@@ -17,7 +17,7 @@ public class ChoppingTests
 
     static string Drops(World w) => string.Join(", ", w.Game.Server.World_.Drops.Select(d => $"{d.Stack.StackSize}x {d.Stack.Collectible.Code.Path}"));
 
-    // J5: the block keeps the stack's wood; a log goes on and comes back by ctrl, an axe sticks in by shift and comes
+    // The block keeps the stack's wood; a log goes on and comes back by ctrl, an axe sticks in by shift and comes
     // out by ctrl; broken, the block is a stack of its wood.
     [Fact]
     public void ChoppingBlockKeepsItsWoodAndTakesLogsAndAxes()
@@ -37,7 +37,7 @@ public class ChoppingTests
         Assert.Equal("game", world.Drops[0].Stack.Attributes.GetString("woodDomain"));
     }
 
-    // J5: a legacy chopping block becomes the new block with its variant's wood.
+    // A legacy chopping block becomes the new block with its variant's wood.
     [Fact]
     public void LegacyChoppingBlockTurnsIntoTheNewBlockWithItsWood()
     {
@@ -46,7 +46,7 @@ public class ChoppingTests
         Assert.Contains("name: Birch Chopping Block", output);
     }
 
-    // J6: a log on the block, held right-click with an axe: two half-logs, the axe worn by one of its three points a log.
+    // A log on the block, held right-click with an axe: two half-logs, the axe worn by one of its three points a log.
     [Fact]
     public void AxeChopsLogIntoTwoHalfLogs()
     {
@@ -56,7 +56,7 @@ public class ChoppingTests
         Assert.Contains("durability 799/800", output);
     }
 
-    // J6: what one chop gives, by workpiece, tool and config, in the piles the config sets.
+    // What one chop gives, by workpiece, tool and config, in the piles the config sets.
     [Theory]
     [InlineData("{\"HalfLogChopStage\":false}", Axe, "game:log-placed-oak-ud", "2x firewood, 2x firewood, 2x firewood, 2x firewood")]
     [InlineData("{}", "game:maul-iron", "game:log-placed-oak-ud", "2x firewood, 2x firewood, 2x firewood, 2x firewood")]
@@ -70,7 +70,7 @@ public class ChoppingTests
         Assert.Equal(drops, Drops(w));
     }
 
-    // J6: after a chop the next workpiece of the kind comes from the hotbar or backpack, the same wood first; none
+    // After a chop the next workpiece of the kind comes from the hotbar or backpack, the same wood first; none
     // with AutoRestock off.
     [Theory]
     [InlineData("{}", "game:log-placed-oak-ud", "info: Oak log")]
@@ -87,7 +87,7 @@ public class ChoppingTests
         Assert.Equal(content != "info: Pine log", output.Contains("hotbar 1: 1x game:log-placed-pine-ud"));
     }
 
-    // J6: nothing before ChopSeconds; the axe's wear for a workpiece is spread over its strikes (a share of the
+    // Nothing before ChopSeconds; the axe's wear for a workpiece is spread over its strikes (a share of the
     // progress, rounded down, the rest on the last) and the block info shows the progress.
     [Theory]
     [InlineData("game:log-placed-oak-ud", 799, 47, 797)]
@@ -103,7 +103,7 @@ public class ChoppingTests
         Assert.Contains($"durability {afterAll}/800", w.Run("use 0 1 0 up 5", "inv"));
     }
 
-    // J6: a second player's hold on a block someone is chopping on is refused; the first chop goes on.
+    // A second player's hold on a block someone is chopping on is refused; the first chop goes on.
     [Fact]
     public void SecondPlayersHoldOnABusyBlockIsRefused()
     {
@@ -115,7 +115,7 @@ public class ChoppingTests
         Assert.Contains("hotbar 0*: 1x game:axe-felling-iron \"Iron axe\" durability 800/800", output);
     }
 
-    // J6: a workpiece another player takes and lays again mid-hold starts from no progress, and the axe wears for that alone.
+    // A workpiece another player takes and lays again mid-hold starts from no progress, and the axe wears for that alone.
     [Fact]
     public void WorkpieceLaidAgainMidHoldStartsFresh()
     {
@@ -126,7 +126,7 @@ public class ChoppingTests
         Assert.Contains("durability 797/800", w.Run("release", "inv"));
     }
 
-    // J7: a half-log right-clicked on a block face places a slab of its wood and bark; broken it is the half-log again.
+    // A half-log right-clicked on a block face places a slab of its wood and bark; broken it is the half-log again.
     [Fact]
     public void HalfLogPlacesASlabThatGivesTheHalfLogBack()
     {
@@ -142,7 +142,7 @@ public class ChoppingTests
         Assert.True(stack.Attributes.GetBool("debarked"));
     }
 
-    // J7: the slab's rot comes from where the face was hit (its middle: the opposite face), its run lies across the
+    // The slab's rot comes from where the face was hit (its middle: the opposite face), its run lies across the
     // player's look, up/down when that is the rot's own axis.
     [Theory]
     [InlineData("up", "0.5,1,0.9", 90, "south-ud-split")]
@@ -156,7 +156,7 @@ public class ChoppingTests
         Assert.Equal(Slab + state, world.BlockIds.Values.Select(id => world.GetBlock(id)).OfType<BlockHalfLogSlab>().Single().Code.ToString());
     }
 
-    // J7: a half-log of a wood whose log does not burn does not burn either.
+    // A half-log of a wood whose log does not burn does not burn either.
     [Fact]
     public void HalfLogOfAWoodThatDoesNotBurnHasNoCombustibleProperties()
     {
@@ -167,7 +167,7 @@ public class ChoppingTests
         Assert.NotNull(item.GetCombustibleProperties(world, Of("oak"), null));
     }
 
-    // J8: the wrench flips the split face (right-click), turns the run (left-click) and steps the rot (shift; the run
+    // The wrench flips the split face (right-click), turns the run (left-click) and steps the rot (shift; the run
     // leaves the new rot's axis).
     [Fact]
     public void WrenchFlipsTurnsAndStepsASlab()
@@ -179,7 +179,7 @@ public class ChoppingTests
         Assert.Contains($"wrench: {Slab}north-ud-bark", output);
     }
 
-    // J8: a schematic turned or mirrored gets the slab state that lies the same way, always a registered one.
+    // A schematic turned or mirrored gets the slab state that lies the same way, always a registered one.
     [Theory]
     [InlineData("north-we-split", "90", "east-ns-split")]
     [InlineData("north-ud-split", "180", "south-ud-split")]

@@ -4,7 +4,7 @@ using Xunit;
 
 public class ClientTests
 {
-    // J23: the handbook composed on the client: a source note on a game plank, the mod's own section, the bark rows on a log page, the guide page.
+    // The handbook composed on the client: a source note on a game plank, the mod's own section, the bark rows on a log page, the guide page.
     [Fact]
     public void HandbookShowsComposedTextsBarkRowsAndGuidePage()
     {
@@ -15,7 +15,7 @@ public class ClientTests
         Assert.Contains("A sawmill driven by mechanical power saws logs into planks or beams.", output);
     }
 
-    // J23: the server's config arrives after LevelFinalize; the handbook is composed again from it, bark rows and texts following its switches.
+    // The server's config arrives after LevelFinalize; the handbook is composed again from it, bark rows and texts following its switches.
     [Theory]
     [InlineData(true)]
     [InlineData(false)]
@@ -28,7 +28,7 @@ public class ClientTests
         Assert.Equal(on, output.Contains("Debarking yields bark"));
     }
 
-    // J23: a collectible the server's config gives no note loses the one composed from the client's defaults; the others keep theirs.
+    // A collectible the server's config gives no note loses the one composed from the client's defaults; the others keep theirs.
     [Fact]
     public void HandbookDropsANoteTheSyncedConfigNoLongerGives()
     {
@@ -37,7 +37,7 @@ public class ClientTests
         Assert.Contains("Woodworking: Planks", output);
     }
 
-    // J24: the client draws at each time step: a sawing sawmill's moving parts and its log (gone after the cut), a tar pot in a pile
+    // The client draws at each time step: a sawing sawmill's moving parts and its log (gone after the cut), a tar pot in a pile
     // through its GenMesh, the half-log held in hand, and the player's body shape with the woodworking animations.
     [Fact]
     public void ClientDrawsMachinesPilesHeldItemAndBody()
@@ -54,7 +54,7 @@ public class ClientTests
         Assert.Equal(12, w.Game.Client.Render_.BodyShapes.Single().Value.Animations.Length);
     }
 
-    // J25: a right-click runs on the client first; its in-game errors (sneak to place, a refused part) show once (the server's side has none), and show prints the client's info and help.
+    // A right-click runs on the client first; its in-game errors (sneak to place, a refused part) show once (the server's side has none), and show prints the client's info and help.
     [Fact]
     public void ClientShowsItsErrorOnceAndTheBlockHelp()
     {

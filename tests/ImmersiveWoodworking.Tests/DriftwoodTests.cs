@@ -5,7 +5,7 @@ using Xunit;
 
 public class DriftwoodTests
 {
-    // J20: shift and an empty hand held on large driftwood for the break time: it breaks into two firewood and two sticks.
+    // Shift and an empty hand held on large driftwood for the break time: it breaks into two firewood and two sticks.
     [Fact]
     public void ShiftHoldBreaksPlacedDriftwood()
     {

@@ -12,7 +12,7 @@ public class FeatureSwitchTests
     static string[] Hidden(World w) => w.Game.Server.World_.Collectibles
         .Where(c => (bool?)c.Attributes?.Token.SelectToken("handbook.exclude") == true && c.CreativeInventoryTabs.Length == 0).Select(c => c.Code.ToString()).ToArray();
 
-    // J3: each feature switched off in the config: its recipes and patches are not loaded, its blocks and items (and
+    // Each feature switched off in the config: its recipes and patches are not loaded, its blocks and items (and
     // only those) leave the creative tabs and the handbook.
     [Theory]
     [InlineData("EnableSawmill", "1 recipe/patch entr(y/ies) in 1", "grid/sawmill_blade.json", "grid/chopper_head.json", "^immersivewoodworking:sawmill")]
@@ -41,7 +41,7 @@ public class FeatureSwitchTests
         Assert.DoesNotContain(w.Game.Server.Assets_.AllAssets.Values, a => a.IsPatched && a.Location.Domain == "immersivewoodworking");
     }
 
-    // J4: by default the game's log recipes that the stations replace are off, a class trait's recipe stays;
+    // By default the game's log recipes that the stations replace are off, a class trait's recipe stays;
     // BarkDryHours sets the green barks' drying time.
     [Fact]
     public void VanillaLogRecipesSwitchedOffAndBarkDryHoursApplied()

@@ -27,7 +27,7 @@ public class SawhorseTests
 
     static int[] Drops(string output, string code) => Regex.Matches(output, $@"drop (\d+)x {code} at").Select(m => int.Parse(m.Groups[1].Value)).ToArray();
 
-    // J9: a stick on a top face builds stage 1, a stick stage 2, rope completes it; it pairs with a neighbour placed
+    // A stick on a top face builds stage 1, a stick stage 2, rope completes it; it pairs with a neighbour placed
     // complete from an item, and breaking it refunds two sticks and a rope and leaves the neighbour single.
     [Fact]
     public void SticksAndRopeBuildASawhorseThatPairsAndRefundsItsMaterials()
@@ -46,7 +46,7 @@ public class SawhorseTests
         Assert.False(Saw(w, 0, 1, 1).InPair);
     }
 
-    // J10: a bark spud held from a side strips the log: the debarked log and the wood's bark drop, the spud wears.
+    // A bark spud held from a side strips the log: the debarked log and the wood's bark drop, the spud wears.
     // Without the bark chain no bark drops.
     [Theory]
     [InlineData(null, 1)]
@@ -61,7 +61,7 @@ public class SawhorseTests
         Assert.False(Saw(w, 0, 1, 0).HasLog);
     }
 
-    // J11: a pit saw held from an end rips a log into 24 planks, four piles a stage; one wear a stage; the next log is
+    // A pit saw held from an end rips a log into 24 planks, four piles a stage; one wear a stage; the next log is
     // restocked from the inventory.
     [Fact]
     public void PitSawRipsALogIntoPlanksByStagesAndRestocksTheNext()
@@ -75,7 +75,7 @@ public class SawhorseTests
         Assert.True(Saw(w, 0, 1, 0).HasLog);
     }
 
-    // J12: ctrl+right-click takes the log back while the work done is below LogRecoverThreshold, and throws it away past it.
+    // Ctrl+right-click takes the log back while the work done is below LogRecoverThreshold, and throws it away past it.
     [Theory]
     [InlineData("1", true)]
     [InlineData("1.5", false)]

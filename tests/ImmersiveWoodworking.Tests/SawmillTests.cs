@@ -16,7 +16,7 @@ public class SawmillTests
         return w;
     }
 
-    // J13: parts go in through any cell, ctrl+click takes the blade back, breaking a cell breaks all with frame and parts.
+    // Parts go in through any cell, ctrl+click takes the blade back, breaking a cell breaks all with frame and parts.
     [Fact]
     public void BuildTakeBladeAndBreak()
     {
@@ -30,7 +30,7 @@ public class SawmillTests
         Assert.Single(w.Game.Server.World_.BlockIds);
     }
 
-    // J14: a log by hand waits without power, then is sawn into planks dropped behind the machine; the blade wears.
+    // A log by hand waits without power, then is sawn into planks dropped behind the machine; the blade wears.
     [Fact]
     public void PoweredSawmillSawsLogIntoPlanks()
     {

@@ -17,7 +17,7 @@ public class SeraphLevelingTests
 
     static dynamic Seraph(World w) => w.Game.Server.GetModSystem("SeraphLeveling.SeraphLevelingModSystem");
 
-    // J22: with Seraph Leveling loaded, the planks sawn on a sawhorse are credited to the sawyer with their code and count.
+    // With Seraph Leveling loaded, the planks sawn on a sawhorse are credited to the sawyer with their code and count.
     [Fact]
     public void BoardsSawnOnASawhorseAreCreditedToTheSawyer()
     {

@@ -5,7 +5,7 @@ using Xunit;
 
 public class StartTests
 {
-    // J1: the host loads the mod; the mod systems start on their sides and every class its JSON names is registered.
+    // The host loads the mod; the mod systems start on their sides and every class its JSON names is registered.
     [Fact]
     public void ModStartsOnBothSidesWithItsClassesRegistered()
     {
@@ -18,7 +18,7 @@ public class StartTests
         Assert.DoesNotContain("error", w.Output);
     }
 
-    // J2: the server reads the file, sanitizes it and writes it back; the client gets the same values by the sync packet.
+    // The server reads the file, sanitizes it and writes it back; the client gets the same values by the sync packet.
     [Fact]
     public void ConfigGoesFromFileThroughServerToClient()
     {

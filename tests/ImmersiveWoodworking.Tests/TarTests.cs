@@ -10,7 +10,7 @@ public class TarTests
     static ItemStack Held(World w, int slot) => w.Game.PlayerOf(w.Game.Server).Hotbar[slot].Itemstack;
     static readonly string[] Bulk4 = Enumerable.Repeat("use 0 1 0 up 0.05", 4).ToArray();
 
-    // J17: a fired perforated pot set onto an empty fired clay pot in a pile, packed full with bark by handfuls, sealed with clay.
+    // A fired perforated pot set onto an empty fired clay pot in a pile, packed full with bark by handfuls, sealed with clay.
     [Fact]
     public void PerforatedPotOnClayPotPackedAndSealedMakesSealedTarPot()
     {
@@ -87,7 +87,7 @@ public class TarTests
         Assert.Equal(left, Pile(w).Collectible.Code.ToString());
     }
 
-    // J18: right-click holding a fired tar pot: TarYield tar, the dirty clay pot of its glaze and the perforated pot of its composition.
+    // Right-click holding a fired tar pot: TarYield tar, the dirty clay pot of its glaze and the perforated pot of its composition.
     [Fact]
     public void OpeningFiredTarPotGivesTarAndBothPots()
     {

@@ -25,7 +25,7 @@ public class XSkillsTests
         foreach (var code in Abilities) Assert.True(forestry.FindAbility(code, false).Learn());
     }
 
-    // J21: with xSkills loaded, the mod's forestry abilities are registered; chopping and sawing earn the config's
+    // With xSkills loaded, the mod's forestry abilities are registered; chopping and sawing earn the config's
     // forestry XP; a tier in each ability gives the yields, savings, bark bonus and speeds the mod system computes.
     [Fact]
     public void ForestryAbilitiesEarnXpAndGiveTheirBonuses()
