@@ -1,5 +1,5 @@
 using Vintagestory.API.Common;
-using Cfg = Vintagestory.API.Config.Lang;
+using Vintagestory.API.Config;
 
 namespace ImmersiveWoodworking;
 
@@ -13,7 +13,7 @@ internal static class WoodName
     /// falls back to the code with its first letter capitalized.
     /// </summary>
     public static string InTemplate(string templateKey, string wood, string woodDomain)
-        => Cfg.Get(templateKey, Species(wood, woodDomain));
+        => Lang.Get(templateKey, Species(wood, woodDomain));
 
     /// <summary>
     /// Labels always show something readable. For example, "birch" with no translation shows as
@@ -32,9 +32,9 @@ internal static class WoodName
     //   2. "<woodDomain>:material-<wood>": the domain the wood comes from;
     //   3. "immersivewoodworking:material-<wood>": this mod's own keys.
     static string Translated(string wood, string woodDomain)
-        => NullIfEmpty(Cfg.GetIfExists($"material-{wood}"))
-           ?? NullIfEmpty(Cfg.GetIfExists($"{woodDomain}:material-{wood}"))
-           ?? NullIfEmpty(Cfg.GetIfExists($"immersivewoodworking:material-{wood}"));
+        => NullIfEmpty(Lang.GetIfExists($"material-{wood}"))
+           ?? NullIfEmpty(Lang.GetIfExists($"{woodDomain}:material-{wood}"))
+           ?? NullIfEmpty(Lang.GetIfExists($"immersivewoodworking:material-{wood}"));
 
     /// <summary>
     /// An empty translation is treated as missing, so the next domain in the lookup is tried.
