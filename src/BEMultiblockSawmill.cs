@@ -36,7 +36,7 @@ namespace ImmersiveWoodworking
             if (principal == null) return pos;
             // Falls back to the cell itself when no sawmill is at Principal. A set Api is required
             // for that check.
-            if (Api != null && !(Api.World.BlockAccessor.GetBlockEntity(principal) is BlockEntitySawmill)) return pos;
+            if (Api != null && Api.World.BlockAccessor.GetBlockEntity(principal) is not BlockEntitySawmill) return pos;
             return principal.Copy();
         }
 
@@ -44,8 +44,7 @@ namespace ImmersiveWoodworking
         {
             Cuboidf[] cached = cellBoxes;
             if (cached != null) return cached;
-            BlockEntitySawmill master;
-            if (Principal == null || (master = blockAccessor.GetBlockEntity(Principal) as BlockEntitySawmill) == null) return null;
+            if (Principal == null || blockAccessor.GetBlockEntity(Principal) is not BlockEntitySawmill master) return null;
             Cuboidf[] result = master.GetCellCollisionBoxes(Pos);
             // Caching waits until the master's facing is resolved, so boxes computed before that
             // are recomputed on the next query.

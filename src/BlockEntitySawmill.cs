@@ -303,7 +303,7 @@ public class BlockEntitySawmill : BlockEntity, ITexPositionSource
     private static readonly int LeverActivePartIndex = Array.FindIndex(SawmillParts.Rules, r => r.Id == "lever_active");
     private static readonly int SashPartIndex = Array.FindIndex(SawmillParts.Rules, r => r.Id == "sash");
 
-    public Vintagestory.API.MathTools.BlockFacing Facing { get; protected set; } = Vintagestory.API.MathTools.BlockFacing.NORTH;
+    public BlockFacing Facing { get; protected set; } = BlockFacing.NORTH;
 
     // native local grid of the footprint
     internal static readonly Vec3i[] FootprintLocal =
@@ -341,7 +341,7 @@ public class BlockEntitySawmill : BlockEntity, ITexPositionSource
         {
             inventory.SlotModified += OnInventorySlotModified;
         }
-        Facing = Vintagestory.API.MathTools.BlockFacing.FromCode(Block.Variant["side"]) ?? Vintagestory.API.MathTools.BlockFacing.NORTH;
+        Facing = BlockFacing.FromCode(Block.Variant["side"]) ?? BlockFacing.NORTH;
         FacingResolved = true;
         if (capi != null)
         {
@@ -585,7 +585,7 @@ public class BlockEntitySawmill : BlockEntity, ITexPositionSource
         ItemStack log = InputSlot.Itemstack;
         if (emitters == null || log?.Block == null) return;
 
-        int color = log.Block.GetRandomColor(capi, Pos, Vintagestory.API.MathTools.BlockFacing.UP, -1);
+        int color = log.Block.GetRandomColor(capi, Pos, BlockFacing.UP, -1);
         // Forces full alpha onto the sampled wood colour.
         SawDust.Color = color | unchecked((int)0xFF000000);
         float velScale = DustVelocity;
@@ -766,7 +766,7 @@ public class BlockEntitySawmill : BlockEntity, ITexPositionSource
         Random rand = capi.World.Rand;
         AssetLocation loc = set[rand.Next(set.Length)];
         float pitch = 1f + ((float)rand.NextDouble() * 2f - 1f) * StrokePitchJitter;
-        Vec3d at = SawCutPointWorld() ?? new Vec3d(Pos.X + 0.5, Pos.Y + 1, Pos.Z + 0.5);
+        Vec3d at = SawCutPointWorld() ?? MachineCenter();
         capi.World.PlaySoundAt(loc, at.X, at.Y, at.Z, null, pitch, StrokeSoundRange, StrokeSoundVolume);
     }
 
@@ -832,20 +832,20 @@ public class BlockEntitySawmill : BlockEntity, ITexPositionSource
         return -1;
     }
 
-    internal static Vintagestory.API.MathTools.BlockFacing InputFaceFor(Vintagestory.API.MathTools.BlockFacing feed)
+    internal static BlockFacing InputFaceFor(BlockFacing feed)
     {
         // The input face is the feed normal turned 90 degrees in the horizontal plane; WEST is
         // only the fallback for non-horizontal facings.
         int wantX = -feed.Normali.Z;
         int wantZ = feed.Normali.X;
-        foreach (Vintagestory.API.MathTools.BlockFacing face in Vintagestory.API.MathTools.BlockFacing.HORIZONTALS)
+        foreach (BlockFacing face in BlockFacing.HORIZONTALS)
         {
             if (face.Normali.X == wantX && face.Normali.Z == wantZ) return face;
         }
-        return Vintagestory.API.MathTools.BlockFacing.WEST;
+        return BlockFacing.WEST;
     }
 
-    internal static Vec3i RotateToFacing(Vec3i local, Vintagestory.API.MathTools.BlockFacing facing)
+    internal static Vec3i RotateToFacing(Vec3i local, BlockFacing facing)
     {
         int nx = facing.Normali.X, nz = facing.Normali.Z;
         // Rotates a native north-frame offset about Y by the facing normal. North (0,0,-1) gives
@@ -853,7 +853,7 @@ public class BlockEntitySawmill : BlockEntity, ITexPositionSource
         return new Vec3i(local.X * nz + local.Z * nx, local.Y, -local.X * nx + local.Z * nz);
     }
 
-    internal static BlockPos[] GetCells(BlockPos master, Vintagestory.API.MathTools.BlockFacing facing)
+    internal static BlockPos[] GetCells(BlockPos master, BlockFacing facing)
     {
         BlockPos[] cells = new BlockPos[FootprintLocal.Length];
         for (int i = 0; i < FootprintLocal.Length; i++)
@@ -883,7 +883,7 @@ public class BlockEntitySawmill : BlockEntity, ITexPositionSource
         return false;
     }
 
-    internal Vintagestory.API.MathTools.Cuboidf[] GetCellCollisionBoxes(Vintagestory.API.MathTools.BlockPos cellPos)
+    internal Cuboidf[] GetCellCollisionBoxes(BlockPos cellPos)
     {
         BlockFacing facing = Facing;
         CellBoxTable table = cellBoxes;
@@ -936,7 +936,7 @@ public class BlockEntitySawmill : BlockEntity, ITexPositionSource
         return new CellBoxTable(facing, keys, boxes);
     }
 
-    internal Vintagestory.API.MathTools.Cuboidf[] GetCellSelectionBoxes(Vintagestory.API.MathTools.BlockPos cellPos)
+    internal Cuboidf[] GetCellSelectionBoxes(BlockPos cellPos)
         => GetCellCollisionBoxes(cellPos);
 
     private static Cuboidf PlaceholderCellBox() => new Cuboidf(0f, 0f, 0f, 1f, 1f, 1f);
@@ -1353,8 +1353,7 @@ public class BlockEntitySawmill : BlockEntity, ITexPositionSource
 
         DisposeRenderer();
         if (blockTexSource == null) blockTexSource = capi.Tesselator.GetTextureSource(Block);
-        int[] rules;
-        MeshData[] movers = BuildMoverMeshes(capi, out rules);
+        MeshData[] movers = BuildMoverMeshes(capi, out int[] rules);
 
         renderer = new SawmillRenderer(capi, this, movers, rules);
         capi.Event.RegisterRenderer(renderer, EnumRenderStage.Opaque, InventoryClassName);
@@ -1490,7 +1489,7 @@ public class BlockEntitySawmill : BlockEntity, ITexPositionSource
             if (raw > MathF.PI) raw -= 2 * MathF.PI;
             else if (raw < -MathF.PI) raw += 2 * MathF.PI;
             float mag = raw < 0 ? -raw : raw;
-            float expected = NetworkSpeed * 5f * dt;
+            float expected = NetworkSpeed * ShaftRadPerNetworkSpeedSecond * dt;
             // Same aliasing guard as FeedAdvance. animAngle still takes the signed raw delta, so
             // the crank follows the real shaft direction while feed and disc only move forward.
             float step = expected > MathF.PI ? expected : mag; // large frame jumps alias, fall back to the expected delta
@@ -1511,7 +1510,7 @@ public class BlockEntitySawmill : BlockEntity, ITexPositionSource
         animAnglePrev = inAngle;
     }
 
-    private float FacingDriveSign() => Facing == Vintagestory.API.MathTools.BlockFacing.NORTH || Facing == Vintagestory.API.MathTools.BlockFacing.EAST ? -1f : 1f;
+    private float FacingDriveSign() => Facing == BlockFacing.NORTH || Facing == BlockFacing.EAST ? -1f : 1f;
 
     public void AdvanceClientFeed(float dt)
     {
@@ -1888,7 +1887,7 @@ public class BlockEntitySawmill : BlockEntity, ITexPositionSource
 
         int count = template.Class == EnumItemClass.Block ? Config.SawmillBeamDropCountEffective : Config.SawmillPlankDropCountEffective;
         int[] sizes = DropDistribution.SplitEvenly(total, count);
-        System.Random rand = Api.World.Rand;
+        Random rand = Api.World.Rand;
         for (int b = 0; b < sizes.Length; b++)
         {
             // Spreads drops evenly over half a block. Example: 3 drops are offset by -0.167, 0 and

@@ -27,9 +27,9 @@ public class BlockSawmill : Block
     private static readonly string[] PartHintCodes =
         { "sawmillsash", "sawmillcrankshaft", "sawmilllevers", "sawmillcarriage" };
 
-    private Vintagestory.API.Client.WorldInteraction takeLogInteraction;
-    private Vintagestory.API.Client.WorldInteraction discardLogInteraction;
-    private Vintagestory.API.Client.WorldInteraction removeInteraction;
+    private WorldInteraction takeLogInteraction;
+    private WorldInteraction discardLogInteraction;
+    private WorldInteraction removeInteraction;
 
     public override void OnLoaded(ICoreAPI api)
     {
@@ -52,30 +52,30 @@ public class BlockSawmill : Block
                 foreach (var obj in api.World.Collectibles)
                 {
                     if (obj?.Code == null || obj.FirstCodePart() != "sawmillblade") continue;
-                    List<ItemStack> hand;
+                    List<ItemStack> handbookStacks;
                     // A collectible whose handbook stacks throw is skipped so one bad entry cannot
                     // break the whole cache.
-                    try { hand = obj.GetHandBookStacks(capi); } catch { continue; }
-                    if (hand != null) list.AddRange(hand);
+                    try { handbookStacks = obj.GetHandBookStacks(capi); } catch { continue; }
+                    if (handbookStacks != null) list.AddRange(handbookStacks);
                 }
                 return list.ToArray();
             });
 
         sawableStacks = BlockEntitySawhorse.GetOrCreateSawableStacks(api, capi);
 
-        takeLogInteraction = new Vintagestory.API.Client.WorldInteraction
+        takeLogInteraction = new WorldInteraction
         {
             ActionLangCode = "immersivewoodworking:blockhelp-sawmill-takelog",
             HotKeyCode = "ctrl",
             MouseButton = EnumMouseButton.Right
         };
-        discardLogInteraction = new Vintagestory.API.Client.WorldInteraction
+        discardLogInteraction = new WorldInteraction
         {
             ActionLangCode = "immersivewoodworking:blockhelp-sawmill-discardlog",
             HotKeyCode = "ctrl",
             MouseButton = EnumMouseButton.Right
         };
-        removeInteraction = new Vintagestory.API.Client.WorldInteraction
+        removeInteraction = new WorldInteraction
         {
             ActionLangCode = "immersivewoodworking:blockhelp-sawmill-removeblades",
             HotKeyCode = "ctrl",
@@ -83,7 +83,7 @@ public class BlockSawmill : Block
         };
     }
 
-    public override Vintagestory.API.Client.WorldInteraction[] GetPlacedBlockInteractionHelp(
+    public override WorldInteraction[] GetPlacedBlockInteractionHelp(
         IWorldAccessor world, BlockSelection selection, IPlayer forPlayer)
     {
         var baseHelp = base.GetPlacedBlockInteractionHelp(world, selection, forPlayer);
@@ -96,28 +96,28 @@ public class BlockSawmill : Block
     /// an empty complete sawmill takes a sawable log; a loaded log can be taken or
     /// discarded, an empty one can have its blades removed; shift = cut mode.
     /// </summary>
-    private Vintagestory.API.Client.WorldInteraction[] SelectInteractions(IWorldAccessor world, BlockSelection selection)
+    private WorldInteraction[] SelectInteractions(IWorldAccessor world, BlockSelection selection)
     {
         // A null selection or a cell without a sawmill entity yields no hints rather than an
         // error.
         var be = selection == null ? null : world.BlockAccessor.GetBlockEntity(selection.Position) as BlockEntitySawmill;
-        if (be == null) return Array.Empty<Vintagestory.API.Client.WorldInteraction>();
+        if (be == null) return Array.Empty<WorldInteraction>();
 
-        var list = new List<Vintagestory.API.Client.WorldInteraction>();
+        var list = new List<WorldInteraction>();
         // Parts are hinted before blades: the blade hint only appears once no mandatory part is
         // missing.
         if (!be.IsComplete)
         {
             var missing = be.MissingMandatoryParts();
             if (missing.Length > 0)
-                list.Add(new Vintagestory.API.Client.WorldInteraction
+                list.Add(new WorldInteraction
                 {
                     ActionLangCode = "immersivewoodworking:blockhelp-sawmill-installpart",
                     MouseButton = EnumMouseButton.Right,
                     Itemstacks = StacksFor(missing)
                 });
             else if (!be.HasBladeKit)
-                list.Add(new Vintagestory.API.Client.WorldInteraction
+                list.Add(new WorldInteraction
                 {
                     ActionLangCode = "immersivewoodworking:blockhelp-sawmill-installblades",
                     MouseButton = EnumMouseButton.Right,
@@ -126,7 +126,7 @@ public class BlockSawmill : Block
         }
         else if (be.InputEmpty)
         {
-            list.Add(new Vintagestory.API.Client.WorldInteraction
+            list.Add(new WorldInteraction
             {
                 ActionLangCode = "immersivewoodworking:blockhelp-sawmill-putlog",
                 MouseButton = EnumMouseButton.Right,
@@ -143,7 +143,7 @@ public class BlockSawmill : Block
 
         // The cut-mode hint is shown on every complete sawmill, whatever else is listed.
         if (be.IsComplete)
-            list.Add(new Vintagestory.API.Client.WorldInteraction
+            list.Add(new WorldInteraction
             {
                 ActionLangCode = "immersivewoodworking:blockhelp-sawmill-cutmode",
                 MouseButton = EnumMouseButton.Right,

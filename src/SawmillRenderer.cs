@@ -61,28 +61,28 @@ public class SawmillRenderer : IRenderer, IDisposable
         // The updates above already ran, so culling here only skips drawing.
         if (MachineRenderGate.OutOfView(api, pos, stage)) return;
 
-        var p = api.Render;
+        var rapi = api.Render;
         // This can be null if a shadow pass comes before any Opaque pass. PartModel then falls
         // back to the unanimated block matrix.
         float[][] mats = frameMats;     // set in the Opaque step; null until the first one
         Vec3d camPos = api.World.Player.Entity.CameraPos;
         // Parts are drawn double-sided, so culling stays off for every part and for the log.
-        p.GlDisableCullFace();
+        rapi.GlDisableCullFace();
         // This is camera-relative, so the translation stays small and float precision holds far
         // from the world origin.
         modelMat.Identity().Translate(pos.X - camPos.X, pos.Y - camPos.Y, pos.Z - camPos.Z);
 
         if (stage == EnumRenderStage.Opaque)
         {
-            var prog = p.PreparedStandardShader(pos.X, pos.Y, pos.Z);
-            prog.ViewMatrix = p.CameraMatrixOriginf; prog.ProjectionMatrix = p.CurrentProjectionMatrix;
+            var prog = rapi.PreparedStandardShader(pos.X, pos.Y, pos.Z);
+            prog.ViewMatrix = rapi.CameraMatrixOriginf; prog.ProjectionMatrix = rapi.CurrentProjectionMatrix;
             for (int i = 0; i < meshes.Length; i++)
             {
                 var m = meshes[i];
                 if (m == null) continue;    // part not uploaded
                 // An element with rule index -1 gets the plain block matrix, so it stays fixed.
                 prog.ModelMatrix = PartModel(mats, ruleIdx[i]);
-                p.RenderMultiTextureMesh(m, "tex");
+                rapi.RenderMultiTextureMesh(m, "tex");
             }
 
             // Log on its animated support, in the same model space as the moving parts.
@@ -91,7 +91,7 @@ public class SawmillRenderer : IRenderer, IDisposable
             {
                 // The log uses the same rule table as the parts, so it moves with its support.
                 prog.ModelMatrix = PartModel(mats, be.LogRuleIndex);
-                p.RenderMultiTextureMesh(lm, "tex");
+                rapi.RenderMultiTextureMesh(lm, "tex");
             }
             prog.Stop();
         }
@@ -104,24 +104,24 @@ public class SawmillRenderer : IRenderer, IDisposable
                 if (m == null) continue;
                 // The shadow shader takes a full MVP rather than separate matrices. It is rebuilt
                 // per mesh because each part has its own model matrix.
-                shadowMvpMat.Set(p.CurrentProjectionMatrix).Mul(p.CurrentModelviewMatrix).Mul(PartModel(mats, ruleIdx[i]));
-                p.CurrentActiveShader.UniformMatrix("mvpMatrix", shadowMvpMat.Values);
+                shadowMvpMat.Set(rapi.CurrentProjectionMatrix).Mul(rapi.CurrentModelviewMatrix).Mul(PartModel(mats, ruleIdx[i]));
+                rapi.CurrentActiveShader.UniformMatrix("mvpMatrix", shadowMvpMat.Values);
                 // The MVP already holds the block offset, so origin must stay zero or the shadow
                 // would be shifted twice.
-                p.CurrentActiveShader.Uniform("origin", 0f, 0f, 0f);
-                p.RenderMultiTextureMesh(m, "tex2d");
+                rapi.CurrentActiveShader.Uniform("origin", 0f, 0f, 0f);
+                rapi.RenderMultiTextureMesh(m, "tex2d");
             }
 
             var lm = be.LogMeshRef;
             if (lm != null)
             {
-                shadowMvpMat.Set(p.CurrentProjectionMatrix).Mul(p.CurrentModelviewMatrix).Mul(PartModel(mats, be.LogRuleIndex));
-                p.CurrentActiveShader.UniformMatrix("mvpMatrix", shadowMvpMat.Values);
-                p.CurrentActiveShader.Uniform("origin", 0f, 0f, 0f);
-                p.RenderMultiTextureMesh(lm, "tex2d");
+                shadowMvpMat.Set(rapi.CurrentProjectionMatrix).Mul(rapi.CurrentModelviewMatrix).Mul(PartModel(mats, be.LogRuleIndex));
+                rapi.CurrentActiveShader.UniformMatrix("mvpMatrix", shadowMvpMat.Values);
+                rapi.CurrentActiveShader.Uniform("origin", 0f, 0f, 0f);
+                rapi.RenderMultiTextureMesh(lm, "tex2d");
             }
         }
-        p.GlEnableCullFace();
+        rapi.GlEnableCullFace();
     }
 
     // Rule matrix applied over the block transform; with no matrix for the rule
