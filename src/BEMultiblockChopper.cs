@@ -41,7 +41,7 @@ namespace ImmersiveWoodworking
             if (principal == null) return pos;
             // Control redirects only while a chopper is still at Principal. Otherwise the cell
             // answers for itself. When Api is not set yet, the stored principal is trusted.
-            if (Api != null && !(Api.World.BlockAccessor.GetBlockEntity(principal) is BlockEntityChopper)) return pos;
+            if (Api != null && Api.World.BlockAccessor.GetBlockEntity(principal) is not BlockEntityChopper) return pos;
             // A copy is returned so that callers cannot move the stored principal.
             return principal.Copy();
         }
@@ -50,9 +50,8 @@ namespace ImmersiveWoodworking
         {
             Cuboidf[] cached = cellBoxes;
             if (cached != null) return cached;
-            BlockEntityChopper master;
             // A null return means no box override while the master is absent or not loaded.
-            if (Principal == null || (master = blockAccessor.GetBlockEntity(Principal) as BlockEntityChopper) == null) return null;
+            if (Principal == null || blockAccessor.GetBlockEntity(Principal) is not BlockEntityChopper master) return null;
             Cuboidf[] result = master.GetCellCollisionBoxes(Pos);
             // Only cache once the master's facing is resolved.
             if (result != null && master.FacingResolved) cellBoxes = result;

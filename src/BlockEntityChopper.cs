@@ -1226,8 +1226,8 @@ public class BlockEntityChopper : BlockEntity, ITexPositionSource
         {
             if (hasBed) { Error("chopper-part-installed"); return true; }
             var species = BlockEntityChoppingBlock.StackSpecies(slot.Itemstack);
-            bedWood = species?.Item1;
-            bedWoodDomain = species?.Item2 ?? "game";
+            bedWood = species?.wood;
+            bedWoodDomain = species?.domain ?? "game";
             Consume(slot, byPlayer, 1);
             hasBed = true;
             OnPartInstalled(byPlayer);
@@ -1394,9 +1394,9 @@ public class BlockEntityChopper : BlockEntity, ITexPositionSource
             // The head renders in its item's own metal texture.
             if (capi != null && textureCode == "metal")
             {
-                var slot = headStack?.Item?.Textures;
-                if (slot != null && slot.TryGetValue("metal", out var part))
-                    return capi.BlockTextureAtlas[part.Base];
+                var textures = headStack?.Item?.Textures;
+                if (textures != null && textures.TryGetValue("metal", out var texture))
+                    return capi.BlockTextureAtlas[texture.Base];
             }
             return (blockTexSource ?? capi.Tesselator.GetTextureSource(Block))[textureCode]
                 ?? capi.BlockTextureAtlas.UnknownTexturePosition;

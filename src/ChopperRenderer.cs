@@ -6,7 +6,7 @@ namespace ImmersiveWoodworking;
 
 public class ChopperRenderer : IRenderer, IDisposable
 {
-    readonly Vintagestory.API.Client.ICoreClientAPI api;
+    readonly ICoreClientAPI api;
     readonly BlockEntityChopper be;
     readonly BlockPos pos;
     readonly MultiTextureMeshRef[] meshes;
