@@ -35,13 +35,13 @@ namespace ImmersiveWoodworking
         // Interaction help is built once and cached:
         //   contentInteractions — the block carries content;
         //   toolInteractions — an axe is stuck in the block.
-        Vintagestory.API.Client.WorldInteraction[] contentInteractions = System.Array.Empty<WorldInteraction>();
-        Vintagestory.API.Client.WorldInteraction[] toolInteractions = System.Array.Empty<WorldInteraction>();
+        WorldInteraction[] contentInteractions = System.Array.Empty<WorldInteraction>();
+        WorldInteraction[] toolInteractions = System.Array.Empty<WorldInteraction>();
         /// <summary>All axes in the game, for the interactions' handbook cycling.</summary>
         ItemStack[] axeStacks = System.Array.Empty<ItemStack>();
 
         // Help for an empty block: putting a choppable item on, and sticking an axe in.
-        Vintagestory.API.Client.WorldInteraction[] emptyInteractions;
+        WorldInteraction[] emptyInteractions;
 
         const string HeldMeshCacheKey = "iwChoppingBlockHeldMeshes";
 
@@ -185,15 +185,15 @@ namespace ImmersiveWoodworking
 
             // One mesh per domain-qualified species, uploaded on first render and disposed in
             // OnUnloaded.
-            var mesh = ObjectCacheUtil.GetOrCreate(capi, HeldMeshCacheKey,
+            var meshes = ObjectCacheUtil.GetOrCreate(capi, HeldMeshCacheKey,
                 () => new Dictionary<string, MultiTextureMeshRef>());
-            if (!mesh.TryGetValue(key, out var meshRef))
+            if (!meshes.TryGetValue(key, out var meshRef))
             {
                 var data = BlockEntityChoppingBlock.BuildStandMesh(capi, wood, woodDomain);
                 // With no mesh data the base model ref set above is kept.
                 if (data == null) return;
                 meshRef = capi.Render.UploadMultiTextureMesh(data);
-                mesh[key] = meshRef;
+                meshes[key] = meshRef;
             }
 
             renderinfo.ModelRef = meshRef;
@@ -217,7 +217,7 @@ namespace ImmersiveWoodworking
         {
             var species = BlockEntityChoppingBlock.StackSpecies(stack);
             if (species.HasValue)
-                return SpeciesColor(capi, species.Value.Item1, species.Value.Item2, -1);
+                return SpeciesColor(capi, species.Value.wood, species.Value.domain, -1);
 
             return base.GetRandomColor(capi, stack);
         }
@@ -426,10 +426,10 @@ namespace ImmersiveWoodworking
                     StartChopAnimation(byPlayer, be.HeldChopSeconds(byPlayer));
                     // Whether the held tool's ready pose was showing decides
                     // how the swing is reset.
-                    bool readyCancelled = CancelHeldReadyAnim(byPlayer);
+                    bool readyPoseWasVisible = CancelHeldReadyAnim(byPlayer);
                     // Rewinds to frame 0 so the timing set by StartChopAnimation counts from this
                     // click even when a swing was already playing.
-                    ResetChopAnim(byPlayer, readyCancelled);
+                    ResetChopAnim(byPlayer, readyPoseWasVisible);
                     return true;
                 }
             }
@@ -598,7 +598,7 @@ namespace ImmersiveWoodworking
         }
 
         /// <summary> Animation codes of the chop, third- and first-person.</summary>
-        static readonly string[] ChopAnimVariants = { "woodchop", "woodchop-fp" };
+        static readonly string[] ChopAnimVariants = { ChopAnimCode, "woodchop-fp" };
 
         /// <summary>
         /// Rewind the chop animations to their first frame with no queued

@@ -155,7 +155,7 @@ public class BlockEntityChoppingBlock : BlockEntity
     private string woodDomain = "game";
 
     // The axe each player swung with, keyed by the player's uid.
-    private readonly System.Collections.Generic.Dictionary<string, (ItemSlot slot, ItemStack stack)> pendingAxes = [];
+    private readonly Dictionary<string, (ItemSlot slot, ItemStack stack)> pendingAxes = [];
 
     public BlockEntityChoppingBlock()
     {
@@ -473,7 +473,7 @@ public class BlockEntityChoppingBlock : BlockEntity
             h = (h ^ (h >>> 13)) * -1028477379;
             // The low 24 bits make a value in [0, 1), which maps to a factor in [1 - amplitude, 1
             // + amplitude]. Example: amplitude 0.2 and unit 0.75 give 1.1.
-            float unit = (float)(uint)((h ^ (h >>> 16)) & 0xFFFFFF) / 16777216f;
+            float unit = ((h ^ (h >>> 16)) & 0xFFFFFF) / 16777216f;
             return 1f + (unit * 2f - 1f) * amplitude;
         }
     }
@@ -881,7 +881,7 @@ public class BlockEntityChoppingBlock : BlockEntity
         Item halfLog = world.GetItem(new AssetLocation("immersivewoodworking", HalfLogCode));
         if (halfLog == null) return null;
         ItemStack stack = new(halfLog, HalfLogsPerLog);
-        (string logWood, string logDomain) = HalfLogSpecies(log);
+        (string logWood, string logDomain) = LogStackSpecies(log);
         if (logWood != null)
         {
             stack.Attributes.SetString("wood", logWood);
@@ -891,7 +891,7 @@ public class BlockEntityChoppingBlock : BlockEntity
         return (stack, HalfLogsPerLog);
     }
 
-    private static (string wood, string domain) HalfLogSpecies(ItemStack log) => LogBlockSpecies(log.Block);
+    private static (string wood, string domain) LogStackSpecies(ItemStack log) => LogBlockSpecies(log.Block);
 
     internal static (string wood, string domain) LogBlockSpecies(Block block)
     {
@@ -1018,11 +1018,11 @@ public class BlockEntityChoppingBlock : BlockEntity
         if (block == null) return null;
         Shape stageShape = GetStageLogShape(capi, bucket);
         if (stageShape == null) return null;
-        string logWood = HalfLogSpecies(logStack).wood;
+        string logWood = LogStackSpecies(logStack).wood;
         if (logWood == null) return null;
-        SawInput bark = IsDebarkedLogBlock(block) ? SawInput.DebarkedLog : SawInput.Log;
+        SawInput kind = IsDebarkedLogBlock(block) ? SawInput.DebarkedLog : SawInput.Log;
         capi.Tesselator.TesselateShape("immersivewoodworking:choppingblock-log", stageShape, out MeshData mesh,
-            LogTexSource.ForLog(capi, block, bark, logWood));
+            LogTexSource.ForLog(capi, block, kind, logWood));
         if (yaw != 0) mesh.Rotate(new Vec3f(0.5f, 0.5f, 0.5f), 0f, yaw, 0f);
         return mesh;
     }

@@ -226,10 +226,9 @@ namespace ImmersiveWoodworking
 
         private static int Idx(string id)
         {
-            int i;
             // Returns -1 for a null or unknown id. Callers treat that as "no source" and use the
             // rest pose.
-            return (id != null && IndexById.TryGetValue(id, out i)) ? i : -1;
+            return (id != null && IndexById.TryGetValue(id, out int i)) ? i : -1;
         }
 
         private static float[] V(float x, float y, float z) { return new float[] { x, y, z }; }
@@ -451,7 +450,7 @@ namespace ImmersiveWoodworking
                 case SawmillDriverType.Rotate:
                     {
                         var pivot = PivotOf(i, pivots);
-                        float deg;
+                        float angle;
                         if (dv.Ratchet)
                         {
                             // With Teeth 50, one cycle turns the part by TAU/50, which is 7.2°.
@@ -464,18 +463,18 @@ namespace ImmersiveWoodworking
                             // move in alternate halves.
                             float de = dv.RiseEnd ?? dv.Engage ?? 0.5f;
                             if (dv.SmoothReturn && feedReturning)
-                                deg = CyclicStep(dv.Ratio + dv.Phase / TAU, ds, de) * step * prog;
+                                angle = CyclicStep(dv.Ratio + dv.Phase / TAU, ds, de) * step * prog;
                             else
-                                deg = CyclicStep(dv.Ratio * DriveVar(dv, theta, thetaFwd, thetaDisc, prog) / TAU + dv.Phase / TAU, ds, de) * step;
+                                angle = CyclicStep(dv.Ratio * DriveVar(dv, theta, thetaFwd, thetaDisc, prog) / TAU + dv.Phase / TAU, ds, de) * step;
                         }
                         else
                         {
                             // The angle is in radians, as Rot expects.
-                            deg = dv.Ratio * DriveVar(dv, theta, thetaFwd, thetaDisc, prog) + dv.Phase;
+                            angle = dv.Ratio * DriveVar(dv, theta, thetaFwd, thetaDisc, prog) + dv.Phase;
                         }
                         // T(p) · R · T(-p) rotates about the pivot rather than the origin.
                         Translate(a, pivot[0], pivot[1], pivot[2]);
-                        Rot(a, dv.Axis == 'x' ? deg : 0f, dv.Axis == 'y' ? deg : 0f, dv.Axis == 'z' ? deg : 0f);
+                        Rot(a, dv.Axis == 'x' ? angle : 0f, dv.Axis == 'y' ? angle : 0f, dv.Axis == 'z' ? angle : 0f);
                         Translate(a, -pivot[0], -pivot[1], -pivot[2]);
                         return;
                     }
@@ -483,9 +482,9 @@ namespace ImmersiveWoodworking
                     {
                         var pivot = PivotOf(i, pivots);
                         // AmpDeg is in degrees and is converted before it scales the sine.
-                        float deg = dv.AmpDeg * D2R * (float)Math.Sin(dv.Ratio * DriveVar(dv, theta, thetaFwd, thetaDisc, prog) + dv.Phase);
+                        float angle = dv.AmpDeg * D2R * (float)Math.Sin(dv.Ratio * DriveVar(dv, theta, thetaFwd, thetaDisc, prog) + dv.Phase);
                         Translate(a, pivot[0], pivot[1], pivot[2]);
-                        Rot(a, dv.Axis == 'x' ? deg : 0f, dv.Axis == 'y' ? deg : 0f, dv.Axis == 'z' ? deg : 0f);
+                        Rot(a, dv.Axis == 'x' ? angle : 0f, dv.Axis == 'y' ? angle : 0f, dv.Axis == 'z' ? angle : 0f);
                         Translate(a, -pivot[0], -pivot[1], -pivot[2]);
                         return;
                     }
@@ -526,16 +525,16 @@ namespace ImmersiveWoodworking
                         // which the crank matrix maps onto the solved slide position.
                         var f = dv.Point ?? PivotOf(i, pivots);
                         int ti = Idx(dv.Target);
-                        float den = 0f;
+                        float displacement = 0f;
                         // Only a target built this frame is used.
                         if (ti >= 0 && st.Built[ti])
                         {
                             Vec(st.Mats[ti], f[0], f[1], f[2], out float wx, out float wy, out float wz);
-                            den = (wx - f[0]) * gx + (wy - f[1]) * gy + (wz - f[2]) * gz;  // displacement of the point along the axis
+                            displacement = (wx - f[0]) * gx + (wy - f[1]) * gy + (wz - f[2]) * gz;  // displacement of the point along the axis
                         }
                         // an unbuilt target leaves the displacement at zero
-                        den = dv.Ratio * den + dv.Offset;
-                        Translate(a, gx * den, gy * den, gz * den);
+                        displacement = dv.Ratio * displacement + dv.Offset;
+                        Translate(a, gx * displacement, gy * displacement, gz * displacement);
                         return;
                     }
                 case SawmillDriverType.Rod:
