@@ -36,14 +36,14 @@ public class BlockPerforatedPot : Block, IContainedMeshSource, IContainedInterac
 	/// <summary>
 	/// Fill is measured in points out of this capacity; 64 is used until the mod system is found.
 	/// </summary>
-	private int Capacity => modSystem?.Config.TarPotCapacityPoints ?? 64;
+	private int Capacity => modSystem?.Config.TarPotCapacityPoints ?? TarRig.DefaultCapacity;
 
-	private bool IsFired => ((RegistryObject)this).LastCodePart(0) == "fired";
+	private bool IsFired => LastCodePart() == "fired";
 
 	public override void OnLoaded(ICoreAPI api)
 	{
 		base.OnLoaded(api);
-		capi = (ICoreClientAPI?)(object)((api is ICoreClientAPI) ? api : null);
+		capi = api as ICoreClientAPI;
 		modSystem = api.ModLoader.GetModSystem<ImmersiveWoodworkingModSystem>(true);
 		if (IsFired)
 		{
@@ -57,11 +57,11 @@ public class BlockPerforatedPot : Block, IContainedMeshSource, IContainedInterac
 	{
 		RelaxedReadOnlyDictionary<string, string>? variant = stack?.Collectible?.Variant;
 		// A stack with no variant is drawn as a raw blue pot.
-		string text = variant?["color"] ?? "blue";
-		string text2 = variant?["type"] ?? "raw";
-		AssetLocation item = ((text2 == "fired") ? new AssetLocation("game", "block/clay/pot/" + text) : new AssetLocation("game", "block/clay/" + text + "clay"));
-		int item2 = TarRig.FillStage(FillPoints(stack), Capacity);
-		return (SurroundTexture: item, Stage: item2);
+		string color = variant?["color"] ?? "blue";
+		string type = variant?["type"] ?? "raw";
+		AssetLocation surroundTexture = ((type == "fired") ? new AssetLocation("game", "block/clay/pot/" + color) : new AssetLocation("game", "block/clay/" + color + "clay"));
+		int stage = TarRig.FillStage(FillPoints(stack), Capacity);
+		return (SurroundTexture: surroundTexture, Stage: stage);
 	}
 
 	private static int FillPoints(ItemStack? stack)
@@ -82,35 +82,35 @@ public class BlockPerforatedPot : Block, IContainedMeshSource, IContainedInterac
 		var (texture, stage) = Appearance(slot.Itemstack);
 		// The key carries both texture and stage, since the mesh from GenMesh differs on each;
 		// e.g. a stage 2 pot and a stage 3 pot of one colour must not share a cached mesh.
-		return $"iw-perfpot|{(string)texture}|s{stage}";
+		return $"iw-perfpot|{texture}|s{stage}";
 	}
 
 	public override void OnBeforeRender(ICoreClientAPI capi, ItemStack itemstack, EnumItemRenderTarget target, ref ItemRenderInfo renderinfo)
 	{
 		base.OnBeforeRender(capi, itemstack, target, ref renderinfo);
-		var (assetLocation, num) = Appearance(itemstack);
+		var (texture, stage) = Appearance(itemstack);
 		// This key must change whenever the texture or stage changes, or a held pot keeps drawing
 		// an old fill level.
-		string key = $"{(string?)assetLocation}|s{num}";
+		string key = $"{texture}|s{stage}";
 		// Cache uploaded meshes per texture and fill stage, so each distinct look is uploaded
 		// once; a null result is cached too, so a failed shape is not retried every frame.
-		if (!heldMeshes.TryGetValue(key, out var value))
+		if (!heldMeshes.TryGetValue(key, out var mesh))
 		{
-			MeshData meshData = TarRig.PotMesh(capi, PotShape, assetLocation, null, num, false);
-			value = ((meshData != null) ? capi.Render.UploadMultiTextureMesh(meshData) : null);
-			heldMeshes[key] = value;
+			MeshData meshData = TarRig.PotMesh(capi, PotShape, texture, null, stage, false);
+			mesh = ((meshData != null) ? capi.Render.UploadMultiTextureMesh(meshData) : null);
+			heldMeshes[key] = mesh;
 		}
-		if (value != null)
+		if (mesh != null)
 		{
-			renderinfo.ModelRef = value;
+			renderinfo.ModelRef = mesh;
 		}
 	}
 
 	public override void OnUnloaded(ICoreAPI api)
 	{
-		foreach (MultiTextureMeshRef value in heldMeshes.Values)
+		foreach (MultiTextureMeshRef mesh in heldMeshes.Values)
 		{
-			value?.Dispose();
+			mesh?.Dispose();
 		}
 		heldMeshes.Clear();
 		base.OnUnloaded(api);
@@ -128,19 +128,19 @@ public class BlockPerforatedPot : Block, IContainedMeshSource, IContainedInterac
 		{
 			return false;
 		}
-		EntityControls? obj = ((byPlayer != null) ? ((EntityAgent)byPlayer.Entity)?.Controls : null);
-		ItemSlot obj2 = byPlayer?.InventoryManager?.ActiveHotbarSlot;
-		if (obj == null || obj2 == null || byPlayer == null || obj2.Empty || !obj.ShiftKey)
+		EntityControls? controls = byPlayer?.Entity?.Controls;
+		ItemSlot activeSlot = byPlayer?.InventoryManager?.ActiveHotbarSlot;
+		if (controls == null || activeSlot == null || byPlayer == null || activeSlot.Empty || !controls.ShiftKey)
 		{
 			return false;
 		}
-		if (TarRig.IsBirchBark(((BlockEntity)be).Api, obj2.Itemstack))
+		if (TarRig.IsBirchBark(be.Api, activeSlot.Itemstack))
 		{
-			return PackBirch(be, slot, byPlayer, obj2, blockSel, obj.CtrlKey);
+			return PackBirch(be, slot, byPlayer, activeSlot, blockSel, controls.CtrlKey);
 		}
-		if (TarRig.IsSealingClay(obj2.Itemstack))
+		if (TarRig.IsSealingClay(activeSlot.Itemstack))
 		{
-			(((BlockEntity)be).Api as ICoreClientAPI)?.TriggerIngameError(this, "tarpotassemble", Lang.Get("immersivewoodworking:ingameerror-tarpot-assemblefirst"));
+			(be.Api as ICoreClientAPI)?.TriggerIngameError(this, "tarpotassemble", Lang.Get("immersivewoodworking:ingameerror-tarpot-assemblefirst"));
 			return true;
 		}
 		return false;
@@ -162,7 +162,7 @@ public class BlockPerforatedPot : Block, IContainedMeshSource, IContainedInterac
 
 	private bool PackBirch(BlockEntityContainer be, ItemSlot slot, IPlayer byPlayer, ItemSlot birchSlot, BlockSelection blockSel, bool bulk)
 	{
-		IWorldAccessor world = ((BlockEntity)be).Api.World;
+		IWorldAccessor world = be.Api.World;
 		if (slot.Itemstack == null)
 		{
 			return false;
@@ -183,11 +183,11 @@ public class BlockPerforatedPot : Block, IContainedMeshSource, IContainedInterac
 		// TryPackBirch updates pts in place. It is written back to the stack only on success, so a
 		// failed pack leaves the fill level unchanged.
 		int pts = FillPoints(slot.Itemstack);
-		if (TarRig.TryPackBirch(((BlockEntity)be).Api, blockSel.Position, birchSlot, ref pts, assembled: false, bulk))
+		if (TarRig.TryPackBirch(be.Api, blockSel.Position, birchSlot, ref pts, assembled: false, bulk))
 		{
 			slot.Itemstack.Attributes.SetInt("fillPoints", pts);
 			slot.MarkDirty();
-			((BlockEntity)be).MarkDirty(true, null);
+			be.MarkDirty(true);
 		}
 		return true;
 	}
@@ -199,21 +199,21 @@ public class BlockPerforatedPot : Block, IContainedMeshSource, IContainedInterac
 		{
 			return Array.Empty<WorldInteraction>();
 		}
-		return new WorldInteraction[2]
+		return new WorldInteraction[]
 		{
 			new WorldInteraction
 			{
 				ActionLangCode = "immersivewoodworking:blockhelp-tarrig-pack",
 				MouseButton = EnumMouseButton.Right,
 				HotKeyCode = "shift",
-				Itemstacks = TarRig.BirchBarkStacks(((BlockEntity)be).Api, false)
+				Itemstacks = TarRig.BirchBarkStacks(be.Api, false)
 			},
 			new WorldInteraction
 			{
 				ActionLangCode = "immersivewoodworking:blockhelp-tarrig-packbulk",
 				MouseButton = EnumMouseButton.Right,
-				HotKeyCodes = new string[2] { "ctrl", "shift" },
-				Itemstacks = TarRig.BirchBarkStacks(((BlockEntity)be).Api, true)
+				HotKeyCodes = new[] { "ctrl", "shift" },
+				Itemstacks = TarRig.BirchBarkStacks(be.Api, true)
 			}
 		};
 	}
@@ -275,30 +275,30 @@ public class BlockPerforatedPot : Block, IContainedMeshSource, IContainedInterac
 
 	private bool TryAssembleOntoClayPot(ItemSlot slot, IPlayer byPlayer, BlockSelection blockSel)
 	{
-		IWorldAccessor world = ((Entity)byPlayer.Entity).World;
+		IWorldAccessor world = byPlayer.Entity.World;
 		// Pit kilns are ground storage too, but are left out so a pot is never assembled inside a
 		// kiln.
-		if (!(world.BlockAccessor.GetBlockEntity(blockSel.Position) is BlockEntityGroundStorage blockEntityGroundStorage) || blockEntityGroundStorage is BlockEntityPitKiln)
+		if (world.BlockAccessor.GetBlockEntity(blockSel.Position) is not BlockEntityGroundStorage blockEntityGroundStorage || blockEntityGroundStorage is BlockEntityPitKiln)
 		{
 			return false;
 		}
-		ItemSlot slotAt = blockEntityGroundStorage.GetSlotAt(blockSel);
-		if (slotAt == null || slotAt.Empty)
+		ItemSlot receiverSlot = blockEntityGroundStorage.GetSlotAt(blockSel);
+		if (receiverSlot == null || receiverSlot.Empty)
 		{
 			return false;
 		}
 		// Pots that are unfired or already holding something are refused with an error. Blocks
 		// that are not clay pots at all return false so that normal placement goes on.
-		if (!IsEmptyFiredClayPot(slotAt.Itemstack))
+		if (!IsEmptyFiredClayPot(receiverSlot.Itemstack))
 		{
-			if (!IsClayPotFamily(slotAt.Itemstack))
+			if (!IsClayPotFamily(receiverSlot.Itemstack))
 			{
 				return false;
 			}
 			(world.Api as ICoreClientAPI)?.TriggerIngameError(this, "tarpotsinglepot", Lang.Get("immersivewoodworking:ingameerror-tarpot-singlepot"));
 			return true;
 		}
-		if (slotAt.Itemstack.StackSize != 1)
+		if (receiverSlot.Itemstack.StackSize != 1)
 		{
 			(world.Api as ICoreClientAPI)?.TriggerIngameError(this, "tarpotonepot", Lang.Get("immersivewoodworking:ingameerror-tarpot-onepot"));
 			return true;
@@ -313,60 +313,60 @@ public class BlockPerforatedPot : Block, IContainedMeshSource, IContainedInterac
 		{
 			return true;
 		}
-		int num = FillPoints(slot.Itemstack);
+		int fillPoints = FillPoints(slot.Itemstack);
 		// The colour comes from the held perforated pot's code, so the rig keeps its colour and
 		// falls back to blue.
-		string text = slot.Itemstack?.Collectible?.FirstCodePart(1) ?? "blue";
-		ItemStack val = BlockTarPot.CreateRigStack(world, slotAt.Itemstack, text, num);
-		if (val == null)
+		string perfColor = slot.Itemstack?.Collectible?.FirstCodePart(1) ?? "blue";
+		ItemStack rigStack = BlockTarPot.CreateRigStack(world, receiverSlot.Itemstack, perfColor, fillPoints);
+		if (rigStack == null)
 		{
 			return true;
 		}
 		// The receiver slot is replaced before the held pot is taken, so a null rig stack from
 		// CreateRigStack leaves both pots as they were.
-		slotAt.Itemstack = val;
-		slotAt.MarkDirty();
+		receiverSlot.Itemstack = rigStack;
+		receiverSlot.MarkDirty();
 		// The cell's storage properties are refreshed because the slot now holds a rig rather than
 		// a plain pot.
 		TarRig.RefreshCellStorageProps(blockEntityGroundStorage);
-		((BlockEntity)blockEntityGroundStorage).MarkDirty(true, null);
+		blockEntityGroundStorage.MarkDirty(true);
 		slot.TakeOut(1);
 		slot.MarkDirty();
-		world.PlaySoundAt(AssembleSound, (double)blockSel.Position.X + 0.5, (double)blockSel.Position.Y + 0.5, (double)blockSel.Position.Z + 0.5, (IPlayer?)null, true, 16f, 1f);
+		world.PlaySoundAt(AssembleSound, blockSel.Position.X + 0.5, blockSel.Position.Y + 0.5, blockSel.Position.Z + 0.5, null, true, 16f, 1f);
 		return true;
 	}
 
 	private static bool IsEmptyFiredClayPot(ItemStack? stack)
 	{
 		CollectibleObject collectible = stack?.Collectible;
-		if (((collectible != null) ? collectible.Code : null) == null)
+		if (collectible?.Code == null)
 		{
 			return false;
 		}
-		if (!(collectible.FirstCodePart() == "claypot"))
+		if (collectible.FirstCodePart() != "claypot")
 		{
 			if (collectible.FirstCodePart() == "dirtyclaypot")
 			{
 				// A dirty clay pot counts only when its code ends in "-empty"; a plain clay pot
 				// must end in "-fired".
-				return ((RegistryObject)collectible).Code.Path.EndsWith("-empty", StringComparison.Ordinal);
+				return collectible.Code.Path.EndsWith("-empty", StringComparison.Ordinal);
 			}
 			return false;
 		}
-		return ((RegistryObject)collectible).Code.Path.EndsWith("-fired", StringComparison.Ordinal);
+		return collectible.Code.Path.EndsWith("-fired", StringComparison.Ordinal);
 	}
 
 	private static bool IsClayPotFamily(ItemStack? stack)
 	{
 		CollectibleObject collectible = stack?.Collectible;
-		if (((collectible != null) ? collectible.Code : null) == null)
+		if (collectible?.Code == null)
 		{
 			return false;
 		}
-		string? text = collectible.FirstCodePart();
-		if (!(text == "claypot"))
+		string? firstPart = collectible.FirstCodePart();
+		if (firstPart != "claypot")
 		{
-			return text == "dirtyclaypot";
+			return firstPart == "dirtyclaypot";
 		}
 		return true;
 	}
@@ -375,12 +375,12 @@ public class BlockPerforatedPot : Block, IContainedMeshSource, IContainedInterac
 	{
 		// The scan over every collectible is cached on the client API under one key, so it runs
 		// once rather than on each help request.
-		ItemStack[] orCreate = ObjectCacheUtil.GetOrCreate<ItemStack[]>(capi, "iwTarReceiverStacks", delegate
+		ItemStack[] stacks = ObjectCacheUtil.GetOrCreate<ItemStack[]>(capi, "iwTarReceiverStacks", () =>
 		{
 			List<ItemStack> list = new List<ItemStack>();
 			foreach (CollectibleObject collectible in capi.World.Collectibles)
 			{
-				if (!(((collectible != null) ? collectible.Code : null) == null))
+				if (collectible?.Code != null)
 				{
 					ItemStack itemStack = new ItemStack(collectible);
 					if (IsEmptyFiredClayPot(itemStack))
@@ -392,10 +392,10 @@ public class BlockPerforatedPot : Block, IContainedMeshSource, IContainedInterac
 			return list.ToArray();
 		});
 		// With no matching pots the hint gets null in place of an empty array.
-		if (orCreate.Length == 0)
+		if (stacks.Length == 0)
 		{
 			return null;
 		}
-		return orCreate;
+		return stacks;
 	}
 }
