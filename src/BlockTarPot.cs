@@ -23,7 +23,7 @@ namespace ImmersiveWoodworking
         /// Fallback of 64 points applies when the mod system is absent; fill stage, sealing and
         /// help all compare against this same value.
         /// </summary>
-        private int Capacity => modSystem?.Config.TarPotCapacityPoints ?? 64;
+        private int Capacity => modSystem?.Config.TarPotCapacityPoints ?? TarRig.DefaultCapacity;
 
         /// <summary>
         /// Keyed by appearance, not by stack, so all rigs that look alike share one uploaded mesh;
@@ -99,7 +99,7 @@ namespace ImmersiveWoodworking
             // The cached mesh is cloned because the caller may transform the returned data; an
             // empty MeshData stands in on the server or when no mesh was built.
             var mesh = capi != null ? RigMesh(capi, slot.Itemstack) : null;
-            return mesh != null ? mesh.Clone() : new MeshData(4, 3, false, true, true, true);
+            return mesh != null ? mesh.Clone() : new MeshData(4, 3);
         }
 
         public string GetMeshCacheKey(ItemSlot slot) => "iw-tarrig|" + AppearanceKey(slot.Itemstack);

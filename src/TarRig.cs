@@ -81,9 +81,9 @@ internal static class TarRig
     public static int BirchBulkQuantity(ItemStack stack)
     {
         // A zero or negative bulk quantity also falls back to DefaultBulkQuantity.
-        int stack_ = stack?.Collectible?.GetBehavior<CollectibleBehaviorGroundStorable>()
+        int bulkQuantity = stack?.Collectible?.GetBehavior<CollectibleBehaviorGroundStorable>()
             ?.StorageProps?.BulkTransferQuantity ?? 0;
-        return stack_ > 0 ? stack_ : DefaultBulkQuantity;
+        return bulkQuantity > 0 ? bulkQuantity : DefaultBulkQuantity;
     }
 
     // ------------------------------------------------------------ clay
