@@ -48,19 +48,17 @@ public class BlockHalfLogSlab : Block, IWrenchOrientable
             {
                 return split;
             }
-            BlockFacing blockFacing = BlockFacing.FromCode(key);
-            BlockFacing facing = rotFacing;
-            if ((object)blockFacing == null || (object)facing == null)
+            BlockFacing side = BlockFacing.FromCode(key);
+            if (side == null || rotFacing == null)
             {
                 return round;
             }
-            AssetLocation result = SurfaceOf(facing, run, faceState, blockFacing) switch
+            return SurfaceOf(rotFacing, run, faceState, side) switch
             {
                 SlabSurface.Split => split, 
                 SlabSurface.End => end, 
                 _ => round, 
             };
-            return result;
         }
     }
 
@@ -106,11 +104,11 @@ public class BlockHalfLogSlab : Block, IWrenchOrientable
 
     private const string BarkFace = "bark";
 
-    private static readonly AssetLocation HalfLogItemCode = new AssetLocation("immersivewoodworking", "halflog");
+    private static readonly AssetLocation HalfLogItemCode = new AssetLocation(ModDomain, "halflog");
 
     private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, byte> missingItem = new System.Collections.Concurrent.ConcurrentDictionary<string, byte>();
 
-    private static readonly EnumAxis[] AllAxes = new EnumAxis[3]
+    private static readonly EnumAxis[] AllAxes = new EnumAxis[]
     {
         EnumAxis.X,
         EnumAxis.Y,
@@ -143,9 +141,9 @@ public class BlockHalfLogSlab : Block, IWrenchOrientable
     {
         if (!debarked)
         {
-            return "barked";
+            return SkinBarked;
         }
-        return "debarked";
+        return SkinDebarked;
     }
 
     /// <summary>
@@ -156,9 +154,9 @@ public class BlockHalfLogSlab : Block, IWrenchOrientable
 
     public string WoodDomain => DomainOf(api, WoodCode);
 
-    public string SkinCode => Variant?["skin"] is string result && result.Length > 0 ? result : "barked";
+    public string SkinCode => Variant?["skin"] is string result && result.Length > 0 ? result : SkinBarked;
 
-    public bool IsDebarkedVariant => SkinCode == "debarked";
+    public bool IsDebarkedVariant => SkinCode == SkinDebarked;
 
     /// <summary>
     /// Species not listed by the mod system are taken to live in the "game" domain.
@@ -193,8 +191,8 @@ public class BlockHalfLogSlab : Block, IWrenchOrientable
     /// </summary>
     private static Block Get(IWorldAccessor world, string wood, string skin, string rot, string run, string face, bool quiet)
     {
-        AssetLocation assetLocation = CodeFor(wood, skin, rot, run, face);
-        Block block = (assetLocation == null) ? null : world.GetBlock(assetLocation);
+        AssetLocation code = CodeFor(wood, skin, rot, run, face);
+        Block block = (code == null) ? null : world.GetBlock(code);
         if (block != null || quiet)
         {
             return block;
@@ -203,7 +201,7 @@ public class BlockHalfLogSlab : Block, IWrenchOrientable
         {
             if (missingState.TryAdd(wood, 0))
             {
-                world.Logger.Warning("[immersivewoodworking] Half-log slab '{0}' is not a registered state; nothing will be placed or turned. The 24 valid states are the ones left after skipVariants, and this is not one of them.", assetLocation);
+                world.Logger.Warning("[immersivewoodworking] Half-log slab '{0}' is not a registered state; nothing will be placed or turned. The 24 valid states are the ones left after skipVariants, and this is not one of them.", code);
             }
         }
         else if (missingSpecies.TryAdd(wood ?? "", 0))
@@ -219,10 +217,10 @@ public class BlockHalfLogSlab : Block, IWrenchOrientable
     /// </summary>
     private static bool KnownSpecies(IWorldAccessor world, string wood)
     {
-        AssetLocation assetLocation = CodeFor(wood, "barked", "down", "we", "split");
-        if (assetLocation != null)
+        AssetLocation probeCode = CodeFor(wood, SkinBarked, "down", "we", SplitFace);
+        if (probeCode != null)
         {
-            return world.GetBlock(assetLocation) != null;
+            return world.GetBlock(probeCode) != null;
         }
         return false;
     }
@@ -233,7 +231,7 @@ public class BlockHalfLogSlab : Block, IWrenchOrientable
         {
             return null;
         }
-        return new AssetLocation("immersivewoodworking", "halflogslab-" + wood + "-" + skin + "-" + rot + "-" + run + "-" + face);
+        return new AssetLocation(ModDomain, BaseCode + "-" + wood + "-" + skin + "-" + rot + "-" + run + "-" + face);
     }
 
     public override string GetHeldItemName(ItemStack itemStack)
@@ -260,7 +258,7 @@ public class BlockHalfLogSlab : Block, IWrenchOrientable
 
     private string SpeciesName()
     {
-        if (!(WoodCode is string wood))
+        if (WoodCode is not string wood)
         {
             return Lang.Get("immersivewoodworking:block-halflogslab");
         }
@@ -283,9 +281,9 @@ public class BlockHalfLogSlab : Block, IWrenchOrientable
             return null;
         }
         ItemStack itemStack = new ItemStack(item);
-        if (WoodCode is string value)
+        if (WoodCode is string wood)
         {
-            itemStack.Attributes.SetString("wood", value);
+            itemStack.Attributes.SetString("wood", wood);
             itemStack.Attributes.SetString("woodDomain", WoodDomain);
         }
         // Stamps the debarked flag, so a debarked slab drops a debarked half-log.
@@ -301,14 +299,14 @@ public class BlockHalfLogSlab : Block, IWrenchOrientable
     public override ItemStack[] GetDrops(IWorldAccessor world, BlockPos pos, IPlayer byPlayer, float dropQuantityMultiplier = 1f)
     {
         bool fullyHandled = false;
-        List<ItemStack> list = new List<ItemStack>();
+        List<ItemStack> allDrops = new List<ItemStack>();
         foreach (BlockBehavior blockBehavior in BlockBehaviors)
         {
             EnumHandling handling = EnumHandling.PassThrough;
             ItemStack[] drops = blockBehavior.GetDrops(world, pos, byPlayer, ref dropQuantityMultiplier, ref handling);
             if (drops != null)
             {
-                list.AddRange(drops);
+                allDrops.AddRange(drops);
             }
             if (handling == EnumHandling.PreventSubsequent)
             {
@@ -321,20 +319,20 @@ public class BlockHalfLogSlab : Block, IWrenchOrientable
         }
         if (fullyHandled)
         {
-            return list.ToArray();
+            return allDrops.ToArray();
         }
         ItemStack itemStack = HalfLogStack(world);
         if (itemStack != null)
         {
             // The half-log goes first in the list, ahead of any behaviour drops.
-            list.Insert(0, itemStack);
+            allDrops.Insert(0, itemStack);
         }
-        return list.ToArray();
+        return allDrops.ToArray();
     }
 
     public override ItemStack OnPickBlock(IWorldAccessor world, BlockPos pos)
     {
-        EnumHandling enumHandling = EnumHandling.PassThrough;
+        EnumHandling handling = EnumHandling.PassThrough;
         ItemStack itemStack = null;
         foreach (BlockBehavior blockBehavior in BlockBehaviors)
         {
@@ -345,14 +343,14 @@ public class BlockHalfLogSlab : Block, IWrenchOrientable
             if (behaviorHandling != EnumHandling.PassThrough)
             {
                 itemStack = behaviorStack;
-                enumHandling = behaviorHandling;
+                handling = behaviorHandling;
             }
-            if (enumHandling == EnumHandling.PreventSubsequent)
+            if (handling == EnumHandling.PreventSubsequent)
             {
                 return itemStack;
             }
         }
-        if (enumHandling == EnumHandling.PreventDefault)
+        if (handling == EnumHandling.PreventDefault)
         {
             return itemStack;
         }
@@ -379,18 +377,17 @@ public class BlockHalfLogSlab : Block, IWrenchOrientable
     /// </summary>
     internal static SlabSurface SurfaceOf(BlockFacing rot, string run, string face, BlockFacing side)
     {
-        EnumAxis? enumAxis = RunAxis(run);
-        if (enumAxis.HasValue)
+        EnumAxis? runAxis = RunAxis(run);
+        if (runAxis.HasValue)
         {
-            EnumAxis valueOrDefault = enumAxis.GetValueOrDefault();
-            if (side.Axis == valueOrDefault)
+            if (side.Axis == runAxis.Value)
             {
                 return SlabSurface.End;
             }
         }
         // Reference comparison works because BlockFacing values are shared static instances.
-        BlockFacing a = ((face == "split") ? rot.Opposite : rot);
-        if ((object)side != a)
+        BlockFacing splitSide = ((face == SplitFace) ? rot.Opposite : rot);
+        if (side != splitSide)
         {
             return SlabSurface.Round;
         }
@@ -400,17 +397,17 @@ public class BlockHalfLogSlab : Block, IWrenchOrientable
     private void RetargetSpeciesTextures(ICoreAPI api)
     {
         SlabTextures textures = new SlabTextures();
-        if (!(Variant?["wood"] is string wood) || string.IsNullOrEmpty(wood))
+        if (Variant?["wood"] is not string wood || string.IsNullOrEmpty(wood))
         {
             return;
         }
         string domain = DomainOf(api, wood);
         bool isDebarkedVariant = IsDebarkedVariant;
         // Debarked slabs use the debarked texture for their round surface too.
-        textures.round = Resolve(api, domain, ((!isDebarkedVariant) ? "block/wood/bark/" : "block/wood/debarked/") + wood);
-        textures.split = Resolve(api, domain, "block/wood/debarked/" + wood);
+        textures.round = Resolve(api, domain, (isDebarkedVariant ? SplitPath : BarkPath) + wood);
+        textures.split = Resolve(api, domain, SplitPath + wood);
         // Debarked end grain prefers treetrunk/debarked and falls back to plain treetrunk.
-        textures.end = (isDebarkedVariant ? (Resolve(api, domain, "block/wood/treetrunk/debarked/" + wood) ?? Resolve(api, domain, "block/wood/treetrunk/" + wood)) : Resolve(api, domain, "block/wood/treetrunk/" + wood));
+        textures.end = (isDebarkedVariant ? (Resolve(api, domain, EndDebarkedPath + wood) ?? Resolve(api, domain, EndPath + wood)) : Resolve(api, domain, EndPath + wood));
         // Missing textures borrow from the others, in the order round, end, split. Round becomes
         // null only when all three are missing.
         textures.round = textures.round ?? textures.end ?? textures.split;
@@ -424,7 +421,7 @@ public class BlockHalfLogSlab : Block, IWrenchOrientable
             }
             // When no texture exists at all, aged wood in the game domain is used for every
             // surface.
-            textures.round = (textures.split = (textures.end = new AssetLocation("game", ((!isDebarkedVariant) ? "block/wood/bark/" : "block/wood/debarked/") + "aged")));
+            textures.round = (textures.split = (textures.end = new AssetLocation("game", (isDebarkedVariant ? SplitPath : BarkPath) + "aged")));
         }
         textures.rotFacing = BlockFacing.FromCode(Variant?["rot"]);
         textures.run = Variant?["run"];
@@ -433,7 +430,7 @@ public class BlockHalfLogSlab : Block, IWrenchOrientable
         Retarget(TexturesInventory, textures.TextureFor);
     }
 
-    private static int Retarget(System.Collections.Generic.IDictionary<string, CompositeTexture> dict, System.Func<string, AssetLocation> want)
+    private static int Retarget(IDictionary<string, CompositeTexture> dict, System.Func<string, AssetLocation> want)
     {
         if (dict == null || dict.Count == 0)
         {
@@ -441,19 +438,19 @@ public class BlockHalfLogSlab : Block, IWrenchOrientable
         }
         int count = 0;
         // The keys are copied because entries are replaced during the loop.
-        foreach (string item in new System.Collections.Generic.List<string>(dict.Keys))
+        foreach (string key in new List<string>(dict.Keys))
         {
-            AssetLocation assetLocation = want(item);
-            CompositeTexture compositeTexture = dict[item];
+            AssetLocation wanted = want(key);
+            CompositeTexture compositeTexture = dict[key];
             // Entries with a null Base are skipped. Matching entries are left unchanged to avoid
             // needless clones.
-            if (!(compositeTexture?.Base == null) && !compositeTexture.Base.Equals(assetLocation))
+            if (compositeTexture?.Base != null && !compositeTexture.Base.Equals(wanted))
             {
                 // The texture is cloned before editing, so CompositeTexture instances shared with
                 // other blocks are not changed.
                 CompositeTexture retargeted = compositeTexture.Clone();
-                retargeted.Base = assetLocation.Clone();
-                dict[item] = retargeted;
+                retargeted.Base = wanted.Clone();
+                dict[key] = retargeted;
                 count++;
             }
         }
@@ -463,10 +460,10 @@ public class BlockHalfLogSlab : Block, IWrenchOrientable
     private static AssetLocation Resolve(ICoreAPI api, string domain, string path)
     {
         // The wood's own domain is tried first, then "game". Null means neither has the texture.
-        AssetLocation assetLocation = new AssetLocation(domain, path);
-        if (Has(api, assetLocation))
+        AssetLocation ownLocation = new AssetLocation(domain, path);
+        if (Has(api, ownLocation))
         {
-            return assetLocation;
+            return ownLocation;
         }
         if (domain != "game")
         {
@@ -496,7 +493,7 @@ public class BlockHalfLogSlab : Block, IWrenchOrientable
         {
             return;
         }
-        IWorldAccessor world = ((Entity)byEntity).World;
+        IWorldAccessor world = byEntity.World;
         if (world.Side != EnumAppSide.Server)
         {
             return;
@@ -506,23 +503,21 @@ public class BlockHalfLogSlab : Block, IWrenchOrientable
         string face = Variant["face"];
         if (rot != null && run != null && face != null)
         {
-            BlockFacing blockFacing = BlockFacing.FromCode(rot);
-            if (blockFacing != null)
+            BlockFacing rotFacing = BlockFacing.FromCode(rot);
+            if (rotFacing != null)
             {
                 if ((byEntity.MountedOn?.Controls ?? byEntity.Controls).ShiftKey)
                 {
-                    (string, string) tuple = StepRot(blockFacing, run, dir);
-                    rot = tuple.Item1;
-                    run = tuple.Item2;
+                    (rot, run) = StepRot(rotFacing, run, dir);
                 }
                 else if (dir > 0)
                 {
                     // When no third axis exists, run is kept unchanged.
-                    run = FlipRun(blockFacing, run) ?? run;
+                    run = FlipRun(rotFacing, run) ?? run;
                 }
                 else
                 {
-                    face = ((face == "bark") ? "split" : "bark");
+                    face = ((face == BarkFace) ? SplitFace : BarkFace);
                 }
                 Block block = WithState(world, rot, run, face);
                 // Nothing happens if the target state is not registered or is the same block.
@@ -544,9 +539,9 @@ public class BlockHalfLogSlab : Block, IWrenchOrientable
     /// </summary>
     private static (string rot, string run) StepRot(BlockFacing rot, string run, int dir)
     {
-        BlockFacing blockFacing = BlockFacing.ALLFACES[GameMath.Mod(rot.Index - dir, BlockFacing.ALLFACES.Length)];
-        string item = ((HalfLogPlacement.RunAxis(run) != blockFacing.Axis) ? run : HalfLogPlacement.RunCode(rot.Axis));
-        return (blockFacing.Code, item);
+        BlockFacing newRot = BlockFacing.ALLFACES[GameMath.Mod(rot.Index - dir, BlockFacing.ALLFACES.Length)];
+        string newRun = ((HalfLogPlacement.RunAxis(run) != newRot.Axis) ? run : HalfLogPlacement.RunCode(rot.Axis));
+        return (newRot.Code, newRun);
     }
 
     /// <summary>
@@ -555,11 +550,10 @@ public class BlockHalfLogSlab : Block, IWrenchOrientable
     /// </summary>
     private static string FlipRun(BlockFacing rot, string run)
     {
-        EnumAxis enumAxis = HalfLogPlacement.RunAxis(run);
-        EnumAxis[] array = AllAxes;
-        foreach (EnumAxis axis in array)
+        EnumAxis runAxis = HalfLogPlacement.RunAxis(run);
+        foreach (EnumAxis axis in AllAxes)
         {
-            if (axis != rot.Axis && axis != enumAxis)
+            if (axis != rot.Axis && axis != runAxis)
             {
                 return HalfLogPlacement.RunCode(axis);
             }
@@ -574,7 +568,7 @@ public class BlockHalfLogSlab : Block, IWrenchOrientable
         {
             // Cached per api, so every slab block shares one array. An empty array hides the
             // wrench help when no wrench items exist.
-            wrenchInteractions = ObjectCacheUtil.GetOrCreate(api, "iwHalfLogSlabWrenchInteractions", delegate
+            wrenchInteractions = ObjectCacheUtil.GetOrCreate(api, "iwHalfLogSlabWrenchInteractions", () =>
             {
                 Item[] wrenches = api.World.SearchItems(new AssetLocation("wrench-*"));
                 if (wrenches.Length == 0)
@@ -586,7 +580,7 @@ public class BlockHalfLogSlab : Block, IWrenchOrientable
                 {
                     stacks[i] = new ItemStack(wrenches[i]);
                 }
-                return new WorldInteraction[3]
+                return new WorldInteraction[]
                 {
                     new WorldInteraction
                     {
@@ -614,20 +608,20 @@ public class BlockHalfLogSlab : Block, IWrenchOrientable
 
     public override WorldInteraction[] GetPlacedBlockInteractionHelp(IWorldAccessor world, BlockSelection selection, IPlayer forPlayer)
     {
-        WorldInteraction[] placedBlockInteractionHelp = base.GetPlacedBlockInteractionHelp(world, selection, forPlayer);
+        WorldInteraction[] baseHelp = base.GetPlacedBlockInteractionHelp(world, selection, forPlayer);
         // Wrench hints are hidden where the player cannot build, and listed before the base help.
         if (wrenchInteractions.Length == 0 || !CanWrenchHere(world, selection, forPlayer))
         {
-            return placedBlockInteractionHelp;
+            return baseHelp;
         }
-        return wrenchInteractions.Append(placedBlockInteractionHelp);
+        return wrenchInteractions.Append(baseHelp);
     }
 
     internal static void RegisterEdgeRedraw(ICoreClientAPI capi)
     {
         // The neighbouring chunk is redrawn whenever a slab appears or disappears, so faces across
         // a chunk border refresh their culling.
-        capi.Event.BlockChanged += delegate (BlockPos pos, Block oldBlock)
+        capi.Event.BlockChanged += (pos, oldBlock) =>
         {
             if (oldBlock is BlockHalfLogSlab || (capi.World.BlockAccessor.GetBlock(pos) is BlockHalfLogSlab))
             {
@@ -646,15 +640,15 @@ public class BlockHalfLogSlab : Block, IWrenchOrientable
         {
             return true;
         }
-        if (!(world is IClientWorldAccessor clientWorldAccessor))
+        if (world is not IClientWorldAccessor clientWorld)
         {
             return true;
         }
-        if (clientWorldAccessor.Player?.WorldData?.CurrentGameMode != EnumGameMode.Survival)
+        if (clientWorld.Player?.WorldData?.CurrentGameMode != EnumGameMode.Survival)
         {
             return true;
         }
-        return world.Claims.TestAccess(clientWorldAccessor.Player, selection.Position, EnumBlockAccessFlags.BuildOrBreak) == EnumWorldAccessResponse.Granted;
+        return world.Claims.TestAccess(clientWorld.Player, selection.Position, EnumBlockAccessFlags.BuildOrBreak) == EnumWorldAccessResponse.Granted;
     }
 
     public override AssetLocation GetRotatedBlockCode(int angle)
@@ -673,17 +667,17 @@ public class BlockHalfLogSlab : Block, IWrenchOrientable
         {
             return Code;
         }
-        BlockFacing blockFacing = BlockFacing.FromCode(rotCode);
-        if (blockFacing == null)
+        BlockFacing rotFacing = BlockFacing.FromCode(rotCode);
+        if (rotFacing == null)
         {
             return Code;
         }
         // Vertical rot does not change under horizontal rotation. Horizontal rot moves back by the
         // number of steps in angle order.
-        string rot = (blockFacing.IsVertical ? rotCode : BlockFacing.HORIZONTALS_ANGLEORDER[GameMath.Mod(blockFacing.HorizontalAngleIndex - steps, 4)].Code);
-        EnumAxis enumAxis = HalfLogPlacement.RunAxis(runCode);
+        string rot = (rotFacing.IsVertical ? rotCode : BlockFacing.HORIZONTALS_ANGLEORDER[GameMath.Mod(rotFacing.HorizontalAngleIndex - steps, 4)].Code);
+        EnumAxis runAxis = HalfLogPlacement.RunAxis(runCode);
         // On odd steps a horizontal run swaps X and Z. A Y run never changes.
-        string run = ((steps % 2 == 0 || enumAxis == EnumAxis.Y) ? runCode : HalfLogPlacement.RunCode((enumAxis == EnumAxis.X) ? EnumAxis.Z : EnumAxis.X));
+        string run = ((steps % 2 == 0 || runAxis == EnumAxis.Y) ? runCode : HalfLogPlacement.RunCode((runAxis == EnumAxis.X) ? EnumAxis.Z : EnumAxis.X));
         return CodeWithState(rot, run, face) ?? Code;
     }
 
@@ -696,13 +690,13 @@ public class BlockHalfLogSlab : Block, IWrenchOrientable
         {
             return Code;
         }
-        BlockFacing blockFacing = BlockFacing.FromCode(rot);
+        BlockFacing rotFacing = BlockFacing.FromCode(rot);
         // A vertical flip only affects rot up or down. Run and face are kept.
-        if (blockFacing == null || !blockFacing.IsVertical)
+        if (rotFacing == null || !rotFacing.IsVertical)
         {
             return Code;
         }
-        return CodeWithState(blockFacing.Opposite.Code, run, face) ?? Code;
+        return CodeWithState(rotFacing.Opposite.Code, run, face) ?? Code;
     }
 
     public override AssetLocation GetHorizontallyFlippedBlockCode(EnumAxis axis)
@@ -714,12 +708,12 @@ public class BlockHalfLogSlab : Block, IWrenchOrientable
         {
             return Code;
         }
-        BlockFacing blockFacing = BlockFacing.FromCode(rot);
+        BlockFacing rotFacing = BlockFacing.FromCode(rot);
         // A mirror only changes rot when rot lies on the mirror axis, turning it to its opposite.
-        if (blockFacing == null || blockFacing.Axis != axis)
+        if (rotFacing == null || rotFacing.Axis != axis)
         {
             return Code;
         }
-        return CodeWithState(blockFacing.Opposite.Code, run, face) ?? Code;
+        return CodeWithState(rotFacing.Opposite.Code, run, face) ?? Code;
     }
 }
