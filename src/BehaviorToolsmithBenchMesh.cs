@@ -28,24 +28,23 @@ namespace ImmersiveWoodworking
 
         public MeshData GenMesh(ItemSlot slot, ITextureAtlasAPI targetAtlas, BlockPos atBlockPos)
         {
-            ICoreClientAPI c = capi;
+            ICoreClientAPI clientApi = capi;
             // Without a position, the bench cannot be identified, so the default mesh is used.
-            if (c == null || atBlockPos == null) return null;
-            if (!IsToolsmithWorkbench(c, atBlockPos)) return null;
+            if (clientApi == null || atBlockPos == null) return null;
+            if (!IsToolsmithWorkbench(clientApi, atBlockPos)) return null;
 
-            Shape shape = GetBenchShape(c);
+            Shape shape = GetBenchShape(clientApi);
             if (shape == null) return null;
 
             // The name passed here only labels this texture source. It is built fresh for each
             // call.
-            ShapeTextureSource tex = new ShapeTextureSource(c, shape, "iw-toolsmithbenchmesh:" + collObj.Code);
+            ShapeTextureSource tex = new ShapeTextureSource(clientApi, shape, "iw-toolsmithbenchmesh:" + collObj.Code);
             Item item = collObj as Item;
             if (shape.Textures != null)
             {
                 foreach (KeyValuePair<string, AssetLocation> entry in shape.Textures)
                 {
-                    CompositeTexture own;
-                    if (item?.Textures != null && item.Textures.TryGetValue(entry.Key, out own))
+                    if (item?.Textures != null && item.Textures.TryGetValue(entry.Key, out CompositeTexture own))
                     {
                         // Item textures override the shape's, key by key. This lets each tool
                         // piece's variant textures apply to the bench shape.
@@ -57,7 +56,7 @@ namespace ImmersiveWoodworking
             }
             // Every piece shares this tesselation label. Mesh reuse is keyed by GetMeshCacheKey
             // instead.
-            c.Tesselator.TesselateShape("iw-toolsmithbenchmesh", shape, out MeshData mesh, tex);
+            clientApi.Tesselator.TesselateShape("iw-toolsmithbenchmesh", shape, out MeshData mesh, tex);
             return mesh;
         }
 
@@ -87,7 +86,7 @@ namespace ImmersiveWoodworking
             // game:shapes/item/tool/axehead-toolsmith.json.
             AssetLocation shapeAsset = new AssetLocation(itemBase.Domain, "shapes/" + itemBase.Path + "-toolsmith.json");
             // A missing shape is cached as null too, so the asset lookup is not retried per mesh.
-            return ObjectCacheUtil.GetOrCreate(capi, "iw-toolsmithbenchshape-" + shapeAsset, delegate
+            return ObjectCacheUtil.GetOrCreate(capi, "iw-toolsmithbenchshape-" + shapeAsset, () =>
             {
                 Shape shape = Shape.TryGet(capi, shapeAsset);
                 shape?.ResolveReferences(capi.Logger, shapeAsset.ToShortString());

@@ -83,7 +83,7 @@ namespace ImmersiveWoodworking
             var registered = modSystem.WoodSpecies;
             if (registered.Count == 0) return;
 
-            var variants = new System.Collections.Generic.List<JsonItemStack>(registered.Count);
+            var variants = new List<JsonItemStack>(registered.Count);
             foreach (var (woodCode, woodDomain) in registered)
             {
                 var variant = new JsonItemStack
