@@ -1004,7 +1004,7 @@ public class BlockEntitySawhorse : BlockEntity, IMultiblockOffset {
     }
 
     private int PlayerSideSign(IPlayer byPlayer)
-        => this.PlayerAxisOffset(byPlayer).Item2 >= 0d ? 1 : -1;
+        => this.PlayerAxisOffset(byPlayer).perp >= 0d ? 1 : -1;
 
     /// <summary>
     /// Compares the hit against the pair centre along the axis, since the strip sweeps along the
@@ -1960,8 +1960,7 @@ public class BlockEntitySawhorse : BlockEntity, IMultiblockOffset {
         if (c != null && !c.gone && p.Equals(c.Pos)) { return c; }
 
         if (this.Api.World.BlockAccessor.GetChunkAtBlockPos(p) == null) { this.partnerCache = null; return null; }   // not loaded now != dissolved
-        var b = this.Api.World.BlockAccessor.GetBlockEntity(p);
-        this.partnerCache = b as BlockEntitySawhorse;
+        this.partnerCache = this.Api.World.BlockAccessor.GetBlockEntity(p) as BlockEntitySawhorse;
         return this.partnerCache;
     }
 
@@ -2824,8 +2823,8 @@ public class BlockEntitySawhorse : BlockEntity, IMultiblockOffset {
         this.GrantForestryXpToHolders(this.sawEnds.Values, this.Config.XSkillsSawXpPerSection, "saw");
         var mod = this.modSystem ??= this.Api.ModLoader.GetModSystem<ImmersiveWoodworkingModSystem>();
         foreach (var holder in this.sawEnds.Values) {
-            var p = this.Api.World.PlayerByUid(holder.Uid);
-            if (p != null) { mod.ReportCraftToSeraph(p, product.Value.Template, stageAmount); }
+            var player = this.Api.World.PlayerByUid(holder.Uid);
+            if (player != null) { mod.ReportCraftToSeraph(player, product.Value.Template, stageAmount); }
         }
     }
 
@@ -3061,7 +3060,7 @@ public class BlockEntitySawhorse : BlockEntity, IMultiblockOffset {
     }
 
     // Player offset from the pair centre: along the pair axis, then across it.
-    private (double, double) PlayerAxisOffset(IPlayer byPlayer) {
+    private (double along, double perp) PlayerAxisOffset(IPlayer byPlayer) {
         var centreX = this.Pos.X + 0.5 + (this.pairAxis == EnumAxis.X ? 0.5 : 0d);
         var centreZ = this.Pos.Z + 0.5 + (this.pairAxis == EnumAxis.Z ? 0.5 : 0d);
         var dx = byPlayer.Entity.Pos.X - centreX;

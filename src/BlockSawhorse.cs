@@ -51,15 +51,15 @@ public class BlockSawhorse : Block
         // The cache is keyed per API instance, so the collectible scan runs once and its result is
         // shared by every sawhorse block variant.
         pitSawStacks = ObjectCacheUtil.GetOrCreate(api, "iwSawhorsePitSawStacks",
-            (CreateCachableObjectDelegate<ItemStack[]>)(() => ToolStacks(api, capi, o => o.FirstCodePart() == "pitsaw")));
+            () => ToolStacks(api, capi, o => o.FirstCodePart() == "pitsaw"));
         otherSawStacks = ObjectCacheUtil.GetOrCreate(api, "iwSawhorseOtherSawStacks",
-            (CreateCachableObjectDelegate<ItemStack[]>)(() => ToolStacks(api, capi, o => o.Tool == EnumTool.Saw && o.FirstCodePart() != "pitsaw")));
+            () => ToolStacks(api, capi, o => o.Tool == EnumTool.Saw && o.FirstCodePart() != "pitsaw"));
         barkSpudStacks = ObjectCacheUtil.GetOrCreate(api, "iwSawhorseBarkSpudStacks",
-            (CreateCachableObjectDelegate<ItemStack[]>)(() => ToolStacks(api, capi, o => o.FirstCodePart() == "barkspud")));
+            () => ToolStacks(api, capi, o => o.FirstCodePart() == "barkspud"));
         axeStacks = ObjectCacheUtil.GetOrCreate(api, "iwSawhorseAxeStacks",
-            (CreateCachableObjectDelegate<ItemStack[]>)(() => ToolStacks(api, capi, o => o.Tool == EnumTool.Axe)));
+            () => ToolStacks(api, capi, o => o.Tool == EnumTool.Axe));
         knifeStacks = ObjectCacheUtil.GetOrCreate(api, "iwSawhorseKnifeStacks",
-            (CreateCachableObjectDelegate<ItemStack[]>)(() => ToolStacks(api, capi, o => o.Tool == EnumTool.Knife)));
+            () => ToolStacks(api, capi, o => o.Tool == EnumTool.Knife));
 
         var stickStack = StackOf(api, "stick");
         var ropeStack = StackOf(api, "rope");
@@ -432,10 +432,10 @@ public class BlockSawhorse : Block
         // The ready animation is cancelled after the work pose starts. Its result decides whether
         // the pose needs to snap in.
         bool readyCancelled = CancelHeldReadyAnim(byPlayer);
-        var sawAnim = byPlayer.Entity.TpAnimManager?.Animator?.GetAnimationState(baseCode);
+        var workAnimState = byPlayer.Entity.TpAnimManager?.Animator?.GetAnimationState(baseCode);
         // Clearing the marker lets the animation's sound play again on a new hold instead of being
         // treated as already played.
-        if (sawAnim != null) sawAnim.SoundPlayedAtIteration = null;
+        if (workAnimState != null) workAnimState.SoundPlayedAtIteration = null;
 
         // When no ready animation was playing, the work pose eases in normally.
         if (!readyCancelled) return;
