@@ -19,13 +19,13 @@ namespace ImmersiveWoodworking
             if (!config.EnableBarkChain) return;
             // The third part of the log's code picks the bark rows; a code with fewer than three
             // parts shows no bark section.
-            string prodPath = CodeParts.At(collObj.Code, 2);
-            if (prodPath == null) return;
+            string wood = CodeParts.At(collObj.Code, 2);
+            if (wood == null) return;
 
             var hbInfo = capi.ModLoader.GetModSystem<WoodworkingHandbookInfo>(true);
             // The spud rows are computed first because this call also reports whether the wood can
             // be debarked at all.
-            var barkRows = hbInfo.LogBarkRows(prodPath, config.BarkChanceMultSpud, out bool barkable);
+            var barkRows = hbInfo.LogBarkRows(wood, config.BarkChanceMultSpud, out bool barkable);
 
             // Tells AddHeading whether there is content above the heading.
             bool anyAbove = components.Count > 0;
@@ -46,14 +46,14 @@ namespace ImmersiveWoodworking
             AppendToolBlock(components, capi, "immersivewoodworking:iwbark-tool-spud", barkRows, openDetailPageFor);
 
             // Axe and hammer share one block with their own multiplier.
-            var barkRowsAH = hbInfo.LogBarkRows(prodPath, config.BarkChanceMultAxeHammer, out _);
+            var barkRowsAH = hbInfo.LogBarkRows(wood, config.BarkChanceMultAxeHammer, out _);
             AppendToolBlock(components, capi, "immersivewoodworking:iwbark-tool-axehammer", barkRowsAH, openDetailPageFor);
 
             // The knife block appears only when knife debarking is allowed in the config.
             if (config.AllowKnifeDebark)
             {
-                var barkRowsKnive = hbInfo.LogBarkRows(prodPath, config.BarkChanceMultKnife, out _);
-                AppendToolBlock(components, capi, "immersivewoodworking:iwbark-tool-knife", barkRowsKnive, openDetailPageFor);
+                var barkRowsKnife = hbInfo.LogBarkRows(wood, config.BarkChanceMultKnife, out _);
+                AppendToolBlock(components, capi, "immersivewoodworking:iwbark-tool-knife", barkRowsKnife, openDetailPageFor);
             }
 
             components.Add(new ClearFloatTextComponent(capi, 2f));

@@ -81,16 +81,16 @@ namespace ImmersiveWoodworking
         {
             List<BarrelRecipe> recipes = ApiAdditions.GetBarrelRecipes(capi);
 
-            (string code, string texture)[] barks = [
+            (string tag, string item)[] barks = [
                 ("bark-tannin", "bark-tan-green"), ("bark-tannin-dry", "bark-tan-dry"),
                 ("bark-tannin-crushed", "barkcrushed"), ("bark-compost", "bark-generic")];
             List<(TagSet tags, ItemStack stack)> byBark = new(barks.Length);
-            foreach (var (code, texture) in barks)
+            foreach (var (tag, item) in barks)
             {
                 // A bark tag that the registry cannot turn into a tag set is skipped, so its
                 // recipes keep their blank slot.
-                if (capi.CollectibleTagRegistry.TryCreateTagSet(out TagSet tags, code) != default(TagRegistryError)) continue;
-                ItemStack stack = BarkDisplayStack(texture);
+                if (capi.CollectibleTagRegistry.TryCreateTagSet(out TagSet tags, tag) != default(TagRegistryError)) continue;
+                ItemStack stack = BarkDisplayStack(item);
                 // A bark whose item is missing from the world adds no entry, so ingredients tagged
                 // with it stay unannotated.
                 if (stack != null) byBark.Add((tags, stack));
@@ -222,8 +222,8 @@ namespace ImmersiveWoodworking
             // If firewood-to-sticks is off and every flotsam stick setting is zero or below, the
             // stick gets no note at all.
             if (config.AllowFirewoodToSticks) return "immersivewoodworking:iwsource-stick-text";
-            bool handle = config.FlotsamSticksLarge > 0 || config.FlotsamSticksNormal > 0 || config.FlotsamSticksSmall > 0;
-            return handle ? "immersivewoodworking:iwsource-stick-text-flotsam" : null;
+            bool anyFlotsamSticks = config.FlotsamSticksLarge > 0 || config.FlotsamSticksNormal > 0 || config.FlotsamSticksSmall > 0;
+            return anyFlotsamSticks ? "immersivewoodworking:iwsource-stick-text-flotsam" : null;
         }
 
         private CollectibleBehaviorHandbookTextAndExtraInfo GetOrAddHandbookBehavior(CollectibleObject obj)
@@ -278,10 +278,10 @@ namespace ImmersiveWoodworking
 
         private void ComposeOwnPages(ImmersiveWoodworkingConfig config)
         {
-            string hatchet = Tidy(Lang.Get(ChoppingBlockText,
+            string choppingBlockComposed = Tidy(Lang.Get(ChoppingBlockText,
                 Lang.Get(ChopSplitFragment(config.HalfLogChopStage, config.DropsAtPlayer)),
                 config.AllowFirewoodToSticks ? Lang.Get("immersivewoodworking:choppingblock-handbook-frag-sticks") : ""));
-            string stone = Tidy(Lang.Get(SawhorseText,
+            string sawhorseComposed = Tidy(Lang.Get(SawhorseText,
                 Lang.Get(RipToolFragment(config)),
                 config.AllowKnifeDebark ? Lang.Get("immersivewoodworking:sawhorse-handbook-frag-knife") : "",
                 Lang.Get(DebarkedDropFragment(config.DropsAtPlayer))));
@@ -298,8 +298,8 @@ namespace ImmersiveWoodworking
                 // WriteComposed only replaces a section that already carries this title. A
                 // collectible whose handbook data has no such section gets nothing, and count
                 // rises only for actual replacements.
-                if (WriteComposed(bh, ChoppingBlockTitle, hatchet)) count++;
-                if (WriteComposed(bh, SawhorseTitle, stone)) count++;
+                if (WriteComposed(bh, ChoppingBlockTitle, choppingBlockComposed)) count++;
+                if (WriteComposed(bh, SawhorseTitle, sawhorseComposed)) count++;
 
                 // bark-generic always gets the fixed all-species text and never appears in the
                 // species map.
