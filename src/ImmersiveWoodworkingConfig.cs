@@ -122,7 +122,7 @@ public class ImmersiveWoodworkingConfig
     [JsonIgnore]
     public int ChopperStrikes = 1;
     [JsonIgnore]
-    public float ChopperCycleRevs = 48f;
+    public float ChopperCycleRevs = ChopperCycleCap;
     [JsonIgnore]
     public float ChopperSplitPerStrike = 1f;
     [JsonIgnore]
@@ -302,7 +302,7 @@ public class ImmersiveWoodworkingConfig
         float chopperRevScale = 1f / ChopperSpeed;
         // A slow chopper spreads one cycle over several strikes. ChopperSpeed 0.4 gives a rev
         // scale of 2.5, so 3 strikes.
-        int strikes = (int)Math.Ceiling((double)chopperRevScale);
+        int strikes = (int)Math.Ceiling(chopperRevScale);
         // A speed above 1 gives a rev scale below 1, and Ceiling then gives 1. This guard keeps
         // the count at least 1.
         if (strikes < 1) strikes = 1;
