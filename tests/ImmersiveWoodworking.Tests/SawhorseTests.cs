@@ -16,12 +16,12 @@ public class SawhorseTests
         return w;
     }
 
-    static BlockEntitySawhorse Saw(World w, int x, int y, int z) => (BlockEntitySawhorse)w.Game.Server.World_.GetBlockEntity(new BlockPos(x, y, z));
+    static BlockEntitySawhorse Sawhorse(World w, int x, int y, int z) => (BlockEntitySawhorse)w.Game.Server.World_.GetBlockEntity(new BlockPos(x, y, z));
 
     static TreeAttribute Tree(World w)
     {
         var tree = new TreeAttribute();
-        Saw(w, 0, 1, 0).ToTreeAttributes(tree);
+        Sawhorse(w, 0, 1, 0).ToTreeAttributes(tree);
         return tree;
     }
 
@@ -34,16 +34,16 @@ public class SawhorseTests
     {
         var w = new World();
         w.Run("setblock game:rock-granite 0 0 0", "setblock game:rock-granite 0 0 1", "give game:stick 3", "give game:rope", "give immersivewoodworking:sawhorse", "use 0 0 0 up 0.05");
-        Assert.Equal(SawhorseStage.Stage1, Saw(w, 0, 1, 0).Stage);
+        Assert.Equal(SawhorseStage.Stage1, Sawhorse(w, 0, 1, 0).Stage);
         var output = w.Run("use 0 1 0 up 0.05", "select 1", "use 0 1 0 up 0.05", "select 2", "use 0 0 1 up 0.05", "inv");
         Assert.Contains("hotbar 0: 1x game:stick", output);
-        Assert.Equal(SawhorseStage.Complete, Saw(w, 0, 1, 1).Stage);
-        Assert.True(Saw(w, 0, 1, 0).IsMaster && Saw(w, 0, 1, 1).InPair && !Saw(w, 0, 1, 1).IsMaster);
+        Assert.Equal(SawhorseStage.Complete, Sawhorse(w, 0, 1, 1).Stage);
+        Assert.True(Sawhorse(w, 0, 1, 0).IsMaster && Sawhorse(w, 0, 1, 1).InPair && !Sawhorse(w, 0, 1, 1).IsMaster);
 
         output = w.Run("break 0 1 0");
         Assert.Equal(new[] { 1, 1 }, Drops(output, "game:stick"));
         Assert.Equal(new[] { 1 }, Drops(output, "game:rope"));
-        Assert.False(Saw(w, 0, 1, 1).InPair);
+        Assert.False(Sawhorse(w, 0, 1, 1).InPair);
     }
 
     // A bark spud held from a side strips the log: the debarked log and the wood's bark drop, the spud wears.
@@ -58,7 +58,7 @@ public class SawhorseTests
         Assert.Contains("drop 1x game:debarkedlog-oak-ud at", output);
         Assert.Equal(barkDrops, Regex.Matches(output, @"drop 3x immersivewoodworking:bark-(tan-green|generic) at").Count);
         Assert.Contains("durability 479/480", output);
-        Assert.False(Saw(w, 0, 1, 0).HasLog);
+        Assert.False(Sawhorse(w, 0, 1, 0).HasLog);
     }
 
     // A pit saw held from an end rips a log into 24 planks, four piles a stage; one wear a stage; the next log is
@@ -72,7 +72,7 @@ public class SawhorseTests
         Assert.Equal((16, 24), (planks.Length, planks.Sum()));
         Assert.Contains("durability 796/800", output);
         Assert.DoesNotContain("x game:log-placed-oak-ud", output.Substring(output.IndexOf("> inv")));
-        Assert.True(Saw(w, 0, 1, 0).HasLog);
+        Assert.True(Sawhorse(w, 0, 1, 0).HasLog);
     }
 
     // Ctrl+right-click takes the log back while the work done is below LogRecoverThreshold, and throws it away past it.
@@ -84,7 +84,7 @@ public class SawhorseTests
         var w = Pair();
         w.Run("give game:log-placed-oak-ud", "give immersivewoodworking:pitsaw-iron", "use 0 1 0 up 0.05", "select 1", $"use 0 1 0 north {sawSeconds}", "keys ctrl");
         var output = w.Run("use 0 1 1 north 0.05", "inv");
-        Assert.False(Saw(w, 0, 1, 0).HasLog);
+        Assert.False(Sawhorse(w, 0, 1, 0).HasLog);
         Assert.Equal(taken, output.Contains("hotbar 0: 1x game:log-placed-oak-ud"));
         Assert.DoesNotContain("drop 1x game:log-placed-oak-ud", output);
     }
@@ -127,11 +127,11 @@ public class SawhorseTests
         var w = new World();
         w.Run("setblock game:rock-granite 0 0 0", "setblock game:rock-granite 0 0 1", "setblock game:rock-granite 1 0 1", "give immersivewoodworking:sawhorse 3",
             "use 0 0 0 up 0.05", "use 0 0 1 up 0.05", "use 1 0 1 up 0.05");
-        Assert.False(Saw(w, 1, 1, 1).InPair);
+        Assert.False(Sawhorse(w, 1, 1, 1).InPair);
         var output = w.Run("give game:log-placed-oak-ud", "use 0 1 1 up 0.05", "break 0 1 0", "tick 0.1");
         Assert.Contains("drop 1x game:log-placed-oak-ud at", output);
-        Assert.True(Saw(w, 0, 1, 1).IsMaster && Saw(w, 1, 1, 1).InPair);
-        Assert.Equal(EnumAxis.X, Saw(w, 0, 1, 1).PairAxis);
+        Assert.True(Sawhorse(w, 0, 1, 1).IsMaster && Sawhorse(w, 1, 1, 1).InPair);
+        Assert.Equal(EnumAxis.X, Sawhorse(w, 0, 1, 1).PairAxis);
     }
 
     // Which tool works the log from where: saws from an end (pit saw, or others as the config allows), bark tools from
