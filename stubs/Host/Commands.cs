@@ -32,18 +32,18 @@ public partial class Game
                 case "offhand": Give(a[1], a.Length > 2 ? int.Parse(a[2]) : 1, null, true); break;
                 case "select": serverPlayer.ActiveSlot = int.Parse(a[1]); break;
                 case "keys": serverPlayer.Entity.Controls.ShiftKey = a.Contains("shift"); serverPlayer.Entity.Controls.CtrlKey = a.Contains("ctrl"); break;
-                case "tp": serverPlayer.Entity.Pos.X = double.Parse(a[1], Inv); serverPlayer.Entity.Pos.Y = double.Parse(a[2], Inv); serverPlayer.Entity.Pos.Z = double.Parse(a[3], Inv); break;
-                case "yaw": serverPlayer.Entity.Pos.Yaw = float.Parse(a[1], Inv) * GameMath.DEG2RAD; break;
+                case "tp": serverPlayer.Entity.Pos.X = double.Parse(a[1], Invariant); serverPlayer.Entity.Pos.Y = double.Parse(a[2], Invariant); serverPlayer.Entity.Pos.Z = double.Parse(a[3], Invariant); break;
+                case "yaw": serverPlayer.Entity.Pos.Yaw = float.Parse(a[1], Invariant) * GameMath.DEG2RAD; break;
                 case "setblock": SetBlock(a[1], Pos(a, 2)); break;
-                case "use": Use(Pos(a, 1), BlockFacing.FromCode(a[4]), float.Parse(a[5], Inv), a.Length > 6 ? a[6] : null); break;
+                case "use": Use(Pos(a, 1), BlockFacing.FromCode(a[4]), float.Parse(a[5], Invariant), a.Length > 6 ? a[6] : null); break;
                 case "toolmode": ToolMode(Pos(a, 1), int.Parse(a[4])); break;
                 case "hold": HoldOpen(Pos(a, 1), BlockFacing.FromCode(a[4]), a.Length > 5 ? a[5] : null); break;
                 case "release": Release(); break;
-                case "useheld": Use(null, null, float.Parse(a[1], Inv), null); break;
+                case "useheld": Use(null, null, float.Parse(a[1], Invariant), null); break;
                 case "break": Break(Pos(a, 1)); break;
                 case "wrench": Wrench(Pos(a, 1), BlockFacing.FromCode(a[4]), a[5] == "left" ? 1 : a[5] == "right" ? -1 : throw new FormatException("left or right")); break;
-                case "tick": Tick(double.Parse(a[1], Inv)); break;
-                case "power": Power(Pos(a, 1), float.Parse(a[4], Inv)); break;
+                case "tick": Tick(double.Parse(a[1], Invariant)); break;
+                case "power": Power(Pos(a, 1), float.Parse(a[4], Invariant)); break;
                 case "push": Push(Pos(a, 1), BlockFacing.FromCode(a[4]), a[5], a.Length > 6 ? int.Parse(a[6]) : 1); break;
                 case "pile": Pile(Pos(a, 1), a[4], a.Length > 5 ? int.Parse(a[5]) : 1, a.Length > 6 ? string.Join(" ", a.Skip(6)) : null); break;
                 case "show": Show(Pos(a, 1)); break;
@@ -122,7 +122,7 @@ public partial class Game
 
     // ---- right-click
 
-    class Hold { public HostSide Side; public HostPlayer Player; public string Mode; public BlockSelection Sel; public bool Going; public float T; }
+    class Hold { public HostSide Side; public HostPlayer Player; public string Mode; public BlockSelection Sel; public bool Going; public float Seconds; }
 
     // Holds kept going across commands (`hold` ... `release`), so that another player can act meanwhile.
     readonly List<Hold> open = new();
@@ -137,7 +137,7 @@ public partial class Game
 
     void Release()
     {
-        foreach (var h in open.Where(h => h.Going && h.Player.PlayerUID == serverPlayer.PlayerUID)) StopHold(h, h.T);
+        foreach (var h in open.Where(h => h.Going && h.Player.PlayerUID == serverPlayer.PlayerUID)) StopHold(h, h.Seconds);
         open.RemoveAll(h => !h.Going);
     }
 
@@ -146,11 +146,11 @@ public partial class Game
     {
         foreach (var h in open.Where(h => h.Going).ToList())
         {
-            h.T += TickMs / 1000f;
-            h.Going = StepHold(h, h.T);
+            h.Seconds += TickMs / 1000f;
+            h.Going = StepHold(h, h.Seconds);
             if (h.Going) continue;
-            StopHold(h, h.T);
-            if (h.Side == Server) Print($"{h.Player.PlayerUID}'s hold ended after {h.T.ToString("0.##", Inv)}s");
+            StopHold(h, h.Seconds);
+            if (h.Side == Server) Print($"{h.Player.PlayerUID}'s hold ended after {h.Seconds.ToString("0.##", Invariant)}s");
         }
         open.RemoveAll(h => !h.Going);
     }
@@ -178,14 +178,14 @@ public partial class Game
         }
         foreach (var h in holds.Where(h => h.Going)) StopHold(h, t);
         Sync();
-        Print($"used for {t.ToString("0.##", Inv)}s: client {holds[0].Mode ?? "nothing"}, server {holds[1].Mode ?? "nothing"}");
+        Print($"used for {t.ToString("0.##", Invariant)}s: client {holds[0].Mode ?? "nothing"}, server {holds[1].Mode ?? "nothing"}");
     }
 
     static Vec3d HitPosition(BlockFacing face, string hit)
     {
         if (hit != null)
         {
-            var p = hit.Split(',').Select(s => double.Parse(s, Inv)).ToArray();
+            var p = hit.Split(',').Select(s => double.Parse(s, Invariant)).ToArray();
             return new Vec3d(p[0], p[1], p[2]);
         }
         var n = face.Normali;
@@ -198,11 +198,11 @@ public partial class Game
         var world = side.World_;
         var slot = player.ActiveHotbarSlot;
         var held = slot.Itemstack?.Collectible;
-        var hh = EnumHandHandling.NotHandled;
+        var handling = EnumHandHandling.NotHandled;
         if (held != null && held.HeldPriorityInteract)
         {
-            held.OnHeldInteractStart(slot, player.Entity, sel, null, true, ref hh);
-            if (hh != EnumHandHandling.NotHandled) h.Mode = "held";
+            held.OnHeldInteractStart(slot, player.Entity, sel, null, true, ref handling);
+            if (handling != EnumHandHandling.NotHandled) h.Mode = "held";
         }
         if (h.Mode == null && sel != null && world.GetBlock(sel.Position).BlockId != 0)
         {
@@ -212,8 +212,8 @@ public partial class Game
         if (h.Mode == null && held != null && !held.HeldPriorityInteract)
         {
             held = slot.Itemstack?.Collectible;
-            held?.OnHeldInteractStart(slot, player.Entity, sel, null, true, ref hh);
-            if (hh != EnumHandHandling.NotHandled) h.Mode = "held";
+            held?.OnHeldInteractStart(slot, player.Entity, sel, null, true, ref handling);
+            if (handling != EnumHandHandling.NotHandled) h.Mode = "held";
         }
         if (h.Mode == null && sel != null && slot.Itemstack?.Collectible is Block heldBlock && side == Server && heldBlock.GetBehavior<HostBlockBehaviorUnplaceable>() == null)
         {
@@ -336,7 +336,7 @@ public partial class Game
             mp.JoinNetwork(new MechanicalNetwork { Speed = speed, clientSpeed = speed });
             powered.Add(pos.Copy());
         }
-        Print($"power at {pos}: speed {Server.World_.GetBlockEntity(pos).GetBehavior<BEBehaviorMPBase>().Network.Speed.ToString("0.###", Inv)}");
+        Print($"power at {pos}: speed {Server.World_.GetBlockEntity(pos).GetBehavior<BEBehaviorMPBase>().Network.Speed.ToString("0.###", Invariant)}");
     }
 
     void AdvancePower(HostSide side)

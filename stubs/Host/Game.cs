@@ -23,7 +23,7 @@ public partial class Game
 {
     public const double SecondsPerGameHour = 48;
     public const int TickMs = 50;
-    static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
+    static readonly CultureInfo Invariant = CultureInfo.InvariantCulture;
 
     public readonly ServerSide Server;
     public readonly ClientSide Client;

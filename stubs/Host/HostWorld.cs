@@ -18,7 +18,7 @@ public class ItemDrop : Entity
 
 public class HostWorld : IWorldAccessor, IBlockAccessor, ILandClaimAPI, IGameCalendar
 {
-    public readonly HostSide Side_;
+    public readonly HostSide Api_;
     public readonly Dictionary<BlockPos, int> BlockIds = new();
     public readonly Dictionary<BlockPos, BlockEntity> BlockEntities = new();
     public readonly List<ItemDrop> Drops = new();
@@ -30,18 +30,18 @@ public class HostWorld : IWorldAccessor, IBlockAccessor, ILandClaimAPI, IGameCal
     public double StartHours = 8;
     public Random Rand { get; } = new Random(1);
 
-    public HostWorld(HostSide side) { Side_ = side; }
+    public HostWorld(HostSide side) { Api_ = side; }
 
-    public EnumAppSide Side => Side_.Side;
-    public ICoreAPI Api => Side_;
-    public ILogger Logger => Side_;
+    public EnumAppSide Side => Api_.Side;
+    public ICoreAPI Api => Api_;
+    public ILogger Logger => Api_;
     public IBlockAccessor BlockAccessor => this;
     public IGameCalendar Calendar => this;
     public long ElapsedMilliseconds => Millis;
     public ILandClaimAPI Claims => this;
     public IList<Block> Blocks => BlockList;
     public IList<CollectibleObject> Collectibles => BlockList.Cast<CollectibleObject>().Concat(ItemList).ToList();
-    public IClientPlayer Player => Side_.Game.PlayerOf(Side_) as IClientPlayer;
+    public IClientPlayer Player => Api_.Game.PlayerOf(Api_) as IClientPlayer;
     public double TotalHours => StartHours + Millis / 1000.0 / Host.Game.SecondsPerGameHour;
     public int MapSizeY => 256;
 
@@ -71,10 +71,10 @@ public class HostWorld : IWorldAccessor, IBlockAccessor, ILandClaimAPI, IGameCal
     public Entity SpawnItemEntity(ItemStack itemstack, Vec3d position, Vec3d velocity = null)
     {
         if (itemstack == null || itemstack.StackSize <= 0) return null;
-        var drop = new ItemDrop { Stack = itemstack, Api = Side_, World = this };
+        var drop = new ItemDrop { Stack = itemstack, Api = Api_, World = this };
         drop.Pos.X = position.X; drop.Pos.Y = position.Y; drop.Pos.Z = position.Z;
         Drops.Add(drop);
-        if (Side == EnumAppSide.Server) Side_.Game.Print($"drop {itemstack.StackSize}x {itemstack.Collectible?.Code} at {position.X:0.##} {position.Y:0.##} {position.Z:0.##}");
+        if (Side == EnumAppSide.Server) Api_.Game.Print($"drop {itemstack.StackSize}x {itemstack.Collectible?.Code} at {position.X:0.##} {position.Y:0.##} {position.Z:0.##}");
         return drop;
     }
 
@@ -98,7 +98,7 @@ public class HostWorld : IWorldAccessor, IBlockAccessor, ILandClaimAPI, IGameCal
     public void SetBlock(int blockId, BlockPos pos) => Place(blockId, pos, true);
     // The client follows the server's block: a block entity of another class is made anew.
     public void ExchangeBlockFromServer(int blockId, BlockPos pos) =>
-        Place(blockId, pos, GetBlockEntity(pos)?.GetType() != Side_.Game.Registry.BlockEntityType(GetBlock(blockId).EntityClass));
+        Place(blockId, pos, GetBlockEntity(pos)?.GetType() != Api_.Game.Registry.BlockEntityType(GetBlock(blockId).EntityClass));
     public void ExchangeBlock(int blockId, BlockPos pos) => Place(blockId, pos, false);
 
     // Sets a block; with a new block class the old block entity goes and the new block's is created.
@@ -116,29 +116,29 @@ public class HostWorld : IWorldAccessor, IBlockAccessor, ILandClaimAPI, IGameCal
         }
         else if (oldBe != null) oldBe.Block = block;
         if (block.EntityClass != null && GetBlockEntity(pos) == null) SpawnBlockEntity(block.EntityClass, pos);
-        if (Side == EnumAppSide.Server) Side_.Game.OnServerBlockChanged(pos, blockId);
-        else { MarkBlockDirty(pos); Side_.FireBlockChanged(pos, old); }
+        if (Side == EnumAppSide.Server) Api_.Game.OnServerBlockChanged(pos, blockId);
+        else { MarkBlockDirty(pos); Api_.FireBlockChanged(pos, old); }
     }
 
     public void SpawnBlockEntity(string classname, BlockPos position, ItemStack byItemStack = null)
     {
-        var type = Side_.Game.Registry.BlockEntityType(classname);
+        var type = Api_.Game.Registry.BlockEntityType(classname);
         var be = type == null ? null : (BlockEntity)Activator.CreateInstance(type);
         if (be == null) { Logger.Error("No block entity class {0}", classname); return; }
         be.Pos = position.Copy();
         be.Block = GetBlock(position);
         foreach (var b in be.Block.BlockEntityBehaviors ?? Array.Empty<BlockEntityBehaviorType>())
         {
-            var btype = Side_.Game.Registry.BlockEntityBehaviorType(b.Name);
+            var btype = Api_.Game.Registry.BlockEntityBehaviorType(b.Name);
             var beb = btype == null ? null : (BlockEntityBehavior)Activator.CreateInstance(btype, be);
             if (beb != null) be.Behaviors.Add(beb);
         }
         BlockEntities[be.Pos] = be;
-        be.Initialize(Side_);
+        be.Initialize(Api_);
     }
 
     // The client draws the block anew at its next frame.
-    public void MarkBlockDirty(BlockPos pos) { if (Side == EnumAppSide.Client) Side_.Render_.Redraw.Add(pos.Copy()); }
+    public void MarkBlockDirty(BlockPos pos) { if (Side == EnumAppSide.Client) Api_.Render_.Redraw.Add(pos.Copy()); }
     public void MarkBlockEntityDirty(BlockPos pos) { if (Side == EnumAppSide.Server && pos != null) DirtyBlockEntities.Add(pos.Copy()); }
     public void TriggerNeighbourBlockUpdate(BlockPos pos) { }
     public void RedrawNeighbouringChunk(BlockPos pos) { }

@@ -19,9 +19,9 @@ public class NoRender : IRenderAPI, ITesselatorAPI, ITesselatorManager, ITexture
     public float[] CurrentProjectionMatrix { get; } = new float[16];
     public float[] CurrentModelviewMatrix { get; } = new float[16];
     public IShaderProgram CurrentActiveShader => this;
-    public MultiTextureMeshRef UploadMultiTextureMesh(MeshData data) => new MeshRef { Vertices = data.VerticesCount };
+    public MultiTextureMeshRef UploadMultiTextureMesh(MeshData data) => new CountedMeshRef { Vertices = data.VerticesCount };
     // A mesh drawn in the opaque stage counts for the block the shader was last prepared for in this renderer's call.
-    public void RenderMultiTextureMesh(MultiTextureMeshRef mmr, string textureSampleName) { if (stage == EnumRenderStage.Opaque) into?.Add(((MeshRef)mmr).Vertices); }
+    public void RenderMultiTextureMesh(MultiTextureMeshRef mmr, string textureSampleName) { if (stage == EnumRenderStage.Opaque) into?.Add(((CountedMeshRef)mmr).Vertices); }
     public void GetOrLoadTexture(AssetLocation name, ref LoadedTexture intoTexture) { }
     public void GlDisableCullFace() { }
     public void GlEnableCullFace() { }
@@ -84,7 +84,7 @@ public class NoRender : IRenderAPI, ITesselatorAPI, ITesselatorManager, ITexture
     // ---- the client's frame, at each time step: blocks marked for a redraw are tesselated (their block entity's
     // OnTesselation), each registered renderer is called for each stage it registered for, the held item is
     // prepared for the hand, and a player's body shape is tesselated when the player is first drawn.
-    class MeshRef : MultiTextureMeshRef { public int Vertices; }
+    class CountedMeshRef : MultiTextureMeshRef { public int Vertices; }
     public readonly HashSet<BlockPos> Redraw = new();
     public readonly List<(IRenderer Renderer, EnumRenderStage Stage)> Renderers = new();
     // Vertex counts of the meshes drawn for a block: added at its last tesselation; drawn by renderers in the last frame.

@@ -305,7 +305,7 @@ public class Item : CollectibleObject
     public override int Id => ItemId;
     public override EnumItemClass ItemClass => EnumItemClass.Item;
     public bool IsMissing;
-    // Typed Shape (not CompositeShape) so that `Shape.TryGet(...)` inside an Item subclass still names the type (same-name rule).
+    // A CompositeShape, as in the game: inside an Item subclass `Shape` names this field, so the Shape class needs its full name.
     public CompositeShape Shape;
     public Dictionary<string, CompositeTexture> Textures = new();
 }
