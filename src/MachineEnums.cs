@@ -1,8 +1,3 @@
-using System.Text.Json.Serialization;
-using Newtonsoft.Json;
-using Vintagestory.API.Common;
-using Vintagestory.API.Datastructures;
-
 namespace ImmersiveWoodworking;
 
 /// <summary>
